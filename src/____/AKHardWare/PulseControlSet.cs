@@ -1,0 +1,153 @@
+using System;
+using System.IO.Ports;
+using System.Threading;
+using CyretixLib;
+
+namespace NORNERIO.Hardware
+{
+    public class PulseControlSet
+    {
+        private SerialPort m_Serial = null;
+        private string m_ComPort = "COM12";
+        private AutoResetEvent m_CodeEvent = new AutoResetEvent(true);
+        private byte[] m_RecvCode;
+
+        private static PulseControlSet mInstance = null;
+
+        public static PulseControlSet Instance
+        {
+            get
+            {
+                if (mInstance == null)
+                    mInstance = new PulseControlSet();
+                return mInstance;
+            }
+        }
+
+        public PulseControlSet()
+        {
+
+        }
+
+        public bool Open(string sPort, int BautRate)
+        {
+            if (m_Serial != null) return true;
+            try
+            {
+                m_ComPort = sPort;
+
+                m_Serial = new SerialPort();
+                m_Serial.PortName = m_ComPort;
+                m_Serial.BaudRate = BautRate;
+                m_Serial.DataBits = 8;
+                m_Serial.Parity = System.IO.Ports.Parity.None;
+                m_Serial.StopBits = System.IO.Ports.StopBits.One;
+                m_Serial.ReadTimeout = 3000;
+                m_Serial.WriteTimeout = 3000;
+                m_Serial.ReadBufferSize = 1024;
+                m_Serial.WriteBufferSize = 1024;
+                m_Serial.DataReceived += new SerialDataReceivedEventHandler(SerialDataReceived);
+                m_Serial.Open();
+                return true;
+            }
+            catch
+            {
+                m_Serial.Close();
+                m_Serial.Dispose();
+                m_Serial = null;
+                return false;
+            }
+        }
+
+        public void Close()
+        {
+            if (m_Serial == null)
+                return;
+
+            if (m_Serial.IsOpen)
+                m_Serial.Close();
+
+            m_Serial.Dispose();
+            m_Serial = null;
+        }
+
+
+        private void SerialDataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+            if (!m_Serial.IsOpen)
+                return;
+            Thread.Sleep(100);
+
+            SerialPort sp = (SerialPort)sender;
+            if (sp.BytesToRead == 0)
+                return;
+
+            m_RecvCode = new byte[sp.BytesToRead];
+            sp.Read(m_RecvCode, 0, sp.BytesToRead);
+            m_CodeEvent.Set();
+            if (m_RecvCode.Length < 5)
+                return;
+            string strLog = String.Format("{0},{1},{2},{3},{4}\n", m_RecvCode[0].ToString("X2"), m_RecvCode[1].ToString("X2"), m_RecvCode[2].ToString("X2"),
+                m_RecvCode[3].ToString("X2"), m_RecvCode[4].ToString("X2"));
+            CyretixLog.Instance.WriteLog(strLog);
+        }
+
+        public void WriteCode(int chinnel, int actWidth)
+        {
+            byte[] m_ReadCode = new byte[5];
+
+            m_ReadCode[0] = 0x0A;
+            switch (chinnel)
+            {
+                case 1:
+                    m_ReadCode[1] = 0xD1;
+                    break;
+                case 2:
+                    m_ReadCode[1] = 0xD2;
+                    break;
+                case 3:
+                    m_ReadCode[1] = 0xD3;
+                    break;
+                case 4:
+                    m_ReadCode[1] = 0xD4;
+                    break;
+                default:
+                    m_ReadCode[1] = 0xD1;
+                    break;
+            }
+
+            m_ReadCode[2] = (byte)(actWidth >> 8 & 0xFF);
+            m_ReadCode[3] = (byte)(actWidth & 0xFF);
+            m_ReadCode[4] = 0x0D;
+
+            string strLog = String.Format("{0} {1} {2} {3} {4}", m_ReadCode[0].ToString("X2"), m_ReadCode[1].ToString("X2"), m_ReadCode[2].ToString("X2"),
+                 m_ReadCode[3].ToString("X2"), m_ReadCode[4].ToString("X2"));
+            CyretixLog.Instance.WriteLog(strLog);
+            m_Serial.Write(m_ReadCode, 0, 5);
+        }
+
+        public bool WriteAndReadCode(int chinnel, int puslewidth_us)
+        {
+            m_Serial.DiscardInBuffer();
+            m_Serial.DiscardOutBuffer();
+            Thread.Sleep(100);
+            int puslewidth = (int)(puslewidth_us * 2.5);
+            m_CodeEvent.Reset();
+            WriteCode(chinnel, puslewidth);
+            m_CodeEvent.WaitOne(2000);
+            if (m_RecvCode != null && m_RecvCode.Length == 5)
+            {
+                int high = m_RecvCode[2] << 8;
+                int actWidth = high + m_RecvCode[3];
+                if (actWidth == puslewidth)
+                    return true;
+                else
+                    return false;
+            }
+            else
+                return false;
+
+        }
+
+    }
+}
