@@ -1,3 +1,4 @@
+using TalvoVia.ServiceNetIOContec;
 namespace NORNERIO.Hardware
 {
     public class CmdSet

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using ActiveSilicon;
 using static ActiveSilicon.Phx;
 using Com.DalleVel.GenICam;
+using Com.DalleVel.GenICam.PFNC;
 using CyretixLib;
 using EV = ActiveSilicon.Phx.etParamValue;
 using PfncFormat = Com.DalleVel.GenICam.PFNC.PfncFormat;

@@ -56,4 +56,6 @@ namespace NORNERIO.Hardware
     public delegate bool OnClientEventDelegate(string sFromPoint, string sEventType, params object[] aEventParam);
 
     public delegate bool OnRunEventDelegate(string sEventType, params object[] aEventParam);
+
+    public delegate bool OnAlgoEventDelegate(string sEventType, params object[] aEventParam);
 }

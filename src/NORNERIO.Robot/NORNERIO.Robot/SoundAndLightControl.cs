@@ -1,4 +1,4 @@
-using IOContec;
+using TalvoVia.ServiceNetIOContec;
 using System;
 namespace NORNERIO.Hardware
 {

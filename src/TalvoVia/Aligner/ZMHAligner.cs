@@ -1,3 +1,4 @@
+using TalvoVia.ServiceNetIOContec;
 using System.Threading;
 using Newtonsoft;
 using Newtonsoft.Json.Linq;

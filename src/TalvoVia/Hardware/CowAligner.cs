@@ -1,3 +1,4 @@
+using TalvoVia.ServiceNetIOContec;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;

@@ -4,7 +4,7 @@ using System.Reflection;
 using CyretixLib;
 using Com.DalleVel.GenICam.PFNC;
 
-namespace Com.DalleVel.FrameGrabber
+namespace Com.DalleVel.FrameGrabber.Firebird
 {
     /// <summary>
     /// 图像采集接口

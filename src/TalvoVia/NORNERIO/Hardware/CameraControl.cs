@@ -271,8 +271,8 @@ namespace NORNERIO.Hardware
                 // 把local_snapImage转成Mat
                 HOperatorSet.GetImagePointer1(local_snapImage, out pointer, out type, out width, out height);
                 // 构建大图像imageMat，指针赋值
-                Mat imageMat = new Mat(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0);
-                Mat bufferMat = new Mat(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0);
+                Mat imageMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0);
+                Mat bufferMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0);
                 /// 将bufferMat中的内容复制到imageMat，复制过去以后会自动释放内存
                 bufferMat.CopyTo(imageMat);
             }
@@ -356,8 +356,8 @@ namespace NORNERIO.Hardware
                 // 把image转成Mat
                 HOperatorSet.GetImagePointer1(image, out pointer, out type, out width, out height);
                 // 构建大图像imageMat，指针赋值
-                Mat imageMat = new Mat(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0);
-                Mat bufferMat = new Mat(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0);
+                Mat imageMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0);
+                Mat bufferMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0);
                 /// 将bufferMat中的内容复制到imageMat，复制过去以后会自动释放内存
                 bufferMat.CopyTo(imageMat);
                 CyretixLib.CyretixLog.Instance.WriteLog(string.Format("CameraArea: 预扫--RunID{0}-{1}-{2}-{3}",m_iRunID, m_iRow, m_iCol, iCCD));

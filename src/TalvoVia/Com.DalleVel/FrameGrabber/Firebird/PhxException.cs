@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
-using ActiveSilicon.Phx;
+using static ActiveSilicon.Phx;
 using CyretixLib;
 
 namespace Com.DalleVel.FrameGrabber.Firebird
