@@ -437,7 +437,7 @@ namespace NORNERIO.Hardware
                 }
                 else
                 {
-                    StageControl.Instance.STAGE_MOVEDZ(StageZRelative, fZSpeed);
+                    StageControl.Instance.STAGE_MOVEDZ(StageZ + StageZRelative, fZSpeed);
                     var iResultClose = FinderHLC2.Instance.Shoot_Light_Close();
                     if (iResultClose != 0)
                         if (GP.DebugMode)

@@ -58,7 +58,10 @@ namespace ACS.SPiiPlusNET
         {
             return C.Read(sName, buf, from1, from2);
         }
-        public void CompileBuffer(ProgramBuffer buf) { C.Buf(buf); }
+        public void CompileBuffer(ProgramBuffer buf)
+        {
+            if (C.Buf(buf).Program == null) throw new ACSException(ACSException.NO_PROGRAM, "No program in buffer " + (int)buf);
+        }
         public void RunBuffer(ProgramBuffer buf, string sLabel) { C.Run(buf); }
         public void StopBuffer(ProgramBuffer buf) { C.Stop(buf); }
         public void WaitProgramEnd(ProgramBuffer buf, int iTimeout)
