@@ -18,10 +18,12 @@ namespace NORNERIO.Hardware.Tests
         private readonly StageParam m_Stage = GP.Stage;
         private readonly CameraParam m_Camera = GP.Camera;
         private readonly AoiLightZParam m_Light = GP.AoiLightZ;
+        private readonly CotInspectParam m_Inspect = GP.CotInspect;
         private readonly List<StartGrabPos> m_GrabPos = GP.m_lstStartGrabPos;
         private readonly int m_Port = GP.StagePort, m_FinderType = GP.FinderType;
         private readonly string m_Recipe = GP.RecipeName, m_Machine = GP.MachineType;
         private readonly double m_ZDef = GP.dStageZDefaut, m_Rx = GP.StageReadyX, m_Ry = GP.StageReadyY, m_Rz = GP.StageReadyZ, m_Rt = GP.StageReadyThelta;
+        private readonly double m_Z20 = GP.dReview20StageZDefaut, m_Z50 = GP.dReview50StageZDefaut;
 
         protected StageTestBase()
         {
@@ -30,6 +32,7 @@ namespace NORNERIO.Hardware.Tests
             GP.Stage = new StageParam { StageMoveVelocity = 500, StageScanVelocity = 500 };
             GP.Camera = new CameraParam();
             GP.AoiLightZ = new AoiLightZParam();
+            GP.CotInspect = new CotInspectParam();
             GP.m_lstStartGrabPos = new List<StartGrabPos>();
             GP.StagePort = Controller.Sim.Port;
             GP.RecipeName = "";
@@ -39,9 +42,10 @@ namespace NORNERIO.Hardware.Tests
         {
             foreach (var kv in m_Files)
                 if (kv.Value == null) File.Delete(Dir + kv.Key); else File.WriteAllBytes(Dir + kv.Key, kv.Value);
-            GP.Stage = m_Stage; GP.Camera = m_Camera; GP.AoiLightZ = m_Light; GP.m_lstStartGrabPos = m_GrabPos;
+            GP.Stage = m_Stage; GP.Camera = m_Camera; GP.AoiLightZ = m_Light; GP.CotInspect = m_Inspect; GP.m_lstStartGrabPos = m_GrabPos;
             GP.StagePort = m_Port; GP.FinderType = m_FinderType; GP.RecipeName = m_Recipe; GP.MachineType = m_Machine;
             GP.dStageZDefaut = m_ZDef; GP.StageReadyX = m_Rx; GP.StageReadyY = m_Ry; GP.StageReadyZ = m_Rz; GP.StageReadyThelta = m_Rt;
+            GP.dReview20StageZDefaut = m_Z20; GP.dReview50StageZDefaut = m_Z50;
             foreach (Sensor s in new[] { Sensor.HLC2, Sensor.LKIF2 }) { s.SurfaceZ = s.SlopeX = s.SlopeY = 0; s.Scale = 1; }
         }
 
