@@ -128,8 +128,8 @@ namespace NORNERIO.Hardware
         public bool NET_CHECK_ALIGNER_PICK_READY(int nDelayTimeMs)
         {
             bool bRet = false;
-            SendNetCommand("ALIGNER_IS_READY",nDelayTimeMs);
             m_WaitReadyEvent.Reset();
+            SendNetCommand("ALIGNER_IS_READY",nDelayTimeMs);
             if (m_WaitReadyEvent.WaitOne(nDelayTimeMs))
             {
                 bRet = true ;
