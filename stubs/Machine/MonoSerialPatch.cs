@@ -40,7 +40,8 @@ namespace Stubs.Machine
         private static void StartPoller(SerialPort __instance)
         {
             SerialPort port = __instance;
-            MethodInfo onData = typeof(SerialPort).GetMethod("OnDataReceived", BindingFlags.Instance | BindingFlags.NonPublic);
+            MethodInfo onData = typeof(SerialPort).GetMethod("OnDataReceived", BindingFlags.Instance | BindingFlags.NonPublic,
+                null, new[] { typeof(SerialDataReceivedEventArgs) }, null); // Mono 另有一个 SerialPinChangedEventArgs 重载
             object args = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), BindingFlags.Instance | BindingFlags.NonPublic,
                 null, new object[] { SerialData.Chars }, null);
             Thread thd = new Thread(() =>
