@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using System.Threading;
 using ACS.SPiiPlusNET;
 using CyretixLib;
 using LaserSensor;
 using NORNERIO.Hardware;
+using TalvoVia.ServiceNetIOContec;
 using Xunit;
 
 namespace NORNERIO.Hardware.Tests
@@ -178,6 +181,34 @@ namespace NORNERIO.Hardware.Tests
             st.STAGE_PRE_SCAN();
             Assert.Equal(1, Controller.Sim.Read("StopFlag", ProgramBuffer.ACSC_BUFFER_6));
             AssertAt(3, 0, 0, 0);
+        }
+
+        [Fact]
+        public void CmdSet_MoveToReadyWritesIO_IsReady_MoveAsync()
+        {
+            Assert.True(StageControl.Instance.STAGE_INITIALIZE());
+            XDocument map = XDocument.Load(IOContec.Instance.sMapFile);
+            Func<string, bool> Out = n => Contec.Cdio.Outputs[(int)map.Root.Elements("Out").First(e => (string)e.Attribute("Name") == n).Attribute("Bit")];
+            Array.Clear(Contec.Cdio.Outputs, 0, Contec.Cdio.Outputs.Length);
+            CotIOContec.Instance.InitIOContec(false);
+            try
+            {
+                CotIOContec.Instance.WriteDIOByEnumName(EnumIOList.S001Sensor, true);
+                GP.StageReadyX = 2; GP.StageReadyY = 3; GP.StageReadyZ = 0.2; GP.StageReadyThelta = 1;
+                Assert.True(CmdSet.STAGE_MOVETO_READY());
+                AssertAt(2, 3, 0.2, 1);
+                Assert.False(Out("S001Sensor"));
+                Assert.True(Out("CameraSensor"));
+                Assert.True(CmdSet.STAGE_IS_READY());
+
+                Assert.True(CmdSet.STAGE_MOVE(52));
+                Assert.True(SpinWait.SpinUntil(() => StageControl.Instance.STAGE_LOCATION()[0] == 52, 3000));
+                Assert.False(CmdSet.STAGE_IS_READY());
+            }
+            finally
+            {
+                CotIOContec.Instance.Free();
+            }
         }
     }
 }
