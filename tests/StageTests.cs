@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 using System.Threading;
 using ACS.SPiiPlusNET;
 using CyretixLib;
 using LaserSensor;
 using NORNERIO.Hardware;
+using Stubs.Machine;
 using TalvoVia.ServiceNetIOContec;
 using Xunit;
 
@@ -24,7 +26,7 @@ namespace NORNERIO.Hardware.Tests
         private readonly CotInspectParam m_Inspect = GP.CotInspect;
         private readonly List<StartGrabPos> m_GrabPos = GP.m_lstStartGrabPos;
         private readonly int m_Port = GP.StagePort, m_FinderType = GP.FinderType;
-        private readonly string m_Recipe = GP.RecipeName, m_Machine = GP.MachineType;
+        private readonly string m_Recipe = GP.RecipeName, m_Machine = GP.MachineType, m_CameraType = GP.CameraType;
         private readonly double m_ZDef = GP.dStageZDefaut, m_Rx = GP.StageReadyX, m_Ry = GP.StageReadyY, m_Rz = GP.StageReadyZ, m_Rt = GP.StageReadyThelta;
         private readonly double m_Z20 = GP.dReview20StageZDefaut, m_Z50 = GP.dReview50StageZDefaut;
 
@@ -46,7 +48,7 @@ namespace NORNERIO.Hardware.Tests
             foreach (var kv in m_Files)
                 if (kv.Value == null) File.Delete(Dir + kv.Key); else File.WriteAllBytes(Dir + kv.Key, kv.Value);
             GP.Stage = m_Stage; GP.Camera = m_Camera; GP.AoiLightZ = m_Light; GP.CotInspect = m_Inspect; GP.m_lstStartGrabPos = m_GrabPos;
-            GP.StagePort = m_Port; GP.FinderType = m_FinderType; GP.RecipeName = m_Recipe; GP.MachineType = m_Machine;
+            GP.StagePort = m_Port; GP.FinderType = m_FinderType; GP.RecipeName = m_Recipe; GP.MachineType = m_Machine; GP.CameraType = m_CameraType;
             GP.dStageZDefaut = m_ZDef; GP.StageReadyX = m_Rx; GP.StageReadyY = m_Ry; GP.StageReadyZ = m_Rz; GP.StageReadyThelta = m_Rt;
             GP.dReview20StageZDefaut = m_Z20; GP.dReview50StageZDefaut = m_Z50;
             foreach (Sensor s in new[] { Sensor.HLC2, Sensor.LKIF2 }) { s.SurfaceZ = s.SlopeX = s.SlopeY = 0; s.Scale = 1; }
@@ -181,6 +183,39 @@ namespace NORNERIO.Hardware.Tests
             st.STAGE_PRE_SCAN();
             Assert.Equal(1, Controller.Sim.Read("StopFlag", ProgramBuffer.ACSC_BUFFER_6));
             AssertAt(3, 0, 0, 0);
+        }
+
+        [Fact]
+        public void CmdSetScanAoi_CameraGrabsWhileBuffer5Scans()
+        {
+            MonoSerialPatch.Install();
+            GP.RecipeName = "R1"; GP.MachineType = "COT_ZMH"; GP.AoiLightZ.slightOrder = "1,2,3";
+            GP.Stage.StageThelta0 = 2; GP.Stage.StageZ0 = 0.4; GP.Stage.StageXStep = 3; GP.Stage.StageYStep = 0.5; GP.Stage.StageScanVelocity = 100;
+            GP.m_lstStartGrabPos.Add(new StartGrabPos { LineStartX = 1, LineStartY = 0, pointsInLine = 20, ColIndexInRect = 19 });
+            GP.m_lstStartGrabPos.Add(new StartGrabPos { LineStartX = 1, LineStartY = 10, pointsInLine = 20, RowIndexInRect = 1, ColIndexInRect = 19 });
+            Assert.True(StageControl.Instance.STAGE_INITIALIZE());
+            // CameraControl 按 GP.CameraType 只选一次实现：测试前清掉
+            GP.CameraType = "dalsa";
+            typeof(CameraControl).GetField("objInterface", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            using (new CheetahCamera("COM21"))
+            {
+                Assert.True(CameraControl.Instance.CAMERA_INITIALIZE(""));
+                try
+                {
+                    Assert.True(CmdSet.STAGE_SCAN_AOI(4301));
+                    Assert.Equal(1, Controller.Sim.Read("StopFlag", ProgramBuffer.ACSC_BUFFER_5));
+                    AssertAt(4, 0, 0.4, 2);
+                    Assert.False(CameraControl.Instance.GetGrabedStatus());
+                    var images = ImageHandler.Instance.GetImages(4301, 0);
+                    Assert.InRange(images.Count, 1, 40);
+                    Assert.All(images, i => Assert.Equal(i.Row == 0 ? 19 + i.AcqIndex : 19 - i.AcqIndex, i.Col));
+                    Assert.Equal(images.Select(i => i.Row).OrderBy(r => r), images.Select(i => i.Row));
+                }
+                finally
+                {
+                    CameraControl.Instance.CAMERA_UNINITIALIZE();
+                }
+            }
         }
 
         [Fact]
