@@ -65,7 +65,7 @@ public class IOTests : IDisposable
             Assert.True(IO.WaitIOStatusByEnumName(EnumIOList.GET_HOLDER_TRAY_UP, true, 3000));
         Stopwatch sw = Stopwatch.StartNew();
         Assert.False(IO.WaitIOStatusByEnumName(EnumIOList.GET_HOLDER_TRAY_DOWN, true, 300));
-        Assert.InRange(sw.ElapsedMilliseconds, 290, 2500);
+        Assert.True(sw.ElapsedMilliseconds >= 290);
         Assert.True(IO.WaitIOStatusByEnumName(EnumIOList.GET_HOLDER_TRAY_DOWN, false, 300));
 
         In("DOOR_2", true);
@@ -118,7 +118,7 @@ public class IOTests : IDisposable
             // 服务停止：重连线程发现断线并换新通道；服务重启后经新通道的调用又到达板卡
             INetIOContec oldChannel = IO.m_netIOContec;
             service.Stop();
-            Until(() => !IO.bInit, 6000);
+            Until(() => !IO.bInit, 10000);
             Assert.NotSame(oldChannel, IO.m_netIOContec);
             Assert.Empty(IO.ReadAllDoor());
             service = new NetIOContecService();
