@@ -2,7 +2,9 @@
 // (1) SerialPort.Open() on a pseudo-terminal fails in Mono because it sets DTR/RTS with modem ioctls a pty lacks:
 //     a finalizer on the internal SerialPortStream.SetSignal swallows that exception;
 // (2) Mono never raises SerialPort.DataReceived: a postfix on SerialPort.Open starts a poller that calls the
-//     internal SerialPort.OnDataReceived whenever BytesToRead > 0.
+//     internal SerialPort.OnDataReceived whenever BytesToRead > 0;
+// (3) Mono's SerialPort.ReadExisting() with nothing received waits ReadTimeout and throws TimeoutException, where .NET
+//     returns "": a prefix returns "" then.
 // Install() once at start (the tests and the example do).
 using System;
 using System.IO.Ports;
@@ -28,6 +30,8 @@ namespace Stubs.Machine
                     finalizer: new HarmonyMethod(typeof(MonoSerialPatch).GetMethod(nameof(SwallowException), BindingFlags.Static | BindingFlags.NonPublic)));
                 harmony.Patch(typeof(SerialPort).GetMethod("Open"),
                     postfix: new HarmonyMethod(typeof(MonoSerialPatch).GetMethod(nameof(StartPoller), BindingFlags.Static | BindingFlags.NonPublic)));
+                harmony.Patch(typeof(SerialPort).GetMethod("ReadExisting"),
+                    prefix: new HarmonyMethod(typeof(MonoSerialPatch).GetMethod(nameof(EmptyWhenNothing), BindingFlags.Static | BindingFlags.NonPublic)));
                 s_bInstalled = true;
             }
         }
@@ -35,6 +39,13 @@ namespace Stubs.Machine
         private static Exception SwallowException(Exception __exception)
         {
             return null;
+        }
+
+        private static bool EmptyWhenNothing(SerialPort __instance, ref string __result)
+        {
+            if (__instance.BytesToRead > 0) return true;
+            __result = "";
+            return false;
         }
 
         private static void StartPoller(SerialPort __instance)

@@ -205,7 +205,7 @@ namespace NORNERIO.Hardware
                 if(jelrobot.PickAndDrop(sPosition, iCassetteID, iSlotID, sPickArm, bSafeMode, iWaferType))
                 {
                     UpdateResetWaferInfo(sPosition,sPickArm,ref iCassetteID,ref iSlotID,ref iWaferType);
-                    UpdateResetWaferInfo(sPickArm== "LeftArm"?"RightArm":sPickArm, sPosition, ref iCassetteID, ref iSlotID, ref iWaferType);
+                    UpdateResetWaferInfo(sPickArm== "LeftArm"?"RightArm":"LeftArm", sPosition, ref iCassetteID, ref iSlotID, ref iWaferType);
                     return true;
                 }
             }
@@ -215,7 +215,7 @@ namespace NORNERIO.Hardware
                 {
 
                     UpdateResetWaferInfo(sPosition, sPickArm, ref iCassetteID, ref iSlotID, ref iWaferType);
-                    UpdateResetWaferInfo(sPickArm == "LeftArm" ? "RightArm" : sPickArm, sPosition, ref iCassetteID, ref iSlotID, ref iWaferType);
+                    UpdateResetWaferInfo(sPickArm == "LeftArm" ? "RightArm" : "LeftArm", sPosition, ref iCassetteID, ref iSlotID, ref iWaferType);
                     return true;
                 }
             }
