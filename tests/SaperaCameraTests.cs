@@ -21,6 +21,8 @@ namespace NORNERIO.Hardware.Tests
         private const int W = 64, H = 32;
         private readonly int m_nWidth = GP.ImgWidth_CCDWidth, m_nHeight = GP.ImgHeight_FrameLines, m_nChannel = GP.Camera.ChannelNum;
         private readonly string m_sCameraType = GP.CameraType;
+        private readonly int m_nFramePeriod = SaperaSim.FramePeriodMs;
+        private readonly List<StartGrabPos> m_lstGrabPos = GP.m_lstStartGrabPos.ToList();
 
         static SaperaCameraTests()
         {
@@ -39,10 +41,11 @@ namespace NORNERIO.Hardware.Tests
         {
             GP.ImgWidth_CCDWidth = SaperaSim.Width = m_nWidth;
             GP.ImgHeight_FrameLines = SaperaSim.Height = m_nHeight;
-            SaperaSim.FramePeriodMs = 5;
+            SaperaSim.FramePeriodMs = m_nFramePeriod;
             GP.Camera.ChannelNum = m_nChannel;
             GP.CameraType = m_sCameraType;
             GP.m_lstStartGrabPos.Clear();
+            GP.m_lstStartGrabPos.AddRange(m_lstGrabPos);
         }
 
         private static void WaitFor(Func<bool> cond, int ms = 3000)

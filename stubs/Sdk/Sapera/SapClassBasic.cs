@@ -26,8 +26,6 @@ namespace Stubs.Sdk.Sapera
         public static string VendorName = "Imperx", ModelName = "Cheetah";
         /// <summary>Frame period while grabbing, ms.</summary>
         public static int FramePeriodMs = 5;
-        /// <summary>Whether a configuration file must exist for Create.</summary>
-        public static bool RequireConfigFile = false;
     }
 }
 
@@ -92,7 +90,6 @@ namespace DALSA.SaperaLT.SapClassBasic
         public bool Create()
         {
             if (Initialized || !Location.Exists) return false;
-            if (SaperaSim.RequireConfigFile && !string.IsNullOrEmpty(m_sConfigFile) && !File.Exists(m_sConfigFile)) return false;
             m_prms[Prm.HORIZONTAL] = m_prms[Prm.IMAGE_SIZE_X] = SaperaSim.Width;
             m_prms[Prm.VERTICAL] = m_prms[Prm.IMAGE_SIZE_Y] = SaperaSim.Height;
             m_prms[Prm.PIXEL_DEPTH] = 8;
@@ -132,7 +129,7 @@ namespace DALSA.SaperaLT.SapClassBasic
 
     public class SapDataRGB
     {
-        public int Red, Green, Blue;
+        internal readonly int Red, Green, Blue;
         public SapDataRGB(int red, int green, int blue) { Red = red; Green = green; Blue = blue; }
     }
 
@@ -157,12 +154,12 @@ namespace DALSA.SaperaLT.SapClassBasic
         }
 
         public bool Initialized { get; private set; }
-        public int Count { get { return m_nCount; } }
+        internal int Count { get { return m_nCount; } }
         public int Index { get { return m_iIndex; } }
         public int Width { get; private set; }
         public int Height { get; private set; }
         public SapFormat Format { get; private set; }
-        public int BytesPerPixel { get { return Format == SapFormat.Mono8 ? 1 : 3; } }
+        internal int BytesPerPixel { get { return Format == SapFormat.Mono8 ? 1 : 3; } }
         public int Pitch { get { return Width * BytesPerPixel; } }
         /// <summary>Buffers plus the trash buffer (the last one) of SapBufferWithTrash.</summary>
         internal virtual int AllocCount { get { return m_nCount; } }
@@ -272,7 +269,6 @@ namespace DALSA.SaperaLT.SapClassBasic
         public object XferNotifyContext { get; set; }
         public bool AutoEmpty { get; set; } = true;
         public bool Initialized { get; private set; }
-        public bool Grabbing { get { return m_thread != null; } }
 
         public bool Create()
         {
@@ -344,9 +340,8 @@ namespace DALSA.SaperaLT.SapClassBasic
             if (!trash && AutoEmpty) m_buf.m_states[next] = SapBuffer.DataState.Empty;
         }
 
-        /// <summary>Stops after the frame in progress and waits for it.</summary>
+        /// <summary>Freeze and Abort both end the transfer and wait for the frame in progress (a simulated frame is written at once).</summary>
         public bool Freeze() { return Stop(); }
-        /// <summary>Stops at once.</summary>
         public bool Abort() { return Stop(); }
 
         private bool Stop()
