@@ -141,7 +141,17 @@ namespace ActiveSilicon
             switch (p)
             {
                 case etParam.PHX_CAM_SRC_COL: return (uint)etParamValue.PHX_ENABLE; // 单色相机
-                case etParam.PHX_CAM_SRC_DEPTH: return (CameraReg(b.Handle, CameraReg(b.Handle, RegPixelFormatAddress)) >> 16) & 0xFF;
+                case etParam.PHX_CAM_SRC_DEPTH:
+                    // 相机像素格式(GenICam PFNC Mono8/10/12/14/16)的有效位数
+                    switch (CameraReg(b.Handle, CameraReg(b.Handle, RegPixelFormatAddress)))
+                    {
+                        case 0x01080001: return 8;
+                        case 0x01100003: return 10;
+                        case 0x01100005: return 12;
+                        case 0x01100025: return 14;
+                        case 0x01100007: return 16;
+                    }
+                    throw new ArgumentException("camera pixel format not supported");
                 case etParam.PHX_ROI_XLENGTH: return CameraReg(b.Handle, CameraReg(b.Handle, RegWidthAddress));
                 case etParam.PHX_ROI_YLENGTH: return CameraReg(b.Handle, CameraReg(b.Handle, RegHeightAddress));
                 case etParam.PHX_BUF_DST_XLENGTH: return Get(b, etParam.PHX_ROI_XLENGTH);
