@@ -306,7 +306,7 @@ namespace DALSA.SaperaLT.SapClassBasic
                 if (m_bStop) break;
                 Transfer();
             }
-            if (nFrames > 0) m_thread = null;
+            if (nFrames > 0) Interlocked.CompareExchange(ref m_thread, null, Thread.CurrentThread);
         }
 
         /// <summary>Transfers one frame into the next empty buffer (into the trash buffer if none is empty).</summary>
