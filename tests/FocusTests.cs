@@ -140,7 +140,6 @@ namespace NORNERIO.Hardware.Tests
             Assert.True(AFLaser.Instance.STAGE_Focus_UseBuf());
             Assert.False(File.Exists("D:\\LaserData.dat"));
 
-            Finder.Instance.Close();
             Ini("setup.ini", "FinderHLC2", "BufferNum", 1100);
             Assert.True(AFLaser.Instance.STAGE_Focus_UseBuf());
             Assert.Equal(1100, File.ReadAllLines("D:\\LaserData.dat").Length);

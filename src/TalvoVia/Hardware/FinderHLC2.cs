@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Threading;
 using CyretixLib;
@@ -15,8 +14,8 @@ namespace NORNERIO.Hardware
     }
 
     //激光位移传感器 HL-C2
-    //连接参数: config\setup.ini [FinderHLC2] IP, Port, SamplingPeriod(ms), BufferNum
-    public class FinderHLC2
+    //连接参数: config\setup.ini [FinderHLC2] IP, Port；缓存读数: SamplingPeriod(ms), BufferNum
+    public class FinderHLC2 : FinderLaser
     {
         //单例模式
         public static FinderHLC2 Instance
@@ -29,53 +28,9 @@ namespace NORNERIO.Hardware
             }
         }
         private static FinderHLC2 mInstance = null;
-        private Sensor mSensor = Sensor.HLC2;
-        private bool IsOpen = false;
-        private double mSamplingPeriod = 0.1;
-        private int mBufferNum = 2000;
 
-        private FinderHLC2()
+        private FinderHLC2() : base(Sensor.HLC2, "FinderHLC2", 7710)
         {
-        }
-
-        public bool Open()
-        {
-            if (IsOpen) return true;
-            CyretixIniFile inifile = new CyretixIniFile();
-            inifile.CreateFile(AppDomain.CurrentDomain.BaseDirectory + "config\\setup.ini");
-            string sIp = inifile.GetString("FinderHLC2", "IP", "127.0.0.1");
-            int iPort = inifile.GetInt("FinderHLC2", "Port", 7710);
-            mSamplingPeriod = inifile.GetDouble("FinderHLC2", "SamplingPeriod", 0.1);
-            mBufferNum = inifile.GetInt("FinderHLC2", "BufferNum", 2000);
-            int iRet = mSensor.Open(sIp, iPort);
-            if (iRet == Sensor.OK)
-                iRet = mSensor.SetLaser(true);
-            if (iRet != Sensor.OK)
-            {
-                CyretixLog.Instance.WriteLog(string.Format("HL-C2 打开失败({0}:{1})，错误码{2}", sIp, iPort, iRet));
-                return false;
-            }
-            IsOpen = true;
-            return true;
-        }
-
-        public void Close()
-        {
-            if (!IsOpen) return;
-            mSensor.SetLaser(false);
-            mSensor.Close();
-            IsOpen = false;
-        }
-
-        public double ReadValue()
-        {
-            if (!IsOpen) return double.NaN;
-            if (!mSensor.LaserOn)
-                mSensor.SetLaser(true);
-            double dValue;
-            if (mSensor.GetValue(out dValue) != Sensor.OK)
-                return double.NaN;
-            return dValue;
         }
 
         /// <summary>
@@ -84,12 +39,15 @@ namespace NORNERIO.Hardware
         public BufferResult ReadBuffer()
         {
             if (!IsOpen) return null;
+            CyretixIniFile inifile = Setup();
+            double dSamplingPeriod = inifile.GetDouble("FinderHLC2", "SamplingPeriod", 0.1);
+            int iBufferNum = inifile.GetInt("FinderHLC2", "BufferNum", 2000);
             if (!mSensor.LaserOn)
                 mSensor.SetLaser(true);
-            if (mSensor.StartStorage(mSamplingPeriod, mBufferNum) != Sensor.OK)
+            if (mSensor.StartStorage(dSamplingPeriod, iBufferNum) != Sensor.OK)
                 return null;
             BufferResult result = new BufferResult();
-            while (result.lsData.Count < mBufferNum)
+            while (result.lsData.Count < iBufferNum)
             {
                 Thread.Sleep(1);
                 if (mSensor.GetStorage(result.lsData) != Sensor.OK)

@@ -1,7 +1,8 @@
 // Stand-in for ACS Motion Control's SPiiPlus .NET library (ACS.SPiiPlusNET): the members StageAkr.cs calls, driving a
 // simulated controller in the caller's process (Controller.Sim). Axes move at their set velocity (ToPointM: vector
 // motion at the leading axis' velocity), variables are kept per program buffer, buffers 1-4 home axes 0, 1, 2 and 4,
-// buffers 5 and 6 run the bow (back-and-forth) scan from their variables and end by setting StopFlag = 1.
+// buffers 5 and 6 run the bow (back-and-forth) scan from their variables and end by setting StopFlag = 1 (RunBuffer
+// returns once the program has begun, i.e. StopFlag is back to 0).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -33,7 +34,7 @@ namespace ACS.SPiiPlusNET
         private Controller C { get { if (m_Ctl == null) throw new ACSException(ACSException.NOT_CONNECTED, "Not connected"); return m_Ctl; } }
 
         public void OpenCommEthernet(string sAddress, int iPort) { m_Ctl = Controller.Sim.Connect(sAddress, iPort); }
-        public void CloseComm() { if (C != null) m_Ctl = null; }
+        public void CloseComm() { if (C != null) m_Ctl = null; }   // 未连接时C抛出异常
 
         public void Enable(Axis a) { C.Ax(a).Enabled = true; }
         public void EnableM(Axis[] axes) { foreach (Axis a in Controller.List(axes)) Enable(a); }
@@ -101,6 +102,7 @@ namespace ACS.SPiiPlusNET
             public Action<Controller, BufferState> Program;
             public Thread Task;
             public volatile bool Stopping;
+            public readonly ManualResetEventSlim Begun = new ManualResetEventSlim();   // 程序已执行完开头的语句
             public readonly Dictionary<string, object> Vars = new Dictionary<string, object>();
         }
 
@@ -111,7 +113,7 @@ namespace ACS.SPiiPlusNET
             for (int b = 1; b <= 4; b++)
             {
                 int a = homeAxis[b - 1];
-                Buf(b).Program = (c, s) => { c.Axes[a].Enabled = true; c.Move(new[] { (Axis)a }, new[] { 0.0 }); if (c.WaitMotionEnd((Axis)a, int.MaxValue, s)) c.Axes[a].Homed = true; };
+                Buf(b).Program = (c, s) => { s.Begun.Set(); c.Axes[a].Enabled = true; c.Move(new[] { (Axis)a }, new[] { 0.0 }); if (c.WaitMotionEnd((Axis)a, int.MaxValue, s)) c.Axes[a].Homed = true; };
             }
             Buf(5).Program = BowScan;
             Buf(6).Program = BowScan;
@@ -189,8 +191,10 @@ namespace ACS.SPiiPlusNET
                 if (s.Program == null) throw new ACSException(ACSException.NO_PROGRAM, "No program in buffer " + (int)buf);
                 if (s.Task != null && s.Task.IsAlive) throw new ACSException(ACSException.PROGRAM_RUNNING, "Buffer " + (int)buf + " is running");
                 s.Stopping = false;
-                s.Task = new Thread(() => s.Program(this, s)) { IsBackground = true };
+                s.Begun.Reset();
+                s.Task = new Thread(() => { try { s.Program(this, s); } finally { s.Begun.Set(); } }) { IsBackground = true };
                 s.Task.Start();
+                s.Begun.Wait();
             }
         }
         public void Stop(ProgramBuffer buf)
@@ -235,6 +239,7 @@ namespace ACS.SPiiPlusNET
         private static void BowScan(Controller c, BufferState s)
         {
             lock (s.Vars) s.Vars["StopFlag"] = 0;
+            s.Begun.Set();
             c.Axes[0].Enabled = c.Axes[1].Enabled = true;
             int nLines = (int)c.Num(s, "ScanLineNum");
             for (int i = 0; i < nLines && !s.Stopping; i++)
