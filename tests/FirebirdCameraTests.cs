@@ -8,9 +8,13 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Com.DalleVel.FrameGrabber;
 using Com.DalleVel.FrameGrabber.Firebird;
+using Dalsa = Com.DalleVel.FrameGrabber.Dalsa;
+using DalsaCLImperx = Com.DalleVel.FrameGrabber.Dalsa.DalsaCLImperx;
 using Com.DalleVel.GenICam.PFNC;
 using CyretixLib;
 using HalconDotNet;
+using Stubs.Machine;
+using Stubs.Sdk.Sapera;
 using Xunit;
 
 namespace NORNERIO.Hardware.Tests
@@ -21,6 +25,11 @@ namespace NORNERIO.Hardware.Tests
     /// </summary>
     public class FirebirdCameraTests
     {
+        static FirebirdCameraTests()
+        {
+            MonoSerialPatch.Install();
+        }
+
         private static void WaitFor(Func<bool> cond)
         {
             Stopwatch sw = Stopwatch.StartNew();
@@ -205,12 +214,24 @@ namespace NORNERIO.Hardware.Tests
             Assert.Equal(0, bad);
         }
 
+        /// <summary>触发模式下按 Save 方案逐帧写 BMP：切换前清掉旧 BMP，文件读回即帧像素</summary>
+        private static void AssertSavesFrames(string dir, Func<EventHandler<GrabImageArgs>, bool> trigger, Action idle)
+        {
+            List<GrabImageArgs> frames = new List<GrabImageArgs>();
+            File.WriteAllText(Path.Combine(dir, "9.bmp"), "old");
+            Assert.True(trigger((s, e) => { lock (frames) frames.Add(e); }));
+            WaitFor(() => File.Exists(Path.Combine(dir, "2.bmp")));
+            idle();
+            Assert.False(File.Exists(Path.Combine(dir, "9.bmp")));
+            AssertBmpIsFrame(Path.Combine(dir, "0.bmp"), frames[0]);
+            AssertBmpIsFrame(Path.Combine(dir, "1.bmp"), frames[1]);
+        }
+
         [Fact]
         public void FirebirdCxpAdimec_SaveSchemaWritesFramesAsBmp()
         {
             FirebirdCxpAdimec cxp = FirebirdCxpAdimec.Instance;
             string sOldFolder = cxp.SaveFolder, dir = Path.Combine(Path.GetTempPath(), "fbsave" + Guid.NewGuid().ToString("N"));
-            List<GrabImageArgs> frames = new List<GrabImageArgs>();
             Assert.True(cxp.Connect(null, 1, 1));
             try
             {
@@ -218,20 +239,57 @@ namespace NORNERIO.Hardware.Tests
                 cxp.SourceSizeX = 60;
                 cxp.SourceSizeY = 30;
                 cxp.SaveFolder = dir;
-                File.WriteAllText(Path.Combine(dir, "9.bmp"), "old");
                 cxp.Schema = FrameOperationMode.Copy | FrameOperationMode.Save;
-                Assert.True(cxp.SwitchWorkMode(new WorkModeMsg { Mode = EnumWorkMode.Trigger, State = new EventHandler<GrabImageArgs>((s, e) => { lock (frames) frames.Add(e); }) }));
-                WaitFor(() => File.Exists(Path.Combine(dir, "2.bmp")));
-                Assert.True(cxp.SwitchWorkMode(new WorkModeMsg { Mode = EnumWorkMode.Idle }));
-                Assert.False(File.Exists(Path.Combine(dir, "9.bmp")));
-                AssertBmpIsFrame(Path.Combine(dir, "0.bmp"), frames[0]);
-                AssertBmpIsFrame(Path.Combine(dir, "1.bmp"), frames[1]);
+                AssertSavesFrames(dir, h =>
+                {
+                    bool ok = cxp.SwitchWorkMode(new WorkModeMsg { Mode = EnumWorkMode.Trigger, State = h });
+                    cxp.EnterWorkMode();
+                    return ok;
+                }, () => cxp.SwitchWorkMode(new WorkModeMsg { Mode = EnumWorkMode.Idle }));
             }
             finally
             {
                 cxp.Schema = FrameOperationMode.None;
                 cxp.Close();
                 cxp.SaveFolder = sOldFolder;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void DalsaCLImperx_SaveSchemaWritesFramesAsBmp()
+        {
+            DalsaCLImperx dalsa = DalsaCLImperx.Instance;
+            string sOldPort = SaperaSim.SerialPortName, sOldFolder = dalsa.SaveFolder;
+            string dir = Path.Combine(Path.GetTempPath(), "dalsasave" + Guid.NewGuid().ToString("N"));
+            int w = SaperaSim.Width, h = SaperaSim.Height;
+            SaperaSim.SerialPortName = "COM76";
+            SaperaSim.Width = 60;
+            SaperaSim.Height = 30;
+            try
+            {
+                using (CheetahCamera cam = new CheetahCamera("COM76"))
+                {
+                    Assert.True(dalsa.Connect(null, 0, 0));
+                    Assert.True(dalsa.AllocBuffer());
+                    dalsa.SaveFolder = dir;
+                    dalsa.Schema = Dalsa.FrameOperationMode.Copy | Dalsa.FrameOperationMode.Save;
+                    AssertSavesFrames(dir, hd =>
+                    {
+                        bool ok = dalsa.SwitchWorkMode(new Dalsa.WorkModeMsg { Mode = Dalsa.EnumWorkMode.Trigger, State = hd });
+                        dalsa.EnterWorkMode();
+                        return ok;
+                    }, () => dalsa.SwitchWorkMode(new Dalsa.WorkModeMsg { Mode = Dalsa.EnumWorkMode.Idle }));
+                }
+            }
+            finally
+            {
+                dalsa.Schema = Dalsa.FrameOperationMode.None;
+                dalsa.Close();
+                dalsa.SaveFolder = sOldFolder;
+                SaperaSim.SerialPortName = sOldPort;
+                SaperaSim.Width = w;
+                SaperaSim.Height = h;
                 Directory.Delete(dir, true);
             }
         }
