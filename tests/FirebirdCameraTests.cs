@@ -152,6 +152,7 @@ namespace NORNERIO.Hardware.Tests
             finally
             {
                 cam.CAMERA_UNINITIALIZE();
+                typeof(CameraControl).GetField("nSnapImageNum", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(cam, 0);
                 CameraOfType(sOldType);
             }
         }
