@@ -39,7 +39,8 @@ namespace NORNERIO.Hardware.Tests
         {
             Sensor.HLC2.SurfaceZ = 0.25; Sensor.HLC2.SlopeX = 0.01;
             Ini("setup.ini", "FinderHLC2", "BufferNum", 100);
-            Ini("setup.ini", "FinderHLC2", "SamplingPeriod", 4);
+            Ini("setup.ini", "FinderHLC2", "SamplingPeriod", 8);
+            GP.Stage.StageMoveVelocity = 100;
             st.STAGE_MOVE(10, 0, 0.5);
             Assert.Equal(0.15, Finder.Instance.ReadValue(), 9);
             Assert.Equal(0.15, Finder.Instance.ReadValueMedian(3, 1), 9);

@@ -147,7 +147,7 @@ namespace NORNERIO.Hardware.Tests
 
             Assert.True(st.STAGE_MOVE(104, 2, double.NaN, double.NaN, true));
             Assert.True(st.STAGE_LOCATION()[0] < 100);
-            SpinWait.SpinUntil(() => st.STAGE_IS_READY(104, 2, 0.1, 2), 3000);
+            Assert.True(SpinWait.SpinUntil(() => st.STAGE_LOCATION()[0] == 104, 3000));
             AssertAt(104, 2, 0.1, 2);
         }
 
