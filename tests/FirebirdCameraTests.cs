@@ -89,6 +89,7 @@ namespace NORNERIO.Hardware.Tests
                     new StartGrabPos { pointsInLine = 2, ColIndexInRect = 5, RowIndexInRect = 3 },
                     new StartGrabPos { pointsInLine = 2, ColIndexInRect = 6, RowIndexInRect = 4 },
                 };
+                long from = LogLength();
                 cam.CAMERA_SCANBEGIN(501, 1);
                 Assert.Equal(TriggerSource.IO_Connector, cxp.TriggerSource);
                 Assert.Equal(1u, cxp.FeatureGetUint(cxp.FeatureGetUint(0x300C)));
@@ -98,6 +99,8 @@ namespace NORNERIO.Hardware.Tests
 
                 List<ImageHandler.ScanImage> imgs = ImageHandler.Instance.GetImages(501, 0);
                 Assert.Equal(new[] { "3,5,0", "3,6,1", "4,6,0", "4,5,1" }, imgs.Select(i => i.Row + "," + i.Col + "," + i.AcqIndex));
+                Assert.Equal(new[] { "3-5", "3-6", "4-6", "4-5" }, NewLog(from).Split('\n')
+                    .Where(l => l.Contains("SendBlockGroup: RunID501-")).Select(l => l.Trim().Substring(l.Trim().Length - 3)));
                 foreach (ImageHandler.ScanImage img in imgs)
                 {
                     HTuple pointer, type, width, height;

@@ -80,14 +80,13 @@ namespace ActiveSilicon
             public uint Handle;
             public PHX_ErrorHandler ErrorHandler;
             public bool Opened;
-            public string ConfigFile;
             public readonly Dictionary<etParam, uint> Params = new Dictionary<etParam, uint>();
             // 采集
             public PHX_AcquireCallBack CallBack;
             public Thread Worker;
             public volatile bool Running;
             public IntPtr[] Buffers = new IntPtr[0];
-            public int FrameSize, Width, Height, Held = -1;
+            public int FrameSize, Height, Held = -1;
             public readonly Queue<int> Ready = new Queue<int>();
         }
 
@@ -185,7 +184,16 @@ namespace ActiveSilicon
                 return Fail(b, "PHX_Open", "no camera on channel " + (etParamValue)channel);
             b.Opened = true;
             // 总线格式取相机当前位深，直到调用方另行设置
-            uint depth = Get(b, etParam.PHX_CAM_SRC_DEPTH);
+            uint depth;
+            try
+            {
+                depth = Get(b, etParam.PHX_CAM_SRC_DEPTH);
+            }
+            catch (ArgumentException ex)
+            {
+                b.Opened = false;
+                return Fail(b, "PHX_Open", ex.Message);
+            }
             b.Params[etParam.PHX_BUS_FORMAT] = (uint)etParamValue.PHX_BUS_FORMAT_MONO8 + (depth - 8) / 2 * 0x100;
             b.Params[etParam.PHX_CAM_FORMAT] = (uint)etParamValue.PHX_CAM_NON_INTERLACED;
             b.Params[etParam.PHX_ACQ_NUM_BUFFERS] = 2;
@@ -232,8 +240,8 @@ namespace ActiveSilicon
         public static etStat PHX_ParameterSet(uint hCamera, etParam eParam, ref IntPtr pParam)
         {
             Board b = Find(hCamera);
+            // 模拟采集卡不需要相机配置文件：接受 PHX_CONFIG_FILE 即可
             if (b == null || eParam != etParam.PHX_CONFIG_FILE) return Fail(b, "PHX_ParameterSet", "bad handle or parameter: " + eParam);
-            b.ConfigFile = Marshal.PtrToStringAnsi(pParam);
             return etStat.PHX_OK;
         }
 
@@ -276,9 +284,8 @@ namespace ActiveSilicon
                     try
                     {
                         int n = (int)Get(b, etParam.PHX_ACQ_NUM_BUFFERS);
-                        b.Width = (int)Get(b, etParam.PHX_BUF_DST_XLENGTH);
                         b.Height = (int)Get(b, etParam.PHX_BUF_DST_YLENGTH);
-                        int size = b.Width * b.Height * BytesPerPixel(Get(b, etParam.PHX_BUS_FORMAT));
+                        int size = (int)Get(b, etParam.PHX_BUF_DST_XLENGTH) * b.Height * BytesPerPixel(Get(b, etParam.PHX_BUS_FORMAT));
                         if (n != b.Buffers.Length || size != b.FrameSize)
                         {
                             foreach (IntPtr p in b.Buffers) Marshal.FreeHGlobal(p);
@@ -344,15 +351,8 @@ namespace ActiveSilicon
             byte[] line = new byte[b.FrameSize / b.Height];
             while (b.Running)
             {
-                try
-                {
-                    Thread.Sleep((int)Math.Max(1, CameraReg(b.Handle, RegFramePeriod) / 1000));
-                    if (!b.Running || CameraReg(b.Handle, CameraReg(b.Handle, RegAcqStartAddress)) == 0) continue;
-                }
-                catch (InvalidOperationException)
-                {
-                    continue;
-                }
+                Thread.Sleep((int)Math.Max(1, CameraReg(b.Handle, RegFramePeriod) / 1000));
+                if (!b.Running || CameraReg(b.Handle, CameraReg(b.Handle, RegAcqStartAddress)) == 0) continue;
                 int slot = frame % b.Buffers.Length;
                 lock (b.Ready)
                 {
