@@ -170,7 +170,7 @@ namespace NORNERIO.Hardware.Tests
                     Assert.Equal(5u, cam[0x0650]);  // 软触发
                     cc.SnapOneImage();
                     WaitFor(() => snaps.Count >= 1);
-                    Assert.Equal(new object[] { W, H, 0, true }, snaps[0].Skip(1));
+                    Assert.Equal(new object[] { W, H, true }, new[] { snaps[0][1], snaps[0][2], snaps[0][4] });  // [3] 快照序号：单例里累计
                     Assert.Equal(1, cam.SoftwareTriggers);
 
                     int nFree = 0;
