@@ -39,7 +39,7 @@ namespace NORNERIO.Hardware.Tests
         {
             Sensor.HLC2.SurfaceZ = 0.25; Sensor.HLC2.SlopeX = 0.01;
             Ini("setup.ini", "FinderHLC2", "BufferNum", 100);
-            Ini("setup.ini", "FinderHLC2", "SamplingPeriod", 2);
+            Ini("setup.ini", "FinderHLC2", "SamplingPeriod", 4);
             st.STAGE_MOVE(10, 0, 0.5);
             Assert.Equal(0.15, Finder.Instance.ReadValue(), 9);
             Assert.Equal(0.15, Finder.Instance.ReadValueMedian(3, 1), 9);
@@ -140,7 +140,6 @@ namespace NORNERIO.Hardware.Tests
             Assert.True(AFLaser.Instance.STAGE_Focus_UseBuf());
             Assert.False(File.Exists("D:\\LaserData.dat"));
 
-            Finder.Instance.Close();
             Ini("setup.ini", "FinderHLC2", "BufferNum", 1100);
             Assert.True(AFLaser.Instance.STAGE_Focus_UseBuf());
             Assert.Equal(1100, File.ReadAllLines("D:\\LaserData.dat").Length);
