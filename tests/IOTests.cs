@@ -118,7 +118,7 @@ public class IOTests : IDisposable
             // 服务停止：重连线程发现断线并换新通道；服务重启后经新通道的调用又到达板卡
             INetIOContec oldChannel = IO.m_netIOContec;
             service.Stop();
-            Until(() => !IO.bInit, 10000);
+            Until(() => !IO.bInit && IO.m_netIOContec != oldChannel, 10000);
             Assert.NotSame(oldChannel, IO.m_netIOContec);
             Assert.Empty(IO.ReadAllDoor());
             service = new NetIOContecService();
