@@ -20,7 +20,7 @@ class Program
             GP.StagePort = ACS.SPiiPlusNET.Controller.Sim.Port;
             GP.Camera.ChannelNum = 2;
             GP.AoiLightZ.slightOrder = "1,2,3;4,5,6";
-            GP.Stage = new StageParam { StageMoveVelocity = 500, StageScanVelocity = 200, StageXStep = 2, StageYStep = 2 };
+            GP.Stage = new StageParam { StageMoveVelocity = 500, StageScanVelocity = 20, StageXStep = 2, StageYStep = 2 };
             GP.m_lstStartGrabPos = new List<StartGrabPos>
             {
                 new StartGrabPos { pointsInLine = 3, ColIndexInRect = 0, RowIndexInRect = 0, LineStartX = 0, LineStartY = 0 },
