@@ -62,11 +62,11 @@ namespace CyretixLib
                 foreach (KeyValuePair<int, List<ScanImage>> kv in dicCCD)
                     CyretixLog.Instance.WriteLog(string.Format("ImageHandler: RunID{0} ScanID{1} CCD{2} 图像数量{3}", iRunID, iScanID, kv.Key, kv.Value.Count));
                 m_dicRuns.Remove(iRunID);
-                m_lstClosed[iRunID] = dicCCD;
+                m_dicClosed[iRunID] = dicCCD;
             }
         }
 
-        private readonly Dictionary<int, Dictionary<int, List<ScanImage>>> m_lstClosed = new Dictionary<int, Dictionary<int, List<ScanImage>>>();
+        private readonly Dictionary<int, Dictionary<int, List<ScanImage>>> m_dicClosed = new Dictionary<int, Dictionary<int, List<ScanImage>>>();
 
         /// <summary>某次扫描（进行中或已结束）某 CCD 收到的图像</summary>
         public List<ScanImage> GetImages(int iRunID, int iCCD)
@@ -74,7 +74,7 @@ namespace CyretixLib
             lock (m_dicRuns)
             {
                 Dictionary<int, List<ScanImage>> dicCCD;
-                if (!m_dicRuns.TryGetValue(iRunID, out dicCCD) && !m_lstClosed.TryGetValue(iRunID, out dicCCD)) return new List<ScanImage>();
+                if (!m_dicRuns.TryGetValue(iRunID, out dicCCD) && !m_dicClosed.TryGetValue(iRunID, out dicCCD)) return new List<ScanImage>();
                 List<ScanImage> lst;
                 return dicCCD.TryGetValue(iCCD, out lst) ? lst.ToList() : new List<ScanImage>();
             }
