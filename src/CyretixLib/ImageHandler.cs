@@ -21,13 +21,12 @@ namespace CyretixLib
         private readonly Dictionary<int, Dictionary<int, List<ScanImage>>> m_dicRuns = new Dictionary<int, Dictionary<int, List<ScanImage>>>();
         private readonly Dictionary<int, List<ScanImage>> m_dicPreScan = new Dictionary<int, List<ScanImage>>();
 
-        /// <summary>开始一次扫描：为该 RunID 的 CCD 建立图像列表</summary>
+        /// <summary>开始一次扫描：为该 RunID 的 CCD 建立新的图像列表</summary>
         public void ScanBegin(int iRunID, int iCCD)
         {
             lock (m_dicRuns)
             {
-                if (!m_dicRuns.ContainsKey(iRunID)) m_dicRuns[iRunID] = new Dictionary<int, List<ScanImage>>();
-                m_dicRuns[iRunID][iCCD] = new List<ScanImage>();
+                CcdImages(iRunID, iCCD).Clear();
             }
         }
 
@@ -36,10 +35,18 @@ namespace CyretixLib
             ScanImage img = new ScanImage { Image = image, RunID = iRunID, CCD = iCCD, Row = iRow, Col = iCol, AcqIndex = iAcqIndex };
             lock (m_dicRuns)
             {
-                if (!m_dicRuns.ContainsKey(iRunID)) m_dicRuns[iRunID] = new Dictionary<int, List<ScanImage>>();
-                if (!m_dicRuns[iRunID].ContainsKey(iCCD)) m_dicRuns[iRunID][iCCD] = new List<ScanImage>();
-                m_dicRuns[iRunID][iCCD].Add(img);
+                CcdImages(iRunID, iCCD).Add(img);
             }
+        }
+
+        /// <summary>某次扫描某 CCD 的图像列表，没有则建立（调用方持有锁）</summary>
+        private List<ScanImage> CcdImages(int iRunID, int iCCD)
+        {
+            Dictionary<int, List<ScanImage>> dicCCD;
+            if (!m_dicRuns.TryGetValue(iRunID, out dicCCD)) m_dicRuns[iRunID] = dicCCD = new Dictionary<int, List<ScanImage>>();
+            List<ScanImage> lst;
+            if (!dicCCD.TryGetValue(iCCD, out lst)) dicCCD[iCCD] = lst = new List<ScanImage>();
+            return lst;
         }
 
         public void PushPreScanImage(HObject image, int iRunID, int iCCD, int iRow, int iCol, int iAcqIndex)
@@ -61,22 +68,15 @@ namespace CyretixLib
                 if (!m_dicRuns.TryGetValue(iRunID, out dicCCD)) return;
                 foreach (KeyValuePair<int, List<ScanImage>> kv in dicCCD)
                     CyretixLog.Instance.WriteLog(string.Format("ImageHandler: RunID{0} ScanID{1} CCD{2} 图像数量{3}", iRunID, iScanID, kv.Key, kv.Value.Count));
-                m_dicRuns.Remove(iRunID);
-                m_dicClosed[iRunID] = dicCCD;
             }
         }
 
-        private readonly Dictionary<int, Dictionary<int, List<ScanImage>>> m_dicClosed = new Dictionary<int, Dictionary<int, List<ScanImage>>>();
-
-        /// <summary>某次扫描（进行中或已结束）某 CCD 收到的图像</summary>
+        /// <summary>某次扫描某 CCD 收到的图像</summary>
         public List<ScanImage> GetImages(int iRunID, int iCCD)
         {
             lock (m_dicRuns)
             {
-                Dictionary<int, List<ScanImage>> dicCCD;
-                if (!m_dicRuns.TryGetValue(iRunID, out dicCCD) && !m_dicClosed.TryGetValue(iRunID, out dicCCD)) return new List<ScanImage>();
-                List<ScanImage> lst;
-                return dicCCD.TryGetValue(iCCD, out lst) ? lst.ToList() : new List<ScanImage>();
+                return CcdImages(iRunID, iCCD).ToList();
             }
         }
 
