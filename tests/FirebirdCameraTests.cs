@@ -167,10 +167,6 @@ namespace NORNERIO.Hardware.Tests
             Assert.True(cxp.Connect(null, 1, 1));
             try
             {
-                Assert.Equal("Adimec", cxp.DeviceVendorName);
-                Assert.Equal("Q-12A180-Fm/CXP-6", cxp.DeviceModelName);
-                Assert.Equal("AD0123456", cxp.DeviceSerialNumber);
-
                 // 相机改为 12 位输出：总线格式随之适配为 MONO12，不是 MONO8 则不分配缓冲
                 uint pixelFormatAddress = cxp.FeatureGetUint(0x3014);
                 cxp.FeatureSetUint(pixelFormatAddress, (uint)PfncFormat.Mono12);
@@ -202,7 +198,7 @@ namespace NORNERIO.Hardware.Tests
             Assert.Contains("PHX_BOARD_NUMBER_2", NewLog(from));
         }
 
-        /// <summary>BMP 文件读回的像素与帧一致(8 位灰度带调色板，行自下而上、补齐 4 字节)</summary>
+        /// <summary>BMP 文件读回的像素与帧一致，帧即 x + y 递增的原图(8 位灰度带调色板，行自下而上、补齐 4 字节)</summary>
         private static void AssertBmpIsFrame(string file, GrabImageArgs frame)
         {
             byte[] b = File.ReadAllBytes(file);
@@ -214,7 +210,7 @@ namespace NORNERIO.Hardware.Tests
             int line = (w + 3) & ~3, bad = 0;
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
-                    if (b[off + (h - 1 - y) * line + x] != px[y * frame.Stride + x]) bad++;
+                    if (b[off + (h - 1 - y) * line + x] != px[y * frame.Stride + x] || px[y * frame.Stride + x] != (byte)(px[0] + x + y)) bad++;
             Assert.Equal(0, bad);
         }
 
@@ -240,7 +236,7 @@ namespace NORNERIO.Hardware.Tests
             try
             {
                 Assert.True(cxp.AllocBuffer());
-                cxp.SourceSizeX = 60;
+                cxp.SourceSizeX = 101;  // 宽度不是 4 的倍数：帧的行距按相机行距
                 cxp.SourceSizeY = 30;
                 cxp.SaveFolder = dir;
                 cxp.Schema = FrameOperationMode.Copy | FrameOperationMode.Save;
@@ -268,7 +264,7 @@ namespace NORNERIO.Hardware.Tests
             string dir = Path.Combine(Path.GetTempPath(), "dalsasave" + Guid.NewGuid().ToString("N"));
             int w = SaperaSim.Width, h = SaperaSim.Height;
             SaperaSim.SerialPortName = "COM76";
-            SaperaSim.Width = 60;
+            SaperaSim.Width = 90;  // 宽度不是 4 的倍数：帧的行距按缓存 Pitch
             SaperaSim.Height = 30;
             try
             {

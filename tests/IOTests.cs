@@ -157,6 +157,7 @@ public class IOTests : IDisposable
         sl.CloseAllStatus();
         Assert.Equal(new bool[5], TowerOut());
         sl.SetStatus(GP.signal_normal);
+        Assert.Equal(new[] { false, true, false, false, false }, TowerOut());
     }
 
     [Fact]

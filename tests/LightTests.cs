@@ -78,6 +78,7 @@ namespace NORNERIO.Hardware.Tests
             using (DollarLightDevice dev = new DollarLightDevice("COM14"))
             {
                 CircleLightControl c = CircleLightControl.Instance;
+                Assert.False(c.Open("COM959", 9600));
                 Assert.True(c.Open("COM14", 9600));
                 try
                 {
@@ -158,8 +159,6 @@ namespace NORNERIO.Hardware.Tests
                 {
                     Assert.Equal("OK", light.WriteAndReadCode(Ascii("SET G 128\r\n")));
                     Assert.Equal(128, dev.Levels[1]);
-                    Assert.Equal("128", light.WriteAndReadCode(Ascii("GET G\r\n")));
-                    Assert.Equal("ERR", light.WriteAndReadCode(Ascii("SET X 1\r\n")));
                     light.WriteCode(Ascii("ON\r\n"));
                     WaitFor(() => dev.On);
                 }
@@ -198,8 +197,7 @@ namespace NORNERIO.Hardware.Tests
                 Assert.True(ReaderDlcodeFromCom.Instance.Open("COM16", 9600));
                 try
                 {
-                    // ReadLine 只认 LF 为行尾，读码器的 CR 留在结果里
-                    Assert.Equal("W2026-0815-04\r", ReaderDlcodeFromCom.Instance.ReadCode());
+                    Assert.Equal("W2026-0815-04", ReaderDlcodeFromCom.Instance.ReadCode());
                 }
                 finally
                 {

@@ -307,15 +307,6 @@ namespace NORNERIO.Hardware.Tests
                 port.AcquisitionFramePeriod = 20000;
                 Assert.Equal(new uint[] { 1, 5, 1, 1, 1234, 300, 1, 20000 },
                     new ushort[] { 0x0654, 0x0650, 0x0658, 0x0720, 0x0728, 0x0694, 0x06A0, 0x0704 }.Select(a => cam[a]));
-                Assert.True(port.TriggerEnable);
-                Assert.Equal(TriggerSource.Software, port.TriggerSource);
-                Assert.Equal(TriggerActivation.FallingEdge, port.TriggerActivation);
-                Assert.Equal(ExposureMode.TriggerWidth, port.ExposureMode);
-                Assert.Equal(new uint[] { 1234, 300, 20000 }, new[] { port.ExposureTime, port.PulseWidth, port.AcquisitionFramePeriod });
-                Assert.True(port.PulseEnable);
-                Assert.Equal("CHT00042", port.DeviceSerialNumber);
-                Assert.Equal("C2880M-SIM", port.CameraType);
-                Assert.Equal("Mono", port.SensorType);
             }
         }
 

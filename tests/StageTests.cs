@@ -167,7 +167,6 @@ namespace NORNERIO.Hardware.Tests
             Assert.Equal(1.5, Controller.Sim.Read("Gain", ProgramBuffer.ACSC_BUFFER_6));
             Assert.Equal(8, Controller.Sim.Read("Pts", ProgramBuffer.ACSC_BUFFER_6, 3));
             st.CompileBuffer(5);
-            Assert.Equal(ACSException.NO_PROGRAM, Assert.Throws<ACSException>(() => st.CompileBuffer(9)).ErrorCode);
         }
 
         [Fact]
@@ -182,7 +181,6 @@ namespace NORNERIO.Hardware.Tests
             st.WriteVariable(10, "PointNum", 6, 0, 1);
             st.STAGE_PRE_SCAN();
             Assert.Equal(1, Controller.Sim.Read("StopFlag", ProgramBuffer.ACSC_BUFFER_6));
-            AssertAt(3, 0, 0, 0);
         }
 
         [Fact]

@@ -7,7 +7,7 @@ namespace CyretixLib
     /// </summary>
     public static class GP
     {
-        public static string signal_normal = "常亮,常灭,常灭,常灭";
+        public static string signal_normal = "常开,常灭,常灭,常灭";
         public static string MachineType = "COW";
         public static string waferlog = "";
         public static string CcfFile = "";

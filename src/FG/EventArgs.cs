@@ -96,6 +96,7 @@ namespace Com.DalleVel.FrameGrabber
             clone.PixelWidth = this.PixelWidth;
             clone.PixelHeight = this.PixelHeight;
             clone.PixelFormat = this.PixelFormat;
+            clone.InnerStride = this.InnerStride;
             clone.Address = (this.Address == null || this.Address is IntPtr) ? this.Address : (this.Address as byte[]).Clone();
 
             return clone;

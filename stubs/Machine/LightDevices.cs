@@ -149,7 +149,7 @@ namespace Stubs.Machine
         }
     }
 
-    /// <summary>Stands in for the serial code reader of ReaderDlcodeFromCom: each "T" (0x54) triggers a read, answered with Code + CRLF.</summary>
+    /// <summary>Stands in for the serial code reader of ReaderDlcodeFromCom: each "T" (0x54) triggers a read, answered with Code + LF (the line end of its caller's ReadLine).</summary>
     public class CodeReaderComDevice : PtyDevice
     {
         /// <summary>The code in front of the reader.</summary>
@@ -157,18 +157,18 @@ namespace Stubs.Machine
 
         public CodeReaderComDevice(string sPortName) : base(sPortName) { }
 
-        /// <summary>The reader's answer to the bytes received: Code + CRLF per trigger.</summary>
-        public static byte[] Answer(byte[] data, string sCode)
+        /// <summary>The reader's answer to the bytes received: Code + sEnd per trigger.</summary>
+        public static byte[] Answer(byte[] data, string sCode, string sEnd)
         {
             StringBuilder sb = new StringBuilder();
             foreach (byte b in data)
-                if (b == 0x54) sb.Append(sCode + "\r\n");
+                if (b == 0x54) sb.Append(sCode + sEnd);
             return Encoding.ASCII.GetBytes(sb.ToString());
         }
 
         protected override void OnReceived(byte[] data)
         {
-            Write(Answer(data, Code));
+            Write(Answer(data, Code, "\n"));
         }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the NetAligner server: the wafer aligner's own controller program, which the ZMH and COW aligners reach
 // over TCP (NetClientOperation). It listens through the project's NetUtil.CxNetServer on a settable port, keeps the
-// aligner's state (loaded model, wafer present, wafer angle, Z, busy) and answers each command with a reply under the
-// same command name whose JSON it computes from the request and its state.
+// aligner's state (loaded model, wafer present) and answers each command with a reply under the same command name whose
+// JSON it computes from the request and its state.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -11,7 +11,7 @@ using NetUtil;
 
 namespace Stubs.Machine
 {
-    public class NetAlignerServer : IDisposable
+    public class NetAlignerServer
     {
         private readonly CxNetServer m_server = new CxNetServer();
         private readonly object m_lock = new object();
@@ -19,16 +19,10 @@ namespace Stubs.Machine
         public int Port { get; private set; }
         /// <summary>Time a prealign (COW) takes before its reply, ms.</summary>
         public int PrealignMs = 300;
-        /// <summary>Rotation pulses per degree of the aligner's theta axis.</summary>
-        public double PulsesPerDegree = 100;
 
         // aligner state
         public string ModelPath = "";
         public bool WaferExist = true;
-        /// <summary>Notch angle of the wafer on the chuck, degrees in [0, 360).</summary>
-        public double WaferAngle = 37.5;
-        public double Z = 12.0;
-        public string WaferID = "W0001";
 
         /// <summary>Commands received: (from point, command name, request JSON).</summary>
         public readonly List<Tuple<string, string, JObject>> Received = new List<Tuple<string, string, JObject>>();
@@ -38,7 +32,6 @@ namespace Stubs.Machine
 
         public bool Start() { return m_server.StartServer("NetAligner", Port, OnNetEvent); }
         public void Stop() { m_server.StopServer(); }
-        public void Dispose() { Stop(); }
 
         public List<JObject> RequestsOf(string sCmd)
         {
@@ -72,12 +65,6 @@ namespace Stubs.Machine
             m_server.SendString(sToPoint, sCmd, reply.ToString());
         }
 
-        private static double Normalize(double dAngle)
-        {
-            dAngle %= 360;
-            return dAngle < 0 ? dAngle + 360 : dAngle;
-        }
-
         private JObject Execute(string sCmd, JObject req)
         {
             JObject rep = new JObject();
@@ -97,14 +84,7 @@ namespace Stubs.Machine
                         break;
                     case "ALIGNER_DO_ALIGN":
                     case "ALIGNER_PREALIGN":
-                        // 找缺口并转到0度
                         rep["Result"] = bReady;
-                        if (bReady)
-                        {
-                            rep["Angle"] = WaferAngle;
-                            rep["WaferID"] = WaferID;
-                            WaferAngle = 0;
-                        }
                         break;
                     case "ALIGNER_PICKED_WAFER":
                         rep["Result"] = WaferExist;
@@ -118,28 +98,18 @@ namespace Stubs.Machine
                         rep["Gray"] = WaferExist ? Math.Min(255, Math.Max(0, nLight)) : 0;
                         break;
                     case "ALIGNER_ROTATE_WAFER":
-                        double dRotate = (double)req["RotateAngle"];
-                        WaferAngle = Normalize(WaferAngle + dRotate);
-                        rep["RotateAngle"] = dRotate;
-                        rep["Angle"] = WaferAngle;
+                        rep["RotateAngle"] = (double)req["RotateAngle"];
                         break;
                     case "ALIGNER_Z_ETZERO":
-                        rep["ZBefore"] = Z;
-                        Z = 0;
                         rep["Result"] = true;
                         break;
                     case "ANGLE_RECOVER":
-                        double dPulse = (double)req["nAnglePulseToRecover"];
-                        WaferAngle = Normalize(WaferAngle - dPulse / PulsesPerDegree);
-                        rep["nAnglePulseToRecover"] = dPulse;
-                        rep["Angle"] = WaferAngle;
+                        rep["nAnglePulseToRecover"] = (double)req["nAnglePulseToRecover"];
                         break;
                     case "ALIGNER_GET_STATUS":
                         rep["Ready"] = bReady;
                         rep["ModelPath"] = ModelPath;
                         rep["WaferExist"] = WaferExist;
-                        rep["Angle"] = WaferAngle;
-                        rep["Z"] = Z;
                         break;
                     default:
                         rep["Result"] = false;

@@ -22,8 +22,6 @@ namespace Stubs.Machine
         public bool[] Valve { get; } = new bool[3];
         public int ErrorCode { get; set; }
         public List<string> Received { get; } = new List<string>();
-        public string Group = "";
-        public bool ServoOn;
 
         private string m_sMapping = "";
         private readonly TcpListener m_listener;
@@ -91,12 +89,11 @@ namespace Stubs.Machine
             int iNum;
             switch (sVerb)
             {
-                case "SVON": ServoOn = true; ErrorCode = 0; return ">";
+                case "SVON": ErrorCode = 0; return ">";
                 case "HOM": ErrorCode = 0; return ">";
                 case "ERR": return ErrorCode.ToString("D4");
                 case "SGRP":
                     if (aArg.Length != 1 || (aArg[0] != "A" && aArg[0] != "B")) return Refuse(1);
-                    Group = aArg[0];
                     return ">";
                 case "OUTP":                                                    // OUTP n,v: 1/2 为A/B臂真空阀
                     if (aArg.Length != 2 || !int.TryParse(aArg[0], out iNum)) return Refuse(1);

@@ -14,13 +14,11 @@ namespace Stubs.Machine
         private readonly TcpListener m_listener;
         private readonly List<Socket> m_lstClients = new List<Socket>();
 
-        public int Port { get; private set; }
         /// <summary>Clients now connected.</summary>
         public int ClientCount { get { lock (m_lstClients) return m_lstClients.Count; } }
 
         protected TcpDevice(int nPort)
         {
-            Port = nPort;
             m_listener = new TcpListener(IPAddress.Loopback, nPort);
             m_listener.Start();
             new Thread(AcceptLoop) { IsBackground = true, Name = "tcp " + nPort }.Start();
@@ -76,8 +74,8 @@ namespace Stubs.Machine
 
     /// <summary>
     /// Stands in for the coaxial RGB light of RGBLight. ASCII commands, each line ending LF (CR ignored), answered with a line
-    /// ending CRLF: "ON" / "OFF" switch the light ("OK"), "SET c v" sets channel c (R, G or B) to v (0-255) ("OK"),
-    /// "GET c" answers v; anything else gets "ERR".
+    /// ending CRLF: "ON" / "OFF" switch the light ("OK"), "SET c v" sets channel c (R, G or B) to v (0-255) ("OK");
+    /// anything else gets "ERR".
     /// </summary>
     public class RgbLightDevice : TcpDevice
     {
@@ -106,7 +104,6 @@ namespace Stubs.Machine
             int nCh = asCmd.Length > 1 && asCmd[1].Length == 1 ? Channels.IndexOf(asCmd[1][0]) : -1;
             int nValue;
             if (asCmd.Length == 1 && (asCmd[0] == "ON" || asCmd[0] == "OFF")) { On = asCmd[0] == "ON"; return "OK"; }
-            if (asCmd.Length == 2 && asCmd[0] == "GET" && nCh >= 0) return Levels[nCh].ToString();
             if (asCmd.Length == 3 && asCmd[0] == "SET" && nCh >= 0 && int.TryParse(asCmd[2], out nValue) && nValue >= 0 && nValue <= 255)
             {
                 Levels[nCh] = nValue;
@@ -126,7 +123,7 @@ namespace Stubs.Machine
 
         protected override void OnReceived(Socket client, byte[] data)
         {
-            client.Send(CodeReaderComDevice.Answer(data, Code));
+            client.Send(CodeReaderComDevice.Answer(data, Code, "\r\n"));
         }
     }
 }

@@ -184,38 +184,38 @@ namespace TalvoVia.ServiceNetIOContec
         [EnumMember]
         SET_BEEP_FLASH               = 24,
         [EnumMember]
-        ALIGNER_VACCUM_VALVE = 27,
+        ALIGNER_VACCUM_VALVE         = 27,
         [EnumMember]
-        ALIGNER_TRAY_UPDOWN_VALVE = 28,
+        ALIGNER_TRAY_UPDOWN_VALVE    = 28,
         [EnumMember]
         ALIGNER_VENTILATION_PRESSURE = 29,
         [EnumMember]
-        ALIGNER_IS_WAFER_ON_TABLE = 30,
+        ALIGNER_IS_WAFER_ON_TABLE    = 30,
         [EnumMember]
-        ALIGNER_VACUUM_VALVE = 31,
+        ALIGNER_VACUUM_VALVE         = 31,
         [EnumMember]
-        ALIGNER_PLACT_UPDOWN = 32,
+        ALIGNER_PLACT_UPDOWN         = 32,
         [EnumMember]
-        ALIGNER_SENWAF_PRESSURE = 33,
+        ALIGNER_SENWAF_PRESSURE      = 33,
         [EnumMember]
-        ALIGNER_SENWAF_EXIST = 34,
+        ALIGNER_SENWAF_EXIST         = 34,
         [EnumMember]
-        StageVacuumValve = 35,
+        StageVacuumValve             = 35,
         [EnumMember]
-        StageVacuumSensor = 36,
+        StageVacuumSensor            = 36,
         [EnumMember]
-        S001Sensor = 37,
+        S001Sensor                   = 37,
         [EnumMember]
-        CameraSensor = 38,
+        CameraSensor                 = 38,
         [EnumMember]
-        DO_GreenLight = 39,
+        DO_GreenLight                = 39,
         [EnumMember]
-        DO_YellowLight_Normal = 40,
+        DO_YellowLight_Normal        = 40,
         [EnumMember]
-        DO_YellowLight_Warning = 41,
+        DO_YellowLight_Warning       = 41,
         [EnumMember]
-        DO_RedLight = 42,
+        DO_RedLight                  = 42,
         [EnumMember]
-        DO_Beep = 43,
+        DO_Beep                      = 43,
     }
 }

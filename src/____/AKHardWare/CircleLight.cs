@@ -88,7 +88,7 @@ namespace NORNERIO.Hardware
             catch 
             {
                 sp.Close();
-                sp = null;
+                m_spCom = null;
                 return false;
             }
             return true;

@@ -39,10 +39,10 @@ namespace ACS.SPiiPlusNET
         public void Enable(Axis a) { C.Ax(a).Enabled = true; }
         public void EnableM(Axis[] axes) { foreach (Axis a in Controller.List(axes)) Enable(a); }
         public void SetVelocity(Axis a, double v) { C.Ax(a).Vel = v; }
-        public void SetAcceleration(Axis a, double v) { C.Ax(a).Acc = v; }
-        public void SetDeceleration(Axis a, double v) { C.Ax(a).Dec = v; }
-        public void SetKillDeceleration(Axis a, double v) { C.Ax(a).KillDec = v; }
-        public void SetJerk(Axis a, double v) { C.Ax(a).Jerk = v; }
+        public void SetAcceleration(Axis a, double v) { C.Ax(a); }
+        public void SetDeceleration(Axis a, double v) { C.Ax(a); }
+        public void SetKillDeceleration(Axis a, double v) { C.Ax(a); }
+        public void SetJerk(Axis a, double v) { C.Ax(a); }
         public void ToPoint(MotionFlags f, Axis a, double point) { C.Move(new[] { a }, new[] { point }); }
         public void ToPointM(MotionFlags f, Axis[] axes, double[] points) { C.Move(Controller.List(axes).ToArray(), points); }
         public void WaitMotionEnd(Axis a, int iTimeout) { C.WaitMotionEnd(a, iTimeout, null); }
@@ -93,7 +93,7 @@ namespace ACS.SPiiPlusNET
         public class AxisState
         {
             public bool Enabled, Homed;
-            public double Vel = 100, Acc, Dec, KillDec, Jerk;
+            public double Vel = 100;
             public double P0, P1, T0, T1;   // 当前运动段：起点、终点、起止时间
             public double At(double t) { return t >= T1 ? P1 : t <= T0 ? P0 : P0 + (P1 - P0) * (t - T0) / (T1 - T0); }
         }

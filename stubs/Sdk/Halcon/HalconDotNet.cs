@@ -5,16 +5,10 @@ using System.Runtime.InteropServices;
 
 namespace HalconDotNet
 {
-    public class HObject : IDisposable
+    public class HObject
     {
         internal IntPtr Data;
         internal int Width, Height;
-
-        public void Dispose()
-        {
-            if (Data != IntPtr.Zero) Marshal.FreeHGlobal(Data);
-            Data = IntPtr.Zero;
-        }
     }
 
     public class HTuple
@@ -23,7 +17,6 @@ namespace HalconDotNet
         public HTuple(object value) { m_value = value; }
         public IntPtr IP { get { return (IntPtr)m_value; } }
         public int I { get { return Convert.ToInt32(m_value); } }
-        public string S { get { return Convert.ToString(m_value); } }
         public static implicit operator int(HTuple t) { return t.I; }
     }
 
