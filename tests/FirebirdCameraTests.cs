@@ -164,7 +164,7 @@ namespace NORNERIO.Hardware.Tests
         public void FirebirdCxpAdimec_DeviceStringsAndFailures()
         {
             FirebirdCxpAdimec cxp = FirebirdCxpAdimec.Instance;
-            Assert.True(cxp.Connect(null, 1, 1));
+            Assert.True(cxp.Connect());  // 板号、通道号自动
             try
             {
                 // 相机改为 12 位输出：总线格式随之适配为 MONO12，不是 MONO8 则不分配缓冲
@@ -178,9 +178,9 @@ namespace NORNERIO.Hardware.Tests
                 cxp.Close();
             }
 
-            // 已关闭：寄存器读失败经 PhxException.ThrowOnError 记日志
+            // 已关闭：寄存器读失败经 PhxException.ThrowOnError 记日志并抛出
             long from = LogLength();
-            Assert.Equal("", cxp.DeviceSerialNumber);
+            Assert.Throws<PhxException>(() => cxp.DeviceSerialNumber);
             Assert.Contains("PHX_ERROR_BAD_PARAM_VALUE", NewLog(from));
 
             // 没有 2 号板：错误处理以异常方式上报，Connect 返回 false
@@ -219,10 +219,14 @@ namespace NORNERIO.Hardware.Tests
         {
             List<GrabImageArgs> frames = new List<GrabImageArgs>();
             File.WriteAllText(Path.Combine(dir, "9.bmp"), "old");
-            Assert.True(trigger((s, e) => { lock (frames) frames.Add(e); }));
+            // 处理慢于采集：其间完成的帧也按顺序逐一处理
+            Assert.True(trigger((s, e) => { lock (frames) frames.Add(e); Thread.Sleep(30); }));
             WaitFor(() => File.Exists(Path.Combine(dir, "2.bmp")));
             idle();
             Assert.False(File.Exists(Path.Combine(dir, "9.bmp")));
+            Assert.Equal(new uint[] { 0, 1 }, frames.Take(2).Select(f => f.Index));
+            Assert.Equal(1, (byte)(((byte[])frames[1].Address)[0] - ((byte[])frames[0].Address)[0]));
+            Assert.Equal(7u, ((GrabImageArgs)new GrabImageArgs { Index = 7 }.Clone()).Index);
             AssertBmpIsFrame(Path.Combine(dir, "0.bmp"), frames[0]);
             AssertBmpIsFrame(Path.Combine(dir, "1.bmp"), frames[1]);
         }

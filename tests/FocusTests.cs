@@ -152,13 +152,17 @@ namespace NORNERIO.Hardware.Tests
             Sensor.HLC2.Scale = 2; Sensor.HLC2.SurfaceZ = 0.1;
             st.STAGE_MOVEDZ(0.3);
             AFLaser af = AFLaser.Instance;
+            // K 只有实际的一半：三次修正都达不到精度
+            Assert.False(af.Focus(1.0, 1.0, 0, 0.25, 0, 0, 0.0005, 3, 3));
+            Assert.Equal(3, af.FocusTryNum);
+            st.STAGE_MOVEDZ(0.3);
             Assert.True(af.Focus(1.0, 1.0, 0, 0.5, 0, 0, 0.0005, 3, 3));
             Assert.Equal(1, af.FocusTryNum);
             Assert.Equal(new[] { 0.3, 0.6 }, af.StageZList, new Near(1e-9));
             Assert.Equal(1.0, af.LaserVolt, 9);
             Assert.True(Sensor.HLC2.LaserOn);
 
-            Assert.True(af.Focus(5.0, 1.0, 0, 0.5, 0, 0));
+            Assert.False(af.Focus(5.0, 1.0, 0, 0.5, 0, 0));  // 所需修正超出 Z 范围
             Assert.Equal(0, af.FocusTryNum);
             Assert.Equal(0.6, st.STAGE_LOCATION()[2], 9);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using NORNERIO.Hardware;
@@ -26,6 +27,12 @@ namespace NORNERIO.Hardware.Tests
         private static byte[] Ascii(string s)
         {
             return Encoding.ASCII.GetBytes(s);
+        }
+
+        /// <summary>设备断开后接收线程已退出</summary>
+        private static bool ReceiveThreadEnded(object o)
+        {
+            return !((Thread)o.GetType().GetField("threadClient", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o)).IsAlive;
         }
 
         [Fact]
@@ -139,6 +146,9 @@ namespace NORNERIO.Hardware.Tests
                     Assert.Equal(75000 & 0xFFFF, dev.Width[1]);
                     p.WriteCode(4, 1234);
                     WaitFor(() => dev.Width[3] == 1234);
+                    Assert.True(p.WriteAndReadCode(3, 200));
+                    dev.Silent = true;  // 设备断电：不用上次的应答
+                    Assert.False(p.WriteAndReadCode(3, 200));
                 }
                 finally
                 {
@@ -161,6 +171,8 @@ namespace NORNERIO.Hardware.Tests
                     Assert.Equal(128, dev.Levels[1]);
                     light.WriteCode(Ascii("ON\r\n"));
                     WaitFor(() => dev.On);
+                    dev.Dispose();  // 设备断开连接
+                    WaitFor(() => ReceiveThreadEnded(light));
                 }
                 finally
                 {
@@ -179,6 +191,8 @@ namespace NORNERIO.Hardware.Tests
                 try
                 {
                     Assert.Equal("W2026-0815-03", ReaderDlcodeFromNet.Instance.ReadCode());
+                    dev.Dispose();  // 读码器断开连接
+                    WaitFor(() => ReceiveThreadEnded(ReaderDlcodeFromNet.Instance));
                 }
                 finally
                 {
@@ -192,12 +206,17 @@ namespace NORNERIO.Hardware.Tests
         public void CodeReaderCom_ReadsCode()
         {
             Assert.False(ReaderDlcodeFromCom.Instance.Open("COM16", 9600)); // 设备尚未接上
-            using (new CodeReaderComDevice("COM16") { Code = "W2026-0815-04" })
+            using (CodeReaderComDevice dev = new CodeReaderComDevice("COM16") { Code = "W2026-0815-04" })
             {
                 Assert.True(ReaderDlcodeFromCom.Instance.Open("COM16", 9600));
                 try
                 {
                     Assert.Equal("W2026-0815-04", ReaderDlcodeFromCom.Instance.ReadCode());
+                    dev.End = "";  // 超时内没有行尾：没读到码，之后照常读码
+                    Assert.Equal("", ReaderDlcodeFromCom.Instance.ReadCode());
+                    Thread.Sleep(300);
+                    dev.End = "\n";
+                    Assert.EndsWith("W2026-0815-04", ReaderDlcodeFromCom.Instance.ReadCode());
                 }
                 finally
                 {

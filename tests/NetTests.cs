@@ -121,6 +121,31 @@ namespace NORNERIO.Hardware.Tests
         }
 
         [Fact]
+        public void NetClientOperation_RetriesAfterConnectAttemptThrows()
+        {
+            NetEventLog server = new NetEventLog(), agent = new NetEventLog();
+            int nConnected = 0;
+            NetClientOperation client = new NetClientOperation();
+            client.InitNetOperation("127.0.0.1", 7103, (p, e, a) =>
+            {
+                if (e == "NET_CONNECTED" && nConnected++ == 0) throw new InvalidOperationException("界面尚未就绪");
+                return agent.OnEvent(p, e, a);
+            });
+            NetServerOperation.Instance.StartServer(7103, server.OnEvent);
+            client.NetConnect();
+            try
+            {
+                agent.Next("NET_CONNECTED");
+                Assert.Equal(ConnectStatus.Connected, client.m_NetConnectStatus);
+            }
+            finally
+            {
+                client.DisConnect();
+                NetServerOperation.Instance.Stop();
+            }
+        }
+
+        [Fact]
         public void DataManager_SendBlockGroupReachesConnectedAgent()
         {
             NetEventLog server = new NetEventLog(), agent = new NetEventLog();

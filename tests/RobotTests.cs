@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using Contec;
 using CyretixLib;
@@ -86,6 +88,12 @@ public class RobotTests : IDisposable
         sim.ArmWafer[2] = true;
         sim.StageWafer = true;
         Assert.Equal(1, Robot.TestRobotPower());
+        if (sType == "HIWIN")
+        {
+            sim.ErrorCode = 7;                                                               // 有报警：回原点失败
+            Assert.False(Robot.Initialize());
+            sim.ErrorCode = 0;
+        }
         Initialize();
         if (sType == "JEL")
         {
@@ -189,6 +197,8 @@ public class RobotTests : IDisposable
         Assert.Equal("4/2/3", Info("Stage"));
         Assert.True(Robot.MovePoint("Waiting", "LeftArm"));
         Assert.Contains(sType == "JEL" ? "//BC0//PM10//!M DONE//" : "GETST BS,1", sim.Received);
+        Assert.True(Robot.MovePoint());                                                      // 默认 Vision
+        Assert.Contains(sType == "JEL" ? "//BC0//PM11//!M DONE//" : "GETST AS,1", sim.Received);
         Assert.True(Robot.PickWafer("Stage", 0, 0, "RightArm"));
         Assert.True(Robot.DropWafer("Cassette", 2, 3, "RightArm", true));
         Assert.Equal(1, sim.Cassette[1, 2]);
@@ -222,6 +232,24 @@ public class RobotTests : IDisposable
         Assert.True(sim.ArmWafer[1] && !sim.ArmWafer[2] && !sim.StageWafer);
         Assert.Equal("4/1/5", Info("RightArm"));
         if (sType == "HIWIN") Assert.False(Robot.ReadErrFlag());
+    }
+
+    [Fact]
+    public void SocketReceiveThreadGetsEveryMessage()
+    {
+        using (RobotHiwinServer sim = new RobotHiwinServer(HiwinPort))
+        {
+            ClientSocketController c = new ClientSocketController(new SocketParameter { ServerIP = "127.0.0.1", ServerPort = HiwinPort });
+            StringBuilder got = new StringBuilder();
+            c.ReadAction = s => { lock (got) got.Append(s); };
+            bool bConnected = false;
+            Thread connect = new Thread(() => bConnected = c.Connect(true));
+            connect.Start();
+            Assert.True(connect.Join(3000) && bConnected);
+            c.Send("SVON A\r\n");
+            Assert.True(SpinWait.SpinUntil(() => { lock (got) return got.ToString() == "HIWIN READY\r\n>\r\n"; }, 3000));
+            c.Disconnect();
+        }
     }
 
     [Fact]

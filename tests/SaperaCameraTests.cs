@@ -307,6 +307,8 @@ namespace NORNERIO.Hardware.Tests
                 port.AcquisitionFramePeriod = 20000;
                 Assert.Equal(new uint[] { 1, 5, 1, 1, 1234, 300, 1, 20000 },
                     new ushort[] { 0x0654, 0x0650, 0x0658, 0x0720, 0x0728, 0x0694, 0x06A0, 0x0704 }.Select(a => cam[a]));
+                cam.ByteDelayMs = 20;  // 应答分几次到达
+                Assert.Equal(1234u, port.FeatureGetUint(0x0728));
             }
         }
 
@@ -351,6 +353,11 @@ namespace NORNERIO.Hardware.Tests
                 Assert.Equal(9, e.HResult);
                 Assert.Equal("Exceed number of retries", ImperxSerialPortException.GetMessage(9));
                 Assert.Equal("Unexpected error", ImperxSerialPortException.GetMessage(42));
+                // 相机不应答：每次读超时后重试，重试完报 9
+                cam.Silent = true;
+                port.ReadTimeout = 100;
+                Assert.Equal(9, Assert.Throws<ImperxSerialPortException>(() => port.FeatureGetUint(0x0728)).HResult);
+                Assert.Equal(9, Assert.Throws<ImperxSerialPortException>(() => port.ExposureTime = 5).HResult);
             }
         }
 
@@ -374,6 +381,9 @@ namespace NORNERIO.Hardware.Tests
                     Assert.Equal(0u, v);
                     Assert.False(com.WriteRegister(0x0654, 2));       // NAC：超过最大值
                     Assert.Equal(0u, cam[0x0654]);
+                    cam.ByteDelayMs = 20;                             // 应答分几次到达
+                    Assert.True(com.ReadRegister(0x0728, out v));
+                    Assert.Equal(0x00012345u, v);
                 }
                 finally
                 {

@@ -149,6 +149,20 @@ namespace NORNERIO.Hardware.Tests
             Assert.True(st.STAGE_LOCATION()[0] < 100);
             Assert.True(SpinWait.SpinUntil(() => st.STAGE_LOCATION()[0] == 104, 3000));
             AssertAt(104, 2, 0.1, 2);
+
+            // 驱动器故障：同步运动报失败；Z 到不了起始高度则不扫描
+            try
+            {
+                Controller.Sim.Axes[4].Fault = true;
+                Assert.False(st.STAGE_MOVE(double.NaN, double.NaN, double.NaN, 3));
+                Controller.Sim.Axes[2].Fault = true;
+                Assert.False(st.STAGE_MOVE(5, 6, 0.2));
+                Assert.False(st.STAGE_SCAN_AOI(1, 0));
+            }
+            finally
+            {
+                Controller.Sim.Axes[2].Fault = Controller.Sim.Axes[4].Fault = false;
+            }
         }
 
         [Fact]

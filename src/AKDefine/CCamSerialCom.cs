@@ -84,7 +84,10 @@ namespace NORNERIO.Hardware
              System.Threading.Thread.Sleep(resp_delay);
              try
              {
-                 m_port.Read(rxData, 0, rxCount);
+                 // 应答可能分几次到达：读满 5 字节（NAC 只有错误码，不再等）
+                 int nRead = 0;
+                 while (nRead < rxCount && (nRead == 0 || rxData[0] == CHEETAH_RESP_OK))
+                     nRead += m_port.Read(rxData, nRead, rxCount - nRead);
              }
              catch
              {
@@ -128,7 +131,7 @@ namespace NORNERIO.Hardware
              byte[] rxData = new byte[2];
              rxData[0] = 0;
              rxData[1] = 0;
-             int rxCount = 1;
+             int rxCount = 2;    // ACK 一字节；NAC 两字节（含错误码），一并读走
 
              try
              {

@@ -93,6 +93,7 @@ namespace Com.DalleVel.FrameGrabber
         public object Clone()
         {
             GrabImageArgs clone = new GrabImageArgs();
+            clone.Index = this.Index;
             clone.PixelWidth = this.PixelWidth;
             clone.PixelHeight = this.PixelHeight;
             clone.PixelFormat = this.PixelFormat;

@@ -94,7 +94,7 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
                         break;
                 }
 
-                var channelVal = EV.PHX_BOARD_NUMBER_AUTO;
+                var channelVal = EV.PHX_CHANNEL_NUMBER_AUTO;
                 switch (channel) {
                     case 1:
                         channelVal = EV.PHX_CHANNEL_NUMBER_1; break;
@@ -128,10 +128,13 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
                     PHX_ParameterSet(mhCamera, etParam.PHX_CHANNEL_NUMBER, ref channelVal));
 
                 if (!string.IsNullOrEmpty(dcf)) {
-                    IntPtr pDcfFileBytes = Marshal.UnsafeAddrOfPinnedArrayElement(Encoding.UTF8.GetBytes(dcf), 0);
-                    PhxException.ThrowOnError(
-                        nameof(PHX_ParameterSet),
-                        PHX_ParameterSet(mhCamera, etParam.PHX_CONFIG_FILE, ref pDcfFileBytes));
+                    GCHandle hDcf = GCHandle.Alloc(Encoding.UTF8.GetBytes(dcf + "\0"), GCHandleType.Pinned);//以0结尾，调用期间固定
+                    IntPtr pDcfFileBytes = hDcf.AddrOfPinnedObject();
+                    try {
+                        PhxException.ThrowOnError(
+                            nameof(PHX_ParameterSet),
+                            PHX_ParameterSet(mhCamera, etParam.PHX_CONFIG_FILE, ref pDcfFileBytes));
+                    } finally { hDcf.Free(); }
                 }
                 PhxException.ThrowOnError(
                     nameof(PHX_Open),
@@ -552,7 +555,7 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
                 capSamplingDepth = 16;
             }
             switch (eSourceColor) {
-                case EV.PHX_ENABLE:
+                case EV.PHX_CAM_SRC_MONO:
                     switch (uiSourceDepth) {
                         case 8:
                             if (eCaptureFormat != EV.PHX_BUS_FORMAT_MONO8 && capSamplingDepth != 8) {
@@ -920,14 +923,15 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
         /// </summary>
         /// <param name="address">寄存器地址</param>
         /// <param name="value">寄存器值</param>
-        public void FeatureSetUint(UInt32 address, UInt32 value) {
+        public unsafe void FeatureSetUint(UInt32 address, UInt32 value) {
             UInt32 count = 4;
             byte[] data = BitConverter.GetBytes(value);
             Array.Reverse(data);
-            PhxException.ThrowOnError(nameof(PHX_ControlWrite),
-                PHX_ControlWrite(mhCamera, etControlPort.PHX_REGISTER_DEVICE, ref address,
-                Marshal.UnsafeAddrOfPinnedArrayElement(data, 0), ref count, -2)
-                );
+            fixed (byte* pData = data)
+                PhxException.ThrowOnError(nameof(PHX_ControlWrite),
+                    PHX_ControlWrite(mhCamera, etControlPort.PHX_REGISTER_DEVICE, ref address,
+                    (IntPtr)pData, ref count, -2)
+                    );
         }
 
         /// <summary>
@@ -935,13 +939,14 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
         /// </summary>
         /// <param name="address">寄存器地址</param>
         /// <returns>寄存器值</returns>
-        public UInt32 FeatureGetUint(UInt32 address) {
+        public unsafe UInt32 FeatureGetUint(UInt32 address) {
             UInt32 count = 4;
             byte[] data = new byte[count];
-            PhxException.ThrowOnError(nameof(PHX_ControlRead),
-                PHX_ControlRead(mhCamera, etControlPort.PHX_REGISTER_DEVICE, ref address,
-                Marshal.UnsafeAddrOfPinnedArrayElement(data, 0), ref count, -2)
-                );
+            fixed (byte* pData = data)
+                PhxException.ThrowOnError(nameof(PHX_ControlRead),
+                    PHX_ControlRead(mhCamera, etControlPort.PHX_REGISTER_DEVICE, ref address,
+                    (IntPtr)pData, ref count, -2)
+                    );
             Array.Reverse(data);
             return BitConverter.ToUInt32(data, 0);
         }
@@ -952,13 +957,15 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
         /// <param name="address">寄存器地址</param>
         /// <param name="len">寄存器长度</param>
         /// <returns>寄存器值</returns>
-        public string FeatureGetString(UInt32 address, UInt32 len) {
+        public unsafe string FeatureGetString(UInt32 address, UInt32 len) {
             byte[] data = new byte[len];
-            PhxException.ThrowOnError(nameof(PHX_ControlRead),
-                PHX_ControlRead(mhCamera, etControlPort.PHX_REGISTER_DEVICE, ref address,
-                Marshal.UnsafeAddrOfPinnedArrayElement(data, 0), ref len, -2)
-                );
-            return Marshal.PtrToStringAnsi(Marshal.UnsafeAddrOfPinnedArrayElement(data, 0));
+            fixed (byte* pData = data) {
+                PhxException.ThrowOnError(nameof(PHX_ControlRead),
+                    PHX_ControlRead(mhCamera, etControlPort.PHX_REGISTER_DEVICE, ref address,
+                    (IntPtr)pData, ref len, -2)
+                    );
+                return Marshal.PtrToStringAnsi((IntPtr)pData);
+            }
         }
 
         //获取/设置相机属性

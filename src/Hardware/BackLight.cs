@@ -157,8 +157,9 @@ namespace NORNERIO.Hardware
                 m_Serial.DiscardOutBuffer();
                 m_CodeEvent.Reset();
                 WriteSetCode(lightnessOfchs);
-                m_CodeEvent.WaitOne(10000);
-                return (m_RecvCode[4] == 0x06);
+                if (!m_CodeEvent.WaitOne(10000))
+                    return false;
+                return (m_RecvCode[1] == 0x06);
             }
             catch (Exception e)
             {
@@ -183,7 +184,8 @@ namespace NORNERIO.Hardware
                 m_Serial.DiscardOutBuffer();
                 m_CodeEvent.Reset();
                 WriteReadCode();
-                m_CodeEvent.WaitOne(10000);
+                if (!m_CodeEvent.WaitOne(10000))
+                    return 0;
                 if (m_RecvCode.Length > 6)
                 {
                     string msg = string.Format("GetbacklightNess{0},{1},{2},{3},{4},{5},{6}\n", m_RecvCode[0].ToString("X2"),

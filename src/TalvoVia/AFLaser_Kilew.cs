@@ -456,7 +456,7 @@ namespace NORNERIO.Hardware
                 }
             }
 
-            return true;
+            return Math.Abs((fRefVlot - laser_Volt) * fParamK) < fFocusAccuracy;
         }
 
         private static AFLaser mInstance = null;

@@ -81,14 +81,22 @@ namespace NORNERIO.Hardware
             while (true)
             {
                 byte[] result = new byte[1024 * 1024];
-                int receiveLength = worksocket.Receive(result);
+                int receiveLength;
+                try
+                {
+                    receiveLength = worksocket.Receive(result);
+                }
+                catch (Exception)
+                {
+                    return;
+                }
                 if (receiveLength > 0)
                 {
                     m_RecvCode = Encoding.UTF8.GetString(result, 0, receiveLength - 2);
                     m_CodeEvent.Set();
                 }
                 else
-                    System.Threading.Thread.Sleep(100);
+                    return;//连接已关闭
             }
         }
         public string ReadCode()
@@ -175,7 +183,14 @@ namespace NORNERIO.Hardware
         private void SerialDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             SerialPort serial = (SerialPort)sender;
-            m_RecvCode = serial.ReadLine();
+            try
+            {
+                m_RecvCode = serial.ReadLine();
+            }
+            catch (TimeoutException)
+            {
+                return;//超时内没收到行尾
+            }
             m_CodeEvent.Set();
         }
         public string ReadCode()

@@ -176,7 +176,8 @@ namespace NORNERIO.Hardware
                 return false;
             _ClientSocketController.Send(string.Format("HOM\r\n"));
             System.Threading.Thread.Sleep(25);
-            _ClientSocketController.Read();
+            if (!ReadResult(_ClientSocketController.Read()))
+                return false;
 
             mLeftArmWaferExist = CheckArmExistWafer("LeftArm");
             mRightArmWaferExist = CheckArmExistWafer("RightArm");
@@ -225,6 +226,7 @@ namespace NORNERIO.Hardware
                     break;
 
                 case EnumWaferLocation.Waiting:
+                case EnumWaferLocation.Vision:
                 case EnumWaferLocation.Stage:
                     cassetteIndex = 83;
                     break;

@@ -90,7 +90,7 @@ namespace NORNERIO.Hardware
                     RecvActionThread.Start();
                 }
                 System.Threading.Thread.Sleep(25);
-                Read();
+                if (!isAction) Read();  // 有接收线程时消息交给 ReadAction
             }
             catch (Exception ex)
             {
@@ -147,6 +147,10 @@ namespace NORNERIO.Hardware
                 try
                 {
                     len = _sockClient.Receive(recvBytes, SocketFlags.None);
+                }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut || ex.SocketErrorCode == SocketError.WouldBlock)
+                {
+                    continue;   // 接收超时：连接仍在，继续等
                 }
                 catch (Exception ex)
                 {

@@ -10,7 +10,7 @@ namespace Stubs.Machine
     /// <summary>
     /// Stands in for the 4-channel backlight / ring-light controller of BackLight and CircleLightControl_1.
     /// Frame: 02 n 00 cmd data(n-1) sumLo sumHi, the sum being the 16-bit sum of cmd and data.
-    /// 1F L1 L2 L3 L4 sets the four levels, answered 02 06 00 1F 06 + sum; 20 (query) is answered
+    /// 1F L1 L2 L3 L4 sets the four levels, answered 02 06 00 E0; 20 (query) is answered
     /// 02 06 00 20 L1 L2 L3 L4 + sum. A frame with a bad sum or an unknown command gets no answer.
     /// </summary>
     public class SumFrameLightDevice : PtyDevice
@@ -42,7 +42,7 @@ namespace Stubs.Machine
                 if (frame[3] == 0x1F && n == 5)
                 {
                     Array.Copy(frame, 4, Levels, 0, 4);
-                    Answer(0x1F, 0x06);
+                    Write(new byte[] { 0x02, 0x06, 0x00, 0xE0 });
                 }
                 else if (frame[3] == 0x20 && n == 1)
                     Answer(0x20, Levels[0], Levels[1], Levels[2], Levels[3]);
@@ -154,6 +154,8 @@ namespace Stubs.Machine
     {
         /// <summary>The code in front of the reader.</summary>
         public string Code { get; set; } = "";
+        /// <summary>What ends each answer.</summary>
+        public string End { get; set; } = "\n";
 
         public CodeReaderComDevice(string sPortName) : base(sPortName) { }
 
@@ -168,7 +170,7 @@ namespace Stubs.Machine
 
         protected override void OnReceived(byte[] data)
         {
-            Write(Answer(data, Code, "\n"));
+            Write(Answer(data, Code, End));
         }
     }
 }

@@ -76,10 +76,21 @@ namespace Stubs.Machine
         /// <summary>Bytes the project's code wrote to the port.</summary>
         protected abstract void OnReceived(byte[] data);
 
+        /// <summary>The device is switched off: it still reads but answers nothing.</summary>
+        public bool Silent { get; set; }
+        /// <summary>Answers go out a byte at a time, this many ms apart (0: at once).</summary>
+        public int ByteDelayMs { get; set; }
+
         /// <summary>Sends bytes to the project's code.</summary>
         public void Write(byte[] data)
         {
-            write(m_fd, data, (IntPtr)data.Length);
+            if (Silent) return;
+            if (ByteDelayMs <= 0) { write(m_fd, data, (IntPtr)data.Length); return; }
+            foreach (byte b in data)
+            {
+                write(m_fd, new[] { b }, (IntPtr)1);
+                Thread.Sleep(ByteDelayMs);
+            }
         }
 
         public void Dispose()

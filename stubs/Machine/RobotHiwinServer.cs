@@ -90,7 +90,7 @@ namespace Stubs.Machine
             switch (sVerb)
             {
                 case "SVON": ErrorCode = 0; return ">";
-                case "HOM": ErrorCode = 0; return ">";
+                case "HOM": return ErrorCode != 0 ? "?" + ErrorCode : ">";   // 有报警时不回原点
                 case "ERR": return ErrorCode.ToString("D4");
                 case "SGRP":
                     if (aArg.Length != 1 || (aArg[0] != "A" && aArg[0] != "B")) return Refuse(1);

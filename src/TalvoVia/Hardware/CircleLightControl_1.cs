@@ -150,8 +150,9 @@ namespace NORNERIO.Hardware
                 m_Serial.DiscardOutBuffer();
                 m_CodeEvent.Reset();
                 WriteSetCode(lightnessOfchs);
-                m_CodeEvent.WaitOne(3000);
-                return (m_RecvCode[4] == 0x06);
+                if (!m_CodeEvent.WaitOne(3000))
+                    return false;
+                return (m_RecvCode[1] == 0x06);
             }
             catch (Exception e)
             {
@@ -176,9 +177,9 @@ namespace NORNERIO.Hardware
                 m_Serial.DiscardOutBuffer();
                 m_CodeEvent.Reset();
                 WriteReadCode();
-                m_CodeEvent.WaitOne(3000);
+                bool bAnswered = m_CodeEvent.WaitOne(3000);
                 int[] iresult= new int[4];
-                if (m_RecvCode.Length > 7)
+                if (bAnswered && m_RecvCode.Length > 7)
                 {
                     iresult[0] = m_RecvCode[4] & 0xFF;//按位与运算为了将输出数据转换为正整数
                     iresult[1] = m_RecvCode[5] & 0xFF;

@@ -104,11 +104,18 @@ namespace NORNERIO.Hardware
             while (true)
             {
                 byte[] arr = new byte[1024 * 1024];//数据放在该缓冲区中
-                int num = Sock.Receive(arr);//接收到数据报错误就退出了//同时获得接受数据大小                
+                int num;
+                try
+                {
+                    num = Sock.Receive(arr);//接收到数据报错误就退出了//同时获得接受数据大小
+                }
+                catch (Exception)
+                {
+                    return;
+                }
                 if (num <= 0)
                 {
-                    Thread.Sleep(200);
-                    continue;
+                    return;//连接已关闭
                 }
                 m_RecvCode = Encoding.UTF8.GetString(arr, 0, num - 2);
                 m_CodeEvent.Set();

@@ -265,7 +265,7 @@ namespace NORNERIO.Hardware
             }
             else
             {
-                MoveToXYZ(fx, fy, fz, fThelta);
+                return MoveToXYZ(fx, fy, fz, fThelta);
             }
 
             return true;
@@ -344,6 +344,7 @@ namespace NORNERIO.Hardware
                     catch (Exception ex)
                     {
                         mLastError = ex.Message + ex.StackTrace + ex.Source;
+                        return false;
                     }
                     return true;
                 }
@@ -363,6 +364,8 @@ namespace NORNERIO.Hardware
                     Ch.EndSequence(Axis.ACSC_AXIS_2);
                 }
                 Task.WaitAll(result);
+                if (!result.Result)
+                    return false;
             }
             catch (Exception ex)
             {
@@ -506,7 +509,8 @@ namespace NORNERIO.Hardware
         private bool ScanMode1_AOI_BOW(int iRunID, int iScanID)
         {
             //初始化Z值
-            STAGE_MOVEDZ(GP.Stage.StageZ0);
+            if (!STAGE_MOVEDZ(GP.Stage.StageZ0))
+                return false;
 
             try
             {

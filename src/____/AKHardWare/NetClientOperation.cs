@@ -46,6 +46,7 @@ namespace NORNERIO.Hardware
             }
             catch (Exception e)
             {
+                m_connectStatus = ConnectStatus.None;
                 CyretixLib.CyretixLog.Instance.WriteLog(e.Message);
             }
         }

@@ -131,8 +131,9 @@ namespace NORNERIO.Hardware
         }
         public void SendString(string sCommandName, string strToSend)
         {
-
-            foreach (KeyValuePair<string, IPUInfo> kv in m_dicIPU)
+            List<KeyValuePair<string, IPUInfo>> lstIPU;
+            lock (m_dicIPU) lstIPU = new List<KeyValuePair<string, IPUInfo>>(m_dicIPU);//连接/断开会改动字典：发送时遍历副本
+            foreach (KeyValuePair<string, IPUInfo> kv in lstIPU)
             {
                 lock (objSendLock)
                 {
@@ -145,7 +146,9 @@ namespace NORNERIO.Hardware
 
         public void SendBuffer(string sCommandName, byte[] ms)
         {
-            foreach (KeyValuePair<string, IPUInfo> kv in m_dicIPU)
+            List<KeyValuePair<string, IPUInfo>> lstIPU;
+            lock (m_dicIPU) lstIPU = new List<KeyValuePair<string, IPUInfo>>(m_dicIPU);
+            foreach (KeyValuePair<string, IPUInfo> kv in lstIPU)
             {
                 lock (objSendLock)
                 {

@@ -134,7 +134,8 @@ namespace NORNERIO.Hardware
             int puslewidth = (int)(puslewidth_us * 2.5);
             m_CodeEvent.Reset();
             WriteCode(chinnel, puslewidth);
-            m_CodeEvent.WaitOne(2000);
+            if (!m_CodeEvent.WaitOne(2000))
+                return false;
             if (m_RecvCode != null && m_RecvCode.Length == 5)
             {
                 int high = m_RecvCode[2] << 8;

@@ -92,7 +92,7 @@ namespace ACS.SPiiPlusNET
 
         public class AxisState
         {
-            public bool Enabled, Homed;
+            public bool Enabled, Homed, Fault;   // Fault: 驱动器故障，运动被拒绝
             public double Vel = 100;
             public double P0, P1, T0, T1;   // 当前运动段：起点、终点、起止时间
             public double At(double t) { return t >= T1 ? P1 : t <= T0 ? P0 : P0 + (P1 - P0) * (t - T0) / (T1 - T0); }
@@ -147,7 +147,7 @@ namespace ACS.SPiiPlusNET
                 if (points.Length < axes.Length) throw new ACSException(ACSException.BAD_ARGUMENT, "Too few points");
                 double t = Now, dist = 0;
                 foreach (Axis a in axes)
-                    if (!Ax(a).Enabled) throw new ACSException(ACSException.MOTOR_DISABLED, "Motor " + (int)a + " disabled");
+                    if (!Ax(a).Enabled || Ax(a).Fault) throw new ACSException(ACSException.MOTOR_DISABLED, "Motor " + (int)a + " disabled");
                 for (int i = 0; i < axes.Length; i++) dist += Math.Pow(points[i] - Ax(axes[i]).At(t), 2);
                 double v = Ax(axes[0]).Vel;
                 double dur = dist == 0 ? 0 : v > 0 ? Math.Sqrt(dist) / v : double.PositiveInfinity;

@@ -33,16 +33,16 @@ namespace ActiveSilicon
         /// <summary>总线格式按位深分组：每组从 MONOn 到 BGRn 连续编号(调用方按此区间判断采样位深)</summary>
         public enum etParamValue
         {
-            PHX_INVALID_PARAMVALUE = 0, PHX_ENABLE = 1,
+            PHX_INVALID_PARAMVALUE = 0,
             PHX_BOARD_NUMBER_AUTO = 0x100, PHX_BOARD_NUMBER_1, PHX_BOARD_NUMBER_2, PHX_BOARD_NUMBER_3, PHX_BOARD_NUMBER_4,
             PHX_BOARD_NUMBER_5, PHX_BOARD_NUMBER_6, PHX_BOARD_NUMBER_7,
-            PHX_CHANNEL_NUMBER_1 = 0x201, PHX_CHANNEL_NUMBER_2, PHX_CHANNEL_NUMBER_3, PHX_CHANNEL_NUMBER_4,
+            PHX_CHANNEL_NUMBER_AUTO = 0x200, PHX_CHANNEL_NUMBER_1, PHX_CHANNEL_NUMBER_2, PHX_CHANNEL_NUMBER_3, PHX_CHANNEL_NUMBER_4,
             PHX_CHANNEL_NUMBER_5, PHX_CHANNEL_NUMBER_6, PHX_CHANNEL_NUMBER_7, PHX_CHANNEL_NUMBER_8,
             PHX_CAM_NON_INTERLACED = 0x300, PHX_CAM_INTERLACED,
             PHX_ACQ_FIELD_12 = 0x310, PHX_ACQ_FIELD_21, PHX_ACQ_FIELD_NEXT, PHX_ACQ_FIELD_1, PHX_ACQ_FIELD_2,
             PHX_ACQ_STATUS_IDLE = 0x320,
             PHX_CXP_DISCOVERY_UNKNOWN = 0x330,
-            PHX_CAM_SRC_RGB = 0x340, PHX_CAM_SRC_RGBA, PHX_CAM_SRC_YUV422,
+            PHX_CAM_SRC_MONO = 0x33F, PHX_CAM_SRC_RGB = 0x340, PHX_CAM_SRC_RGBA, PHX_CAM_SRC_YUV422,
             PHX_CAM_SRC_BAYER_RG, PHX_CAM_SRC_BAYER_GR, PHX_CAM_SRC_BAYER_GB, PHX_CAM_SRC_BAYER_BG,
             PHX_DST_FORMAT_BAY8 = 0x350, PHX_DST_FORMAT_BAY10, PHX_DST_FORMAT_BAY12, PHX_DST_FORMAT_BAY14, PHX_DST_FORMAT_BAY16,
             PHX_BUS_FORMAT_MONO8 = 0x1000, PHX_BUS_FORMAT_BAYER_RG8, PHX_BUS_FORMAT_BAYER_GR8, PHX_BUS_FORMAT_BAYER_GB8,
@@ -139,7 +139,7 @@ namespace ActiveSilicon
             if (b.Params.TryGetValue(p, out v)) return v;
             switch (p)
             {
-                case etParam.PHX_CAM_SRC_COL: return (uint)etParamValue.PHX_ENABLE; // 单色相机
+                case etParam.PHX_CAM_SRC_COL: return (uint)etParamValue.PHX_CAM_SRC_MONO; // 单色相机
                 case etParam.PHX_CAM_SRC_DEPTH:
                     // 相机像素格式(GenICam PFNC Mono8/10/12/14/16)的有效位数
                     switch (CameraReg(b.Handle, CameraReg(b.Handle, RegPixelFormatAddress)))
@@ -179,7 +179,7 @@ namespace ActiveSilicon
             if (b.Params.TryGetValue(etParam.PHX_BOARD_NUMBER, out board) && board != (uint)etParamValue.PHX_BOARD_NUMBER_AUTO
                 && board != (uint)etParamValue.PHX_BOARD_NUMBER_1)
                 return Fail(b, "PHX_Open", "no such board: " + (etParamValue)board);
-            if (b.Params.TryGetValue(etParam.PHX_CHANNEL_NUMBER, out channel) && channel != (uint)etParamValue.PHX_BOARD_NUMBER_AUTO
+            if (b.Params.TryGetValue(etParam.PHX_CHANNEL_NUMBER, out channel) && channel != (uint)etParamValue.PHX_CHANNEL_NUMBER_AUTO
                 && channel != (uint)etParamValue.PHX_CHANNEL_NUMBER_1)
                 return Fail(b, "PHX_Open", "no camera on channel " + (etParamValue)channel);
             b.Opened = true;

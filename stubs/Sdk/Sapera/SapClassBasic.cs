@@ -154,7 +154,7 @@ namespace DALSA.SaperaLT.SapClassBasic
         }
 
         public bool Initialized { get; private set; }
-        internal int Count { get { return m_nCount; } }
+        public int Count { get { return m_nCount; } }
         public int Index { get { return m_iIndex; } }
         public int Width { get; private set; }
         public int Height { get; private set; }

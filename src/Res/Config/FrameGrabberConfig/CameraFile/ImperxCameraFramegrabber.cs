@@ -21,6 +21,7 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
         public ImperxSerialPort(string portName)
             : base(portName, 115200, Parity.None, 8, StopBits.One)
         {
+            ReadTimeout = 3000;
             Open();
             FeatureSetUint((ushort)0x07FC, 0);
 
@@ -48,7 +49,17 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
 
                 Thread.Sleep(RespDelay);
                 byte[] resp = new byte[5];
-                Read(resp, 0, resp.Length);
+                try
+                {
+                    // 应答可能分几次到达：读满 5 字节（NAC 不再等）；超时则重试
+                    int nRead = 0;
+                    while (nRead < resp.Length && (nRead == 0 || resp[0] == 0x06))
+                        nRead += Read(resp, nRead, resp.Length - nRead);
+                }
+                catch (TimeoutException)
+                {
+                    continue;
+                }
                 if (resp[0] == 0x06)
                 {
                     Array.Reverse(resp, 1, 4);
@@ -76,7 +87,14 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
                     Thread.Sleep(1700);
                 }
                 byte[] resp = new byte[2];
-                Read(resp, 0, resp.Length);
+                try
+                {
+                    Read(resp, 0, resp.Length);
+                }
+                catch (TimeoutException)
+                {
+                    continue;
+                }
                 if (resp[0] == 0x06)
                     return;
                 else if (resp[0] == 0x15)

@@ -233,7 +233,8 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
                                 continue;
                             }
                             IntPtr pdata = IntPtr.Zero;
-                            if (Buffers.GetAddress(Buffers.Index, out pdata))
+                            //按就绪顺序处理缓存（采集从第0个缓存开始循环使用）
+                            if (Buffers.GetAddress((int)(lastBufferReadyCount % Buffers.Count), out pdata))
                             {
                                 ++lastBufferReadyCount;
                                 try

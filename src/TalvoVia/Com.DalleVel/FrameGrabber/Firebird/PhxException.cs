@@ -31,6 +31,7 @@ namespace Com.DalleVel.FrameGrabber.Firebird
                 catch (Exception e)
                 {
                     CyretixLog.Instance.WriteLog(e.Message);
+                    throw;
                 }
             }
         }
