@@ -226,7 +226,6 @@ namespace NORNERIO.Hardware.Tests
             Assert.False(File.Exists(Path.Combine(dir, "9.bmp")));
             Assert.Equal(new uint[] { 0, 1 }, frames.Take(2).Select(f => f.Index));
             Assert.Equal(1, (byte)(((byte[])frames[1].Address)[0] - ((byte[])frames[0].Address)[0]));
-            Assert.Equal(7u, ((GrabImageArgs)new GrabImageArgs { Index = 7 }.Clone()).Index);
             AssertBmpIsFrame(Path.Combine(dir, "0.bmp"), frames[0]);
             AssertBmpIsFrame(Path.Combine(dir, "1.bmp"), frames[1]);
         }
@@ -284,6 +283,7 @@ namespace NORNERIO.Hardware.Tests
                         dalsa.EnterWorkMode();
                         return ok;
                     }, () => dalsa.SwitchWorkMode(new Dalsa.WorkModeMsg { Mode = Dalsa.EnumWorkMode.Idle }));
+                    Assert.Equal(7u, ((GrabImageArgs)new GrabImageArgs { Index = 7 }.Clone()).Index);
                 }
             }
             finally
