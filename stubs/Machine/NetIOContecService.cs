@@ -1,4 +1,4 @@
-// Stand-in for the NetIOContec remote hardware service (contract INetIOContec in src/RemotingHardwareTELLETO): a WCF
+// Stand-in for the NetIOContec remote hardware service (contract INetIOContec in src/TalvoVia.ServiceNetIOContec): a WCF
 // ServiceHost (basicHttpBinding) on a settable 127.0.0.1 address that hands each call to IOContec on the simulated board.
 using System;
 using System.ServiceModel;

@@ -1,4 +1,4 @@
-// Stand-in for ACS Motion Control's SPiiPlus .NET library (ACS.SPiiPlusNET): the members StageAkr.cs calls, driving a
+// Stand-in for ACS Motion Control's SPiiPlus .NET library (ACS.SPiiPlusNET): the members StageAKribis.cs calls, driving a
 // simulated controller in the caller's process (Controller.Sim). Axes move at their set velocity (ToPointM: vector
 // motion at the leading axis' velocity), variables are kept per program buffer, buffers 1-4 home axes 0, 1, 2 and 4,
 // buffers 5 and 6 run the bow (back-and-forth) scan from their variables and end by setting StopFlag = 1 (RunBuffer
