@@ -70,7 +70,7 @@ namespace NORNERIO.Hardware
              txData[2] = (byte)(addr & 0xff);
              int txCount = 3;
              byte[] rxData = new byte[5];
-             int rxCount = (int)rxData.Length;
+             int rxCount = rxData.Length;
             
              try
              {

@@ -23,7 +23,7 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
         {
             ReadTimeout = 3000;
             Open();
-            FeatureSetUint((ushort)0x07FC, 0);
+            FeatureSetUint((ushort)CheetahRegisters.FRAME_MODE, 0);
 
             BitDepthSelector = 0;
 
@@ -53,14 +53,14 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
                 {
                     // 应答可能分几次到达：读满 5 字节（NAC 不再等）；超时则重试
                     int nRead = 0;
-                    while (nRead < resp.Length && (nRead == 0 || resp[0] == 0x06))
+                    while (nRead < resp.Length && (nRead == 0 || resp[0] == CHEETAH_RESP_OK))
                         nRead += Read(resp, nRead, resp.Length - nRead);
                 }
                 catch (TimeoutException)
                 {
                     continue;
                 }
-                if (resp[0] == 0x06)
+                if (resp[0] == CHEETAH_RESP_OK)
                 {
                     Array.Reverse(resp, 1, 4);
                     return BitConverter.ToUInt32(resp, 1);
@@ -95,9 +95,9 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
                 {
                     continue;
                 }
-                if (resp[0] == 0x06)
+                if (resp[0] == CHEETAH_RESP_OK)
                     return;
-                else if (resp[0] == 0x15)
+                else if (resp[0] == CHEETAH_RESP_NAC)
                 {
                     throw new ImperxSerialPortException(string.Format("Failed to write register 0x{0:X4}, error code = {1} !", addr, resp[1]), resp[1]);
                 }
@@ -110,7 +110,7 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
         /// </summary>
         public void DeviceReset()
         {
-            FeatureSetUint((ushort)0x601C, 0xDEADBEEF);
+            FeatureSetUint(0x601C, 0xDEADBEEF);
         }
 
         /// <summary>
@@ -123,13 +123,13 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
             switch (index)
             {
               case 0:
-                    FeatureSetUint((ushort)0x6060, 1);
+                    FeatureSetUint((ushort)CheetahRegisters.Load_From_Factory_WO, 1);
                     return true;
              case 1:
-                    FeatureSetUint((ushort)0x6064, 1);
+                    FeatureSetUint((ushort)CheetahRegisters.Load_From_User1_WO, 1);
                     return true;
              case 2:
-                    FeatureSetUint((ushort)0x6068, 1);
+                    FeatureSetUint((ushort)CheetahRegisters.Load_From_User2_WO, 1);
                     return true;
                 default:
                     return false;
@@ -146,10 +146,10 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
             switch (index)
             {
                 case 1:
-                    FeatureSetUint((ushort)0x6074, 1);
+                    FeatureSetUint((ushort)CheetahRegisters.Save_to_User1_WO, 1);
                     return true;
                 case 2:
-                    FeatureSetUint((ushort)0x6078, 1);
+                    FeatureSetUint((ushort)CheetahRegisters.Save_to_User2_WO, 1);
                     return true;
             }
             return false;
@@ -160,7 +160,7 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
         /// </summary>
         public void SoftwareTrigger()
         {
-            FeatureSetUint((ushort)0x6030, 1);
+            FeatureSetUint((ushort)CheetahRegisters.SW_TRIGGER_WO, 1);
         }
 
         /// <summary>
@@ -168,8 +168,8 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
         /// </summary>
         public bool TriggerEnable
         {
-            get { return FeatureGetUint((ushort)0x0654) == 1; }
-            set { FeatureSetUint((ushort)0x0654, (uint)(value? 1:0)); }
+            get { return FeatureGetUint((ushort)CheetahRegisters.TRG_EN) == 1; }
+            set { FeatureSetUint((ushort)CheetahRegisters.TRG_EN, (uint)(value? 1:0)); }
         }
 
         /// <summary>
@@ -177,8 +177,8 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
         /// </summary>
         public TriggerSource TriggerSource
         {
-            get { return (TriggerSource)Enum.ToObject(typeof(TriggerSource), FeatureGetUint((ushort)0x0650)); }
-            set { FeatureSetUint((ushort)0x0650, (uint)value); }
+            get { return (TriggerSource)Enum.ToObject(typeof(TriggerSource), FeatureGetUint((ushort)CheetahRegisters.TRG_INP_SEL)); }
+            set { FeatureSetUint((ushort)CheetahRegisters.TRG_INP_SEL, (uint)value); }
         }
 
         /// <summary>
@@ -186,8 +186,8 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
         /// </summary>
         public TriggerActivation TriggerActivation
         {
-            get { return (TriggerActivation)Enum.ToObject(typeof(TriggerActivation), FeatureGetUint((ushort)0x0658)); }
-            set { FeatureSetUint((ushort)0x0658, (uint)value); }
+            get { return (TriggerActivation)Enum.ToObject(typeof(TriggerActivation), FeatureGetUint((ushort)CheetahRegisters.TRG_EDG_SEL)); }
+            set { FeatureSetUint((ushort)CheetahRegisters.TRG_EDG_SEL, (uint)value); }
         }
 
         /// <summary>
@@ -195,28 +195,28 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
         /// </summary>
         public ExposureMode ExposureMode
         {
-            get { return (ExposureMode)Enum.ToObject(typeof(ExposureMode), FeatureGetUint((ushort)0x0720)); }
-            set { FeatureSetUint((ushort)0x0720, (uint)value); }
+            get { return (ExposureMode)Enum.ToObject(typeof(ExposureMode), FeatureGetUint((ushort)CheetahRegisters.FRAME_A_EXP_CTRL)); }
+            set { FeatureSetUint((ushort)CheetahRegisters.FRAME_A_EXP_CTRL, (uint)value); }
         }
         /// <summary>
         /// 曝光时间
         /// </summary>
         public uint ExposureTime
         {
-            get { return FeatureGetUint((ushort)0x0728); }
-            set { FeatureSetUint((ushort)0x0728, value); }
+            get { return FeatureGetUint((ushort)CheetahRegisters.FRAME_A_INTEGRATION_LINES); }
+            set { FeatureSetUint((ushort)CheetahRegisters.FRAME_A_INTEGRATION_LINES, value); }
         }
 
         public uint PulseWidth
         {
-            get { return FeatureGetUint((ushort)0x0694); }
-            set { FeatureSetUint((ushort)0x0694, value); }
+            get { return FeatureGetUint((ushort)CheetahRegisters.PLS_GEN_WDT); }
+            set { FeatureSetUint((ushort)CheetahRegisters.PLS_GEN_WDT, value); }
         }
 
         public bool PulseEnable
         {
-            get { return FeatureGetUint((ushort)0x06A0) == 1; }
-            set { FeatureSetUint((ushort)0x06A0, (uint)(value ? 1 : 0)); }
+            get { return FeatureGetUint((ushort)CheetahRegisters.PLS_GEN_EN) == 1; }
+            set { FeatureSetUint((ushort)CheetahRegisters.PLS_GEN_EN, (uint)(value ? 1 : 0)); }
         }
 
         /// <summary>
@@ -224,8 +224,8 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
         /// </summary>
         public uint AcquisitionFramePeriod
         {
-            get { return FeatureGetUint((ushort)0x0704); }
-            set { FeatureSetUint((ushort)0x0704, value); } 
+            get { return FeatureGetUint((ushort)CheetahRegisters.FRAME_A_FXD_PRD); }
+            set { FeatureSetUint((ushort)CheetahRegisters.FRAME_A_FXD_PRD, value); } 
         }
 
         /// <summary>
@@ -233,8 +233,8 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
         /// </summary>
         public uint BitDepthSelector
         {
-            get { return FeatureGetUint((ushort)0x040C); }
-            set { FeatureSetUint((ushort)0x040C, value ); }
+            get { return FeatureGetUint((ushort)CheetahRegisters.BIT_DEPTH); }
+            set { FeatureSetUint((ushort)CheetahRegisters.BIT_DEPTH, value ); }
         }
 
         public string AssembyPartNumber
@@ -242,10 +242,10 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
             get
             {
                 byte[] bytes = new byte[16];
-                byte[] b1 = BitConverter.GetBytes(FeatureGetUint((ushort)0x7004)).Reverse().ToArray();
-                byte[] b2 = BitConverter.GetBytes(FeatureGetUint((ushort)0x7008)).Reverse().ToArray();
-                byte[] b3 = BitConverter.GetBytes(FeatureGetUint((ushort)0x700C)).Reverse().ToArray();
-                byte[] b4 = BitConverter.GetBytes(FeatureGetUint((ushort)0x7010)).Reverse().ToArray();
+                byte[] b1 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.Assemby_Part_Number1_RO)).Reverse().ToArray();
+                byte[] b2 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.Assemby_Part_Number2_RO)).Reverse().ToArray();
+                byte[] b3 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.Assemby_Part_Number3_RO)).Reverse().ToArray();
+                byte[] b4 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.Assemby_Part_Number4_RO)).Reverse().ToArray();
                 Array.Copy(b1, 0, bytes, 0, 4);
                 Array.Copy(b2, 0, bytes, 4, 4);
                 Array.Copy(b3, 0, bytes, 8, 4);
@@ -259,8 +259,8 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
             get
             {
                 byte[] bytes = new byte[8];
-                byte[] b1 = BitConverter.GetBytes(FeatureGetUint((ushort)0x7014)).Reverse().ToArray();
-                byte[] b2 = BitConverter.GetBytes(FeatureGetUint((ushort)0x7018)).Reverse().ToArray();
+                byte[] b1 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.Assembly_Serial_Number1_RO)).Reverse().ToArray();
+                byte[] b2 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.Assembly_Serial_Number2_RO)).Reverse().ToArray();
                 Array.Copy(b1, 0, bytes, 0, 4);
                 Array.Copy(b2, 0, bytes, 4, 4);
                 return Encoding.Default.GetString(bytes).Split('\0')[0];
@@ -272,8 +272,8 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
             get
             {
                 byte[] bytes = new byte[8]; 
-                byte[] b1 = BitConverter.GetBytes(FeatureGetUint((ushort)0x701C)).Reverse().ToArray();
-                byte[] b2 = BitConverter.GetBytes(FeatureGetUint((ushort)0x7020)).Reverse().ToArray();
+                byte[] b1 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.CCD_Serial_Number1_RO)).Reverse().ToArray();
+                byte[] b2 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.CCD_Serial_Number2_RO)).Reverse().ToArray();
                 Array.Copy(b1, 0, bytes, 0, 4);
                 Array.Copy(b2, 0, bytes, 4, 4);
                 return Encoding.Default.GetString(bytes).Split('\0')[0];
@@ -285,10 +285,10 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
             get
             {
                 byte[] bytes = new byte[16];
-                byte[] b1 = BitConverter.GetBytes(FeatureGetUint((ushort)0x702C)).Reverse().ToArray();
-                byte[] b2 = BitConverter.GetBytes(FeatureGetUint((ushort)0x7030)).Reverse().ToArray();
-                byte[] b3 = BitConverter.GetBytes(FeatureGetUint((ushort)0x7034)).Reverse().ToArray();
-                byte[] b4 = BitConverter.GetBytes(FeatureGetUint((ushort)0x7038)).Reverse().ToArray();
+                byte[] b1 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.Camera_Type1_RO)).Reverse().ToArray();
+                byte[] b2 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.Camera_Type2_RO)).Reverse().ToArray();
+                byte[] b3 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.Camera_Type3_RO)).Reverse().ToArray();
+                byte[] b4 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.Camera_Type4_RO)).Reverse().ToArray();
                 Array.Copy(b1, 0, bytes, 0, 4);
                 Array.Copy(b2, 0, bytes, 4, 4);
                 Array.Copy(b3, 0, bytes, 8, 4);
@@ -302,8 +302,8 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
             get
             {
                 byte[] bytes = new byte[8];
-                byte[] b1 = BitConverter.GetBytes(FeatureGetUint((ushort)0x7024)).Reverse().ToArray();
-                byte[] b2 = BitConverter.GetBytes(FeatureGetUint((ushort)0x7028)).Reverse().ToArray();
+                byte[] b1 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.Date_of_Manufacturer1_RO)).Reverse().ToArray();
+                byte[] b2 = BitConverter.GetBytes(FeatureGetUint((ushort)CheetahRegisters.Date_of_Manufacturer2_RO)).Reverse().ToArray();
                 Array.Copy(b1, 0, bytes, 0, 4);
                 Array.Copy(b2, 0, bytes, 4, 4);
                 return Encoding.Default.GetString(bytes).Split('\0')[0];
@@ -314,7 +314,7 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
         {
             get
             {
-                return FeatureGetUint((ushort)0x7040) == 0xB ? "Mono" : "Bayer"; 
+                return FeatureGetUint(0x7040) == 0xB ? "Mono" : "Bayer"; 
             }
         }
 
