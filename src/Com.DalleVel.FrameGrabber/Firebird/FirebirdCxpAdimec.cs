@@ -139,7 +139,7 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
                 PhxException.ThrowOnError(
                     nameof(PHX_Open),
                     PHX_Open(mhCamera));
-                FeatureSetUint(FeatureGetUint(0x3014), 0x01080001);//像素格式为Mono8格式
+                FeatureSetUint(FeatureGetUint((uint)CoaXPressBootstrapRegisters.PixelformatAddress), (uint)PfncFormat.Mono8);//像素格式为Mono8格式
                 TriggerSource = TriggerSource.Trigger;
                 TriggerActivation = TriggerActivation.RisingEdge;
                 ExposureMode = ExposureMode.Timed;
@@ -245,9 +245,9 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
                 CameraAcquisitionStart();
                 AcquireTask = Task.Run(() => {
                     try {
-                        uint bufferReadyCount_dummy = 0;
+                        uint buffersTaken = 0;
                         while (!InnerShouldStop) {
-                            if (bufferReadyCount_dummy == StatisticsArgs.BufferReadyCount) {//缓冲区空闲，没有图像可供使用
+                            if (buffersTaken == StatisticsArgs.BufferReadyCount) {//缓冲区空闲，没有图像可供使用
                                 Thread.Sleep(10); continue;
                             }
 
@@ -259,7 +259,7 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
 
                             #endregion
 
-                            bufferReadyCount_dummy += 1;
+                            buffersTaken += 1;
                             try {
                                 #region 图像捕获事件
 
@@ -330,7 +330,7 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
 
             if (InnerCameraOpened) {
                 CameraAcquisitionStop();
-                PHX_StreamRead(mhCamera, (etAcq)(!abort ? etAcq.PHX_ABORT : etAcq.PHX_ABORT_AND_DISCARD), null);
+                PHX_StreamRead(mhCamera, !abort ? etAcq.PHX_ABORT : etAcq.PHX_ABORT_AND_DISCARD, null);
                 InnerCameraOpened = false;
             }
         }
@@ -713,11 +713,11 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
         /// </summary>
         public bool CameraPresent {
             get {
-                var lockval = EV.PHX_CXP_DISCOVERY_UNKNOWN;
+                var discovery = EV.PHX_CXP_DISCOVERY_UNKNOWN;
                 PhxException.ThrowOnError(
                     nameof(PHX_ParameterGet),
-                    PHX_ParameterGet(mhCamera, etParam.PHX_CXP_DISCOVERY, ref lockval));
-                return lockval != EV.PHX_CXP_DISCOVERY_UNKNOWN;
+                    PHX_ParameterGet(mhCamera, etParam.PHX_CXP_DISCOVERY, ref discovery));
+                return discovery != EV.PHX_CXP_DISCOVERY_UNKNOWN;
             }
         }
 
@@ -870,21 +870,21 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
         /// 获取设备供应商名字
         /// </summary>
         public string DeviceVendorName {
-            get { return FeatureGetString(0X2000, 32); }
+            get { return FeatureGetString((uint)CoaXPressBootstrapRegisters.Devicevendorname, 32); }
         }
 
         /// <summary>
         /// 获取设备型号
         /// </summary>
         public string DeviceModelName {
-            get { return FeatureGetString(0X2020, 32); }
+            get { return FeatureGetString((uint)CoaXPressBootstrapRegisters.Devicemodelname, 32); }
         }
 
         /// <summary>
         /// 获取设备序列号
         /// </summary>
         public string DeviceSerialNumber {
-            get { return FeatureGetString(0X20B0, 16); }
+            get { return FeatureGetString((uint)CoaXPressBootstrapRegisters.Deviceserialnumber, 16); }
         }
 
         /// <summary>
@@ -969,8 +969,8 @@ namespace Com.DalleVel.FrameGrabber.Firebird {
         }
 
         //获取/设置相机属性
-        private UInt32 AcquisitionStartAddress { get { return FeatureGetUint(0x300C); } }
-        private UInt32 AcquisitionStopAddress { get { return FeatureGetUint(0x3010); } }
+        private UInt32 AcquisitionStartAddress { get { return FeatureGetUint((uint)CoaXPressBootstrapRegisters.AcqStartAddress); } }
+        private UInt32 AcquisitionStopAddress { get { return FeatureGetUint((uint)CoaXPressBootstrapRegisters.AcqStopAddress); } }
         /// <summary>
         /// 通知相机开始采集图像
         /// </summary>

@@ -19,7 +19,7 @@ namespace Com.DalleVel.FrameGrabber.Firebird
 
         public static void ThrowOnError(string szFnName, etStat eErrCode)
         {
-            if ((int)eErrCode != (int)etStat.PHX_OK)
+            if (eErrCode != etStat.PHX_OK)
             {
                 try
                 {
