@@ -74,7 +74,7 @@ namespace NORNERIO.Hardware
 
             if (CCamSerialCom.Instance.Open("COM20"))
             {
-                CCamSerialCom.Instance.WriteRegister(0x6064, 100, 0);
+                CCamSerialCom.Instance.WriteRegister(CheetahRegisters.Load_From_User1_WO, 100, 0);
                 CCamSerialCom.Instance.Close();
             }
 
