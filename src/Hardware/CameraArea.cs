@@ -240,15 +240,15 @@ namespace NORNERIO.Hardware
             SapBuffer buf = argsNotify.Context as SapBuffer;
             IntPtr buffer = System.IntPtr.Zero;
             buf.GetAddress(buf.Index, out buffer);
-            HObject local_snapImage = AcqImageBuffer.Instance.GetImageBuffer();
+            HObject image = AcqImageBuffer.Instance.GetImageBuffer();
             try
             {
                 HTuple pointer;
                 HTuple type;
                 HTuple width;
                 HTuple height;
-                // 把local_snapImage转成Mat
-                HOperatorSet.GetImagePointer1(local_snapImage, out pointer, out type, out width, out height);
+                // 把image转成Mat
+                HOperatorSet.GetImagePointer1(image, out pointer, out type, out width, out height);
                 // 构建大图像imageMat，指针赋值
                 Mat imageMat = Mat.FromPixelData(GP.ImgHeight_FrameLines, GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0);
                 Mat bufferMat = Mat.FromPixelData(GP.ImgHeight_FrameLines, GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0);
@@ -275,14 +275,14 @@ namespace NORNERIO.Hardware
             {
                 int iCol = GP.m_lstStartGrabPos[m_iRow].ColIndexInRect + m_iCol;
                 int iRow = GP.m_lstStartGrabPos[m_iRow].RowIndexInRect;
-                CyretixLib.ImageHandler.Instance.PushImage(local_snapImage, m_iRunID, iCCD, iRow, iCol, m_iAcqIndex);
+                CyretixLib.ImageHandler.Instance.PushImage(image, m_iRunID, iCCD, iRow, iCol, m_iAcqIndex);
                 CyretixLib.DataManager.Instance.SendBlockGroup(m_iRunID, iRow, iCol);
             }
             else
             {
                 int iCol = GP.m_lstStartGrabPos[m_iRow].ColIndexInRect - m_iCol;
                 int iRow = GP.m_lstStartGrabPos[m_iRow].RowIndexInRect;
-                CyretixLib.ImageHandler.Instance.PushImage(local_snapImage, m_iRunID, iCCD, iRow, iCol, m_iAcqIndex);
+                CyretixLib.ImageHandler.Instance.PushImage(image, m_iRunID, iCCD, iRow, iCol, m_iAcqIndex);
                 CyretixLib.DataManager.Instance.SendBlockGroup(m_iRunID, iRow, iCol);
             }
 

@@ -256,7 +256,7 @@ namespace NORNERIO.Hardware
 
             IntPtr buffer = argsNotify.Scan0;
 
-            HObject local_snapImage = CyretixLib.AcqImageBuffer.Instance.GetImageBuffer();
+            HObject image = CyretixLib.AcqImageBuffer.Instance.GetImageBuffer();
 
             CyretixLib.CyretixLog.Instance.WriteLog(string.Format("获得图像 Data_XferNotify：{0}-{1}-{2}  ------------",
                                             m_iRunID, m_iRow, gridNum));
@@ -268,8 +268,8 @@ namespace NORNERIO.Hardware
                 HTuple type;
                 HTuple width;
                 HTuple height;
-                // 把local_snapImage转成Mat
-                HOperatorSet.GetImagePointer1(local_snapImage, out pointer, out type, out width, out height);
+                // 把image转成Mat
+                HOperatorSet.GetImagePointer1(image, out pointer, out type, out width, out height);
                 // 构建大图像imageMat，指针赋值
                 Mat imageMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0);
                 Mat bufferMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0);
@@ -298,14 +298,14 @@ namespace NORNERIO.Hardware
             {
                 int iCol = CyretixLib.GP.m_lstStartGrabPos[m_iRow].ColIndexInRect + m_iCol;
                 int iRow = CyretixLib.GP.m_lstStartGrabPos[m_iRow].RowIndexInRect;
-                ImageHandler.Instance.PushImage(local_snapImage, m_iRunID, iCCD, iRow, iCol, m_iAcqIndex);
+                ImageHandler.Instance.PushImage(image, m_iRunID, iCCD, iRow, iCol, m_iAcqIndex);
                 DataManager.Instance.SendBlockGroup(m_iRunID, iRow, iCol);
             }
             else
             {
                 int iCol = CyretixLib.GP.m_lstStartGrabPos[m_iRow].ColIndexInRect - m_iCol;
                 int iRow = CyretixLib.GP.m_lstStartGrabPos[m_iRow].RowIndexInRect;
-                ImageHandler.Instance.PushImage(local_snapImage, m_iRunID, iCCD, iRow, iCol, m_iAcqIndex);
+                ImageHandler.Instance.PushImage(image, m_iRunID, iCCD, iRow, iCol, m_iAcqIndex);
                 DataManager.Instance.SendBlockGroup(m_iRunID, iRow, iCol);
             }
 
@@ -327,9 +327,7 @@ namespace NORNERIO.Hardware
             if (m_CameraEvent == null)
                 return;
 
-            IntPtr buffer = argsNotify.Scan0;
-
-            m_CameraEvent(buffer, argsNotify.PixelWidth, argsNotify.PixelHeight, nSnapImageNum);
+            m_CameraEvent(argsNotify.Scan0, argsNotify.PixelWidth, argsNotify.PixelHeight, nSnapImageNum);
             nSnapImageNum++;
         }
         #endregion
@@ -380,8 +378,7 @@ namespace NORNERIO.Hardware
             if (m_CameraEvent == null)
                 return;
 
-            IntPtr buffer = argsNotify.Scan0;
-            m_CameraEvent(buffer, argsNotify.PixelWidth, argsNotify.PixelHeight);
+            m_CameraEvent(argsNotify.Scan0, argsNotify.PixelWidth, argsNotify.PixelHeight);
         }
 
         #endregion
