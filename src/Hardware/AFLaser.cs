@@ -81,10 +81,10 @@ namespace NORNERIO.Hardware
                 SXY += (ax[i] - avg_x) * (ay[i] - avg_y);
                 SYY += (ay[i] - avg_y) * (ay[i] - avg_y);
             }
-            double lamda = (SXX + SYY - Math.Sqrt((SXX - SYY) * (SXX - SYY) + 4 * SXY * SXY)) / 2;
-            double temp = Math.Sqrt(SXY * SXY + (lamda - SXX) * (lamda - SXX));
+            double lambda = (SXX + SYY - Math.Sqrt((SXX - SYY) * (SXX - SYY) + 4 * SXY * SXY)) / 2;
+            double temp = Math.Sqrt(SXY * SXY + (lambda - SXX) * (lambda - SXX));
             fa = SXY / temp;
-            fb = (lamda - SXX) / temp;
+            fb = (lambda - SXX) / temp;
             fc = -fa * avg_x - fb * avg_y;
 
             return true;
@@ -184,8 +184,7 @@ namespace NORNERIO.Hardware
                 StreamWriter sw = new StreamWriter(filePath, false);
                 for (int ind = 0; ind < smallData.Count; ind++)
                 {
-                    string innData = string.Format("{0}", smallData[ind]);
-                    sw.WriteLine(innData);
+                    sw.WriteLine(string.Format("{0}", smallData[ind]));
                 }
                 sw.Close();
                 sw.Dispose();
@@ -281,7 +280,7 @@ namespace NORNERIO.Hardware
             double dLaserStartY = setFile.GetDouble("Laser", "AF_LaserStartY", -40);
             double dLaserStepDisX = setFile.GetDouble("Laser", "AF_LaserStepDisX", 4);
             double dLaserStepDisY = setFile.GetDouble("Laser", "AF_LaserStepDisY", 4);
-            int iLaserDisNum = (int)setFile.GetInt("Laser", "AF_LaserStepNum", 9);//激光距离设定
+            int iLaserDisNum = setFile.GetInt("Laser", "AF_LaserStepNum", 9);//激光距离设定
 
             StageControl.Instance.STAGE_MOVEDZ(GP.dStageZDefaut, 0);
 
@@ -314,7 +313,7 @@ namespace NORNERIO.Hardware
                 if (laserCameraData.Count > 3)
                 {
                     laserCameraData.Sort();
-                    double dFocusRefiVal = laserCameraData[(int)(laserCameraData.Count / 2)];
+                    double dFocusRefiVal = laserCameraData[laserCameraData.Count / 2];
                     setFile.WriteDouble("Laser", "AF_FocusLaserValue", dFocusRefiVal);  //聚焦就固定了（取中间的值）
                     setFile.WriteDouble("Laser", "AF_LastFocus_ZValue", GP.Stage.StageZ0);
                     CyretixLog.Instance.WriteLog(string.Format("ICW-focus:主相机激光测距仪参考距离：{0}", dFocusRefiVal));
@@ -392,16 +391,15 @@ namespace NORNERIO.Hardware
                 if (lsSmallData != null)
                 {
                     StreamWriter sw = new StreamWriter(@"V:\bufferData.txt", false);
-                    foreach (double red in lsSmallData)
+                    foreach (double dValue in lsSmallData)
                     {
-                        sw.WriteLine((double)red);
+                        sw.WriteLine(dValue);
                     }
                     sw.Close();
                     sw.Dispose();
                 }        
             }
-            bool bResult = true;
-            return bResult;
+            return true;
         }
 
         public bool Focus(double fRefVlot, double fZRange, double fZSpeed, double fParamK, double fParamB, int iMoveSleepTime, double fFocusAccuracy = 0.0005, int iFocusTryNun = 3, int iLaserReadNum = 10)
@@ -410,9 +408,9 @@ namespace NORNERIO.Hardware
             LaserVoltList.Clear();
 
             double stageZ = 0;
-            double[] temp = StageControl.Instance.STAGE_LOCATION(true, true, true);
-            if (temp != null)
-                stageZ = temp[2];
+            double[] pos = StageControl.Instance.STAGE_LOCATION(true, true, true);
+            if (pos != null)
+                stageZ = pos[2];
             StageZList.Add(stageZ);
             StageZ = stageZ;
 
@@ -444,9 +442,9 @@ namespace NORNERIO.Hardware
                             Debug.WriteLine("$$##%% - 投光关闭失败");
                     Thread.Sleep(iMoveSleepTime);
                     double stageZ1 = 0;
-                    double[] temp1 = StageControl.Instance.STAGE_LOCATION(true, true, true);
-                    if (temp1 != null)
-                        stageZ1 = temp1[2];
+                    double[] pos1 = StageControl.Instance.STAGE_LOCATION(true, true, true);
+                    if (pos1 != null)
+                        stageZ1 = pos1[2];
                     StageZList.Add(stageZ1);
                     StageZ = stageZ1;
                     laser_Volt = Finder.Instance.ReadValueMedian(iLaserReadNum, 1);

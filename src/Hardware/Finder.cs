@@ -98,12 +98,12 @@ namespace NORNERIO.Hardware
             List<double> lstresult = new List<double>();
             for (int i = 0; i < iSampleNum; i++)
             {
-                double tmp = Finder.Instance.ReadValue();
-                if (Double.IsNaN(tmp))
+                double dValue = Finder.Instance.ReadValue();
+                if (Double.IsNaN(dValue))
                 {
                     continue;
                 }
-                lstresult.Add(tmp);
+                lstresult.Add(dValue);
                 Thread.Sleep(iDelayTime);
             }
             if (lstresult.Count <= 0)

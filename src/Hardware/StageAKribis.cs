@@ -98,8 +98,7 @@ namespace NORNERIO.Hardware
                             lightMatrix[i, j] = 9;
                         }
                     }
-                    string sValue = GP.AoiLightZ.slightOrder;
-                    string[] sArr = sValue.Split(';');
+                    string[] sArr = GP.AoiLightZ.slightOrder.Split(';');
                     for (int i = 0; i < sArr.Length; i++)
                     {
                         string[] ss = sArr[i].Split(',');
@@ -150,7 +149,7 @@ namespace NORNERIO.Hardware
         /// <returns></returns>
         private bool HomeSearch()
         {
-            IndexStates nState = Ch.GetIndexState(0);
+            IndexStates nState = Ch.GetIndexState(Axis.ACSC_AXIS_0);
             try
             {
                 Task<bool> result = Task.Factory.StartNew(() =>
@@ -422,13 +421,13 @@ namespace NORNERIO.Hardware
                 }
                 catch (COMException ex)
                 {
-                    ErorMsg(ex);
+                    ErrorMsg(ex);
                     bConnected = false;
                     return false;
                 }
                 catch (ACSException ex)
                 {
-                    ErorMsg(ex);
+                    ErrorMsg(ex);
                     bConnected = false;
                     return false;
                 }
@@ -452,7 +451,7 @@ namespace NORNERIO.Hardware
                 catch (COMException ex)
                 {
                     bConnected = false;
-                    ErorMsg(ex);
+                    ErrorMsg(ex);
                 }
             }
         }
@@ -561,7 +560,7 @@ namespace NORNERIO.Hardware
         /// 此功能还是尽量的取消。或者是打LOG，放到EMS报警里面。出现类似的Message box。都有可能会造成设备停顿。导致设备效率下降
         /// </summary>
         /// <param name="Ex"></param>
-        private void ErorMsg(COMException Ex)
+        private void ErrorMsg(COMException Ex)
         {                  
             string sMsg = string.Format("Error from {0}\n\r", Ex.Source);
             sMsg += Ex.Message + "\n\r";
@@ -573,7 +572,7 @@ namespace NORNERIO.Hardware
         /// 此功能还是尽量的取消。或者是打LOG，放到EMS报警里面。出现类似的Message box。都有可能会造成设备停顿。导致设备效率下降
         /// </summary>
         /// <param name="Ex"></param>
-        private void ErorMsg(ACSException Ex)
+        private void ErrorMsg(ACSException Ex)
         {
             string sMsg = String.Format("Error from {0}\n\r", Ex.Source);
             sMsg += Ex.Message + "\n\r";
@@ -600,7 +599,7 @@ namespace NORNERIO.Hardware
         }
         private static StageControl mInstance = null;
         string sStageType = "AKribis";
-        StageAKribis AkrSatge = null;
+        StageAKribis AkrStage = null;
         public bool mInitialize = false;
 
         public StageControl()
@@ -619,9 +618,9 @@ namespace NORNERIO.Hardware
             sStageType = inifile.GetString("CyretixStage", "StageType", "AKribis");
             if (sStageType == "AKribis")
             {
-                AkrSatge = StageAKribis.Instance;
-                AkrSatge.STAGE_INITIALIZE();
-                mInitialize = AkrSatge.m_bInitialize;
+                AkrStage = StageAKribis.Instance;
+                AkrStage.STAGE_INITIALIZE();
+                mInitialize = AkrStage.m_bInitialize;
                 return mInitialize;
             }
             return false;
@@ -633,9 +632,9 @@ namespace NORNERIO.Hardware
         {
             if (sStageType == "AKribis")
             {
-                AkrSatge = StageAKribis.Instance;
-                AkrSatge.Close();
-                mInitialize = AkrSatge.m_bInitialize;
+                AkrStage = StageAKribis.Instance;
+                AkrStage.Close();
+                mInitialize = AkrStage.m_bInitialize;
             }
         }
         #region "标准接口定义"
@@ -652,7 +651,7 @@ namespace NORNERIO.Hardware
             if (sStageType == "AKribis")
             {
                 if (mInitialize)
-                    return AkrSatge.STAGE_MOVETO_READY(StageReadyX, StageReadyY, StageReadyZ, StageReadyThelta);
+                    return AkrStage.STAGE_MOVETO_READY(StageReadyX, StageReadyY, StageReadyZ, StageReadyThelta);
             }
             return false;
         }
@@ -669,7 +668,7 @@ namespace NORNERIO.Hardware
             if (sStageType == "AKribis")
             {
                 if (mInitialize)
-                    return AkrSatge.STAGE_IS_READY(StageReadyX, StageReadyY, StageReadyZ, StageThelta);
+                    return AkrStage.STAGE_IS_READY(StageReadyX, StageReadyY, StageReadyZ, StageThelta);
             }
             return false;
         }
@@ -684,7 +683,7 @@ namespace NORNERIO.Hardware
             if (sStageType == "AKribis")
             {
                 if (mInitialize)
-                    AkrSatge.WriteVariable(obj, sName, buffer, a, b, c, d);
+                    AkrStage.WriteVariable(obj, sName, buffer, a, b, c, d);
             }
         }
         public void CompileBuffer(int buffer)
@@ -692,7 +691,7 @@ namespace NORNERIO.Hardware
             if (sStageType == "AKribis")
             {
                 if (mInitialize)
-                    AkrSatge.CompileBuffer(buffer);
+                    AkrStage.CompileBuffer(buffer);
             }
         }
         public bool STAGE_READ_IO(int iPort)
@@ -700,7 +699,7 @@ namespace NORNERIO.Hardware
             if (sStageType == "AKribis")
             {
                 if (mInitialize)
-                    return AkrSatge.STAGE_READ_IO(iPort);
+                    return AkrStage.STAGE_READ_IO(iPort);
             }
             return false;
         }
@@ -709,7 +708,7 @@ namespace NORNERIO.Hardware
             if (sStageType == "AKribis")
             {
                 if (mInitialize)
-                    AkrSatge.STAGE_WRITE_IO(iPort, bValue);
+                    AkrStage.STAGE_WRITE_IO(iPort, bValue);
             }
         }
         /// <summary>
@@ -725,7 +724,7 @@ namespace NORNERIO.Hardware
             if (sStageType == "AKribis")
             {
                 if (mInitialize)
-                    return AkrSatge.STAGE_MOVE(fx,fy,fz,fThelta,bPluginAsyncFlag);
+                    return AkrStage.STAGE_MOVE(fx,fy,fz,fThelta,bPluginAsyncFlag);
             }
             return false;
         }
@@ -734,7 +733,7 @@ namespace NORNERIO.Hardware
             if (sStageType == "AKribis")
             {
                 if (mInitialize)
-                    return AkrSatge.STAGE_MOVEDZ(fz,Speed);
+                    return AkrStage.STAGE_MOVEDZ(fz,Speed);
             }
             return false;
         }
@@ -750,7 +749,7 @@ namespace NORNERIO.Hardware
             if (sStageType == "AKribis")
             {
                 if (mInitialize)
-                    return AkrSatge.STAGE_LOCATION(bLocateX, bLocateY, bLocateZ);
+                    return AkrStage.STAGE_LOCATION(bLocateX, bLocateY, bLocateZ);
             }
             return null;
         }
@@ -759,7 +758,7 @@ namespace NORNERIO.Hardware
             if (sStageType == "AKribis")
             {
                 if (mInitialize)
-                    return AkrSatge.STAGE_SCAN_AOI(iRunID,iScanID);
+                    return AkrStage.STAGE_SCAN_AOI(iRunID,iScanID);
             }
             return false;
         }
@@ -768,7 +767,7 @@ namespace NORNERIO.Hardware
             if (sStageType == "AKribis")
             {
                 if (mInitialize)
-                    AkrSatge.STAGE_PRE_SCAN();
+                    AkrStage.STAGE_PRE_SCAN();
             }
 
         }
