@@ -31,8 +31,8 @@ namespace NORNERIO.Hardware
         public bool Connect()
         {
             CyretixLib.CyretixIniFile iniFile = new CyretixLib.CyretixIniFile();
-            string iniSetPoint = System.AppDomain.CurrentDomain.BaseDirectory + "config\\setup.ini";
-            iniFile.CreateFile(iniSetPoint);
+            string iniSetupPath = System.AppDomain.CurrentDomain.BaseDirectory + "config\\setup.ini";
+            iniFile.CreateFile(iniSetupPath);
             sRobotType = iniFile.GetString("CyretixRobot", "RobotType", "JEL");
             if (sRobotType=="JEL")
             {
@@ -56,7 +56,7 @@ namespace NORNERIO.Hardware
             }
             else
             {
-                hwrobot.DisConnect();
+                hwrobot.Disconnect();
                 mInitialize = hwrobot.mInitialize;
             }
         }
@@ -168,8 +168,8 @@ namespace NORNERIO.Hardware
         private void UpdateResetWaferInfo(string sPosOld, string sPosNew,ref int iCassetteID, ref int iSlotID, ref int iWaferType)
         {
             CyretixLib.CyretixIniFile iniFile = new CyretixLib.CyretixIniFile();
-            string iniPoint = System.AppDomain.CurrentDomain.BaseDirectory + "config\\waferinfo.ini";
-            iniFile.CreateFile(iniPoint);
+            string iniPath = System.AppDomain.CurrentDomain.BaseDirectory + "config\\waferinfo.ini";
+            iniFile.CreateFile(iniPath);
 
             int waferInfo = 0;
             if (sPosOld == "Cassette")//从里面取料
@@ -287,8 +287,8 @@ namespace NORNERIO.Hardware
         public void GetWaferInfo(string sPos, ref int iCassetteID, ref int iSlotID, ref int iWaferType)
         {
             CyretixLib.CyretixIniFile iniFile = new CyretixLib.CyretixIniFile();
-            string iniPoint = System.AppDomain.CurrentDomain.BaseDirectory + "config\\waferinfo.ini";
-            iniFile.CreateFile(iniPoint);
+            string iniPath = System.AppDomain.CurrentDomain.BaseDirectory + "config\\waferinfo.ini";
+            iniFile.CreateFile(iniPath);
 
             int waferInfo = iniFile.GetInt("WaferInfo", sPos, 0);
             iWaferType = waferInfo / 10000;
@@ -298,8 +298,8 @@ namespace NORNERIO.Hardware
         public void SetWaferInfo(string sPos,  int iCassetteID, int iSlotID, int iWaferType)
         {
             CyretixLib.CyretixIniFile iniFile = new CyretixLib.CyretixIniFile();
-            string iniPoint = System.AppDomain.CurrentDomain.BaseDirectory + "config\\waferinfo.ini";
-            iniFile.CreateFile(iniPoint);
+            string iniPath = System.AppDomain.CurrentDomain.BaseDirectory + "config\\waferinfo.ini";
+            iniFile.CreateFile(iniPath);
 
             int waferInfo = iWaferType * 10000 + iCassetteID * 100 + iSlotID;
             iniFile.WriteInt("WaferInfo", sPos, waferInfo);

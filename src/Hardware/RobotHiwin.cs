@@ -20,7 +20,7 @@ namespace NORNERIO.Hardware
         private int mCassetteNum = 4;
         private int mSlotNum = 12;
         private int mStopAngle = 180;
-        private EnumCassetteCountGrop _grop;
+        private EnumCassetteCountGrop _group;
         public bool mInitialize = false;
 
         private string ArmType = "COW";
@@ -60,13 +60,13 @@ namespace NORNERIO.Hardware
             {
                 _ClientSocketController.Send(string.Format("SVON A\r\n"));
                 System.Threading.Thread.Sleep(25);
-                string readMsg = _ClientSocketController.Read();
+                _ClientSocketController.Read();
                 return true;
             }
             else return false;
 
         }
-        public void DisConnect()
+        public void Disconnect()
         {
             if (_ClientSocketController != null)
                 _ClientSocketController.Disconnect();
@@ -158,11 +158,11 @@ namespace NORNERIO.Hardware
 
         public bool SetCurGroup(int iWaferSize = 4)
         {
-            if (_grop == (EnumCassetteCountGrop)Enum.Parse(typeof(EnumCassetteCountGrop), iWaferSize.ToString()))
+            if (_group == (EnumCassetteCountGrop)Enum.Parse(typeof(EnumCassetteCountGrop), iWaferSize.ToString()))
                 return true;
 
-            _grop = (EnumCassetteCountGrop)Enum.Parse(typeof(EnumCassetteCountGrop), iWaferSize.ToString());
-            _ClientSocketController.Send(string.Format("SGRP {0}\r\n", _grop.ToString()));
+            _group = (EnumCassetteCountGrop)Enum.Parse(typeof(EnumCassetteCountGrop), iWaferSize.ToString());
+            _ClientSocketController.Send(string.Format("SGRP {0}\r\n", _group.ToString()));
             System.Threading.Thread.Sleep(25);
             string readMsg = _ClientSocketController.Read();
             if (!ReadResult(readMsg))
@@ -212,8 +212,8 @@ namespace NORNERIO.Hardware
         }
 
         // cassette 位置转换
-        private string SwitchStation(EnumWaferLocation loaction, int cassetteIndex) {
-            switch (loaction)
+        private string SwitchStation(EnumWaferLocation location, int cassetteIndex) {
+            switch (location)
             {
                 case EnumWaferLocation.Cassette:
                     cassetteIndex += 66;
@@ -268,8 +268,7 @@ namespace NORNERIO.Hardware
             {
                 for (int i = 0; i < mSlotNum; i++)
                 {
-                    int iValue = mCassette[iCassetteID - 1, i];
-                    lstWaferStatus.Add(iValue);
+                    lstWaferStatus.Add(mCassette[iCassetteID - 1, i]);
                 }
                 return lstWaferStatus;
             }
@@ -321,16 +320,16 @@ namespace NORNERIO.Hardware
 
         public bool PickAndDrop(string sPosition="Stage",int iCassetteID = 0, int iSlotID = 0, string sPickArm = "RightArm", bool bSafeMode = false, int iWaferType = 4)
         {
-            string sPutArm = "A";
-            if (sPickArm == "RightArm") sPutArm = "A"; else sPutArm = "B";
+            string sPickArmLetter = "A";
+            if (sPickArm == "RightArm") sPickArmLetter = "A"; else sPickArmLetter = "B";
 
             EnumWaferLocation eWaferLocation = EnumWaferLocation.Stage;
             if (sPosition == "Aligner") { eWaferLocation = EnumWaferLocation.Aligner; iSlotID = 1; }
             if (sPosition == "Stage") { eWaferLocation = EnumWaferLocation.Stage; iSlotID = 1; }
-            string source = string.Format("{0}{1}", sPutArm, SwitchStation(eWaferLocation, 1));
-            string decist = string.Format("{0}{1}", sPutArm == "A" ? "B" : "A", SwitchStation(eWaferLocation, 1));
+            string source = string.Format("{0}{1}", sPickArmLetter, SwitchStation(eWaferLocation, 1));
+            string destination = string.Format("{0}{1}", sPickArmLetter == "A" ? "B" : "A", SwitchStation(eWaferLocation, 1));
 
-            string cmd = string.Format("LVGP  {0} {1},{2}\r\n", source, decist, 1);
+            string cmd = string.Format("LVGP  {0} {1},{2}\r\n", source, destination, 1);
             _ClientSocketController.Send(cmd);
             System.Threading.Thread.Sleep(10);
             string readMsg = _ClientSocketController.Read();

@@ -77,7 +77,7 @@ namespace NORNERIO.Hardware
         /// <summary>
         /// 吸盘的真空压力方向 false为正压
         /// </summary>
-        private bool bMinusPresure = false;
+        private bool bMinusPressure = false;
 
         #region Wafer状态
 
@@ -162,7 +162,7 @@ namespace NORNERIO.Hardware
             CyretixIniFile mRobotIni = new CyretixIniFile();
             mRobotIni.CreateFile(sFilePath);
             mComPort = mRobotIni.GetString("RobotJEL", "ComPort", "COM11");
-            bMinusPresure = mRobotIni.GetBool("RobotJEL", "MinusPresure", false);
+            bMinusPressure = mRobotIni.GetBool("RobotJEL", "MinusPresure", false);
             m_CasstePtStart = mRobotIni.GetInt("RobotJEL", "CasstePtStart", 26);
             m_waferOffsetOut26 = mRobotIni.GetInt("RobotJEL", "waferOffsetOut26", 120);
             m_ArmQJ = mRobotIni.GetInt("RobotJEL", "ArmQJ", 60);
@@ -228,8 +228,7 @@ namespace NORNERIO.Hardware
             mSerial.DiscardOutBuffer();                                 // 清空串口发送缓存
             mSerial.Write(sMessage + "\r");                             // 发送命令,以回车结尾
             //
-            int iDelayTime = DelayTime;
-            System.Threading.Thread.Sleep(iDelayTime);                  // 等发送端完全发送,不然接受端收集不全
+            System.Threading.Thread.Sleep(DelayTime);                   // 等发送端完全发送,不然接受端收集不全
 
             string sRevMsg = mSerial.ReadExisting();                    // 读取返回值
             if (sRevMsg == null)
@@ -274,7 +273,7 @@ namespace NORNERIO.Hardware
         /// 执行一个复合指令
         /// </summary>
         /// <returns></returns>
-        private bool ExcuteCompoundCommand(int iIDataIndex, int iTimeout = 90 * 1000)
+        private bool ExecuteCompoundCommand(int iIDataIndex, int iTimeout = 90 * 1000)
         {
             string sCommand = "$1G" + iIDataIndex.ToString();
 
@@ -335,7 +334,7 @@ namespace NORNERIO.Hardware
                 ++iTry;
             }
             if (iTry >= iTryNum) return false;
-            bool bRet = ExcuteCompoundCommand(iIDataIndex, iTimeout);
+            bool bRet = ExecuteCompoundCommand(iIDataIndex, iTimeout);
             if (!bRet) {
                 CyretixLog.Instance.WriteLog("ExcuteCompoundCommand(iIDataIndex, iTimeout) Fail");
 
@@ -379,51 +378,51 @@ namespace NORNERIO.Hardware
         private Tuple<int, int> GetBankPointInfo(string sArm, string sPosition, string sAction,
                                         int iWaferType = 4, int iCassetteID = 0, int iSlotID = 0)
         {
-            int iEnum = 0;
+            int iBank = 0;
             int iOffSet = 0;
 
-            int b_1_6 = 0; ;
+            int iLeftArm = 0; ;
             if (sArm == "LeftArm")
-                b_1_6 = 1;
+                iLeftArm = 1;
 
-            int b_1_4 = 0;
-            if (sAction == "Upper") b_1_4 = 1;
+            int iUpper = 0;
+            if (sAction == "Upper") iUpper = 1;
 
-            int b_1_5 = 0;
-            if (iWaferType == 6) b_1_5 = 1;
+            int iWaferType6 = 0;
+            if (iWaferType == 6) iWaferType6 = 1;
 
 
             if (sPosition == "Cassette")
             {
-                iEnum = iCassetteID;
-                iOffSet = (m_ArmQJ) * (b_1_6) +
-                    (m_waferOffsetOut26) * (b_1_5) +
-                    (m_actionQJ) * b_1_4 +
+                iBank = iCassetteID;
+                iOffSet = (m_ArmQJ) * (iLeftArm) +
+                    (m_waferOffsetOut26) * (iWaferType6) +
+                    (m_actionQJ) * iUpper +
                     m_CasstePtStart +
                     iSlotID - 1;
             }
             else
             {
-                iEnum = 0;
+                iBank = 0;
                 if (sPosition == "Aligner")
                 {
-                    iOffSet = b_1_6 * 2 + 1;
+                    iOffSet = iLeftArm * 2 + 1;
                 }
                 else if (sPosition == "Stage")
                 {
-                    iOffSet = b_1_6 * 2 + 5;
+                    iOffSet = iLeftArm * 2 + 5;
                 }
                 else if (sPosition == "Waiting") //  LeftArmWait = (PM)10   RightArmWaitWait=(PM)9
                 {
-                    iOffSet = b_1_6 + 9;
+                    iOffSet = iLeftArm + 9;
                 }
                 else if (sPosition == "Vision") //  LeftArmVisionI = (PM)12   RightArmVision=(PM)11
                 {
-                    iOffSet = b_1_6 + 11;
+                    iOffSet = iLeftArm + 11;
                 }
             }
 
-            return new Tuple<int, int>(iEnum, iOffSet);
+            return new Tuple<int, int>(iBank, iOffSet);
 
         }
 
@@ -568,9 +567,9 @@ namespace NORNERIO.Hardware
         /// <returns></returns>
         private bool ReadInitFlag(int iIDataIndex = 300, string sFlag = "//!M INIT")
         {
-            string mStatus = SendAndReceive("$1IR" + iIDataIndex.ToString(), 3000);  // 读取初始化标志
-            if (mStatus == null) return false;
-            return mStatus.Contains(sFlag);
+            string sStatus = SendAndReceive("$1IR" + iIDataIndex.ToString(), 3000);  // 读取初始化标志
+            if (sStatus == null) return false;
+            return sStatus.Contains(sFlag);
         }
 
         /// <summary>
@@ -592,16 +591,16 @@ namespace NORNERIO.Hardware
         /// <returns></returns>
         public bool TurnOnArmValve(string sArm = "RightArm")
         {
-            int iEnum = 1;
-            if (sArm == "LeftArm") iEnum = 2;
-            return SendAndReceive(string.Format("$1DS{0}1", iEnum), 3000) != null;
+            int iArm = 1;
+            if (sArm == "LeftArm") iArm = 2;
+            return SendAndReceive(string.Format("$1DS{0}1", iArm), 3000) != null;
         }
 
         public bool TurnOffArmValve(string sArm = "RightArm")
         {
-            int iEnum = 1;
-            if (sArm == "LeftArm") iEnum = 2;
-            return SendAndReceive(string.Format("$1DS{0}0", iEnum), 3000) != null;
+            int iArm = 1;
+            if (sArm == "LeftArm") iArm = 2;
+            return SendAndReceive(string.Format("$1DS{0}0", iArm), 3000) != null;
         }
 
         /// <summary>
@@ -612,7 +611,7 @@ namespace NORNERIO.Hardware
         private bool CheckArmPressure(string sArm = "RightArm")
         {
             int iEnumCode = 0;
-            if (bMinusPresure) // 负压
+            if (bMinusPressure) // 负压
             {
                 iEnumCode = 1;
                 if (sArm == "LeftArm") iEnumCode = 2;
@@ -622,9 +621,9 @@ namespace NORNERIO.Hardware
                 iEnumCode = 6;
                 if (sArm == "LeftArm") iEnumCode = 10;
             }
-            string mStatus = SendAndReceive(string.Format("$1CS{0:X}", iEnumCode), 3000);  
-            if (mStatus == null) return false;            
-            return mStatus.Contains("$11");
+            string sStatus = SendAndReceive(string.Format("$1CS{0:X}", iEnumCode), 3000);  
+            if (sStatus == null) return false;            
+            return sStatus.Contains("$11");
          
         }
 
@@ -641,17 +640,16 @@ namespace NORNERIO.Hardware
             if (iCassetteID < 1 || iCassetteID > mCassetteNum) throw new Exception("执行Mapping时CassetteID非法.");
 
             // 强制Mapping
-            List<int> mMapLst = new List<int>();
+            List<int> lstMap = new List<int>();
 
             if (bForce) mMapping[iCassetteID - 1] = false;
             if (mMapping[iCassetteID - 1])
             {
                 for (int i = 0; i < mSlotNum; ++i)
                 {
-                    int iWaferInfo = mCassette[iCassetteID - 1, i];
-                    mMapLst.Add(iWaferInfo);
+                    lstMap.Add(mCassette[iCassetteID - 1, i]);
                 }
-                return mMapLst;
+                return lstMap;
             }
 
             // 开始Mapping
@@ -680,10 +678,10 @@ namespace NORNERIO.Hardware
             }
             for (int i = 0; i < mSlotNum; ++i)
             {
-                mMapLst.Add(mCassette[iCassetteID - 1, i]);
+                lstMap.Add(mCassette[iCassetteID - 1, i]);
             }
             mMapping[iCassetteID - 1] = true;
-            return mMapLst;
+            return lstMap;
         }
 
 
@@ -1076,9 +1074,9 @@ namespace NORNERIO.Hardware
             if (CheckArmPressure(sArm)) return true;
             TurnOnArmValve(sArm);                   // 打开夹片阀门
             Thread.Sleep(100);
-            bool bNoWfExit = CheckArmPressure(sArm);// 检查压力
+            bool bWaferExist = CheckArmPressure(sArm);// 检查压力
             TurnOffArmValve(sArm);                  // 关闭夹片阀门
-            return bNoWfExit;
+            return bWaferExist;
 
         }
     } // class

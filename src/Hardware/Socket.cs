@@ -133,8 +133,7 @@ namespace NORNERIO.Hardware
             {
                 throw new Exception("连接已断开！");
             }
-            byte[] btemp = Encoding.UTF8.GetBytes(sText);
-            return _sockClient.Send(btemp);
+            return _sockClient.Send(Encoding.UTF8.GetBytes(sText));
         }
 
         StringBuilder m_sbBuffer = new StringBuilder(4194304);
@@ -189,8 +188,7 @@ namespace NORNERIO.Hardware
                 
                 if (len > 0)
                 {
-                    string s = Encoding.UTF8.GetString(recvBytes, 0, len);
-                    return s;
+                    return Encoding.UTF8.GetString(recvBytes, 0, len);
                 }
                 else
                 {
