@@ -94,14 +94,14 @@ namespace NORNERIO.Hardware
             Thread.Sleep(500);
             SerialPort comPort = (SerialPort)sender;
             if (comPort.BytesToRead == 0) return;
-            string xxxx = "SerialDataReceived";
+            string logText = "SerialDataReceived";
             m_RecvCode = new byte[comPort.BytesToRead];
             comPort.Read(m_RecvCode, 0, comPort.BytesToRead);
             for (int i = 0; i < m_RecvCode.Length; i++)
             {
-                xxxx += string.Format(" {0}", m_RecvCode[i].ToString("X2"));
+                logText += string.Format(" {0}", m_RecvCode[i].ToString("X2"));
             }
-            CyretixLog.Instance.WriteLog(xxxx);
+            CyretixLog.Instance.WriteLog(logText);
             m_CodeEvent.Set();
         }
 
@@ -125,8 +125,8 @@ namespace NORNERIO.Hardware
 
             byte sum_low = (byte)(sumverifcode << 8 >> 8);
             PowerCmd[i++] = sum_low;
-            byte sum_hight = (byte)(sumverifcode >> 8);
-            PowerCmd[i] = sum_hight;
+            byte sum_high = (byte)(sumverifcode >> 8);
+            PowerCmd[i] = sum_high;
             return PowerCmd;
         }
 
@@ -193,8 +193,7 @@ namespace NORNERIO.Hardware
                         m_RecvCode[4].ToString("X2"), m_RecvCode[5].ToString("X2"), m_RecvCode[6].ToString("X2")
                      );
                     CyretixLog.Instance.WriteLog(msg);
-                    byte result = m_RecvCode[4];
-                    int iresult = result & 0xFF; //按位与运算为了将输出数据转换为正整数
+                    int iresult = m_RecvCode[4] & 0xFF; //按位与运算为了将输出数据转换为正整数
                     return iresult;
                 }
                 return 0;

@@ -24,7 +24,7 @@ namespace NORNERIO.Hardware
 
         private SerialPort m_spCom = null;
         private string m_sComPort = "COM12";
-        private int m_nBautRate = 9600;
+        private int m_nBaudRate = 9600;
         private AutoResetEvent m_CodeEvent = new AutoResetEvent(true);
         private string m_RecvCode = "";
 
@@ -37,9 +37,9 @@ namespace NORNERIO.Hardware
 
                 m_spCom = new SerialPort();
                 m_sComPort = sComPort;
-                m_nBautRate = nBautRate;
+                m_nBaudRate = nBautRate;
 
-                if (!SerialOpen(m_spCom, m_sComPort, m_nBautRate))
+                if (!SerialOpen(m_spCom, m_sComPort, m_nBaudRate))
                     return false;
 
                 return true;
@@ -245,29 +245,29 @@ namespace NORNERIO.Hardware
         private void SendCommand(SerialPort sp, byte[] aCmd)
         {
             if (!sp.IsOpen)
-                this.Open(m_sComPort, m_nBautRate);
+                this.Open(m_sComPort, m_nBaudRate);
             sp.Write(aCmd, 0, aCmd.Length);
         }
         private void SendstringCommand(SerialPort sp, string aCmd)
         {
             if (!sp.IsOpen)
-                this.Open(m_sComPort, m_nBautRate);
+                this.Open(m_sComPort, m_nBaudRate);
             sp.WriteLine(aCmd);
         }
 
-        private string GenCommandWithXorVerifyCode(string bytes)//命令与异或校验
+        private string GenCommandWithXorVerifyCode(string command)//命令与异或校验
         {
-            byte[] arrDate = System.Text.Encoding.ASCII.GetBytes(bytes);
+            byte[] arrData = System.Text.Encoding.ASCII.GetBytes(command);
 
-            string strCmd = bytes;
-            byte byt = 0;
+            string strCmd = command;
+            byte xorCode = 0;
             int i = 0;
-            for (i = 0; i < arrDate.Length; i++)
+            for (i = 0; i < arrData.Length; i++)
             {
-                byt ^= arrDate[i];
+                xorCode ^= arrData[i];
             }
 
-            string strXor = byt.ToString("X2");
+            string strXor = xorCode.ToString("X2");
 
             strCmd += strXor;
 

@@ -118,8 +118,8 @@ namespace NORNERIO.Hardware
 
             byte sum_low = (byte)(sumverifcode << 8 >> 8);
             PowerCmd[i++] = sum_low;
-            byte sum_hight = (byte)(sumverifcode >> 8);
-            PowerCmd[i] = sum_hight;
+            byte sum_high = (byte)(sumverifcode >> 8);
+            PowerCmd[i] = sum_high;
             return PowerCmd;
         }
 

@@ -94,36 +94,36 @@ namespace NORNERIO.Hardware
 
         public void WriteCode(int chinnel, int actWidth)
         {
-            byte[] m_ReadCode = new byte[5];
+            byte[] command = new byte[5];
 
-            m_ReadCode[0] = 0x0A;
+            command[0] = 0x0A;
             switch (chinnel)
             {
                 case 1:
-                    m_ReadCode[1] = 0xD1;
+                    command[1] = 0xD1;
                     break;
                 case 2:
-                    m_ReadCode[1] = 0xD2;
+                    command[1] = 0xD2;
                     break;
                 case 3:
-                    m_ReadCode[1] = 0xD3;
+                    command[1] = 0xD3;
                     break;
                 case 4:
-                    m_ReadCode[1] = 0xD4;
+                    command[1] = 0xD4;
                     break;
                 default:
-                    m_ReadCode[1] = 0xD1;
+                    command[1] = 0xD1;
                     break;
             }
 
-            m_ReadCode[2] = (byte)(actWidth >> 8 & 0xFF);
-            m_ReadCode[3] = (byte)(actWidth & 0xFF);
-            m_ReadCode[4] = 0x0D;
+            command[2] = (byte)(actWidth >> 8 & 0xFF);
+            command[3] = (byte)(actWidth & 0xFF);
+            command[4] = 0x0D;
 
-            string strLog = String.Format("{0} {1} {2} {3} {4}", m_ReadCode[0].ToString("X2"), m_ReadCode[1].ToString("X2"), m_ReadCode[2].ToString("X2"),
-                 m_ReadCode[3].ToString("X2"), m_ReadCode[4].ToString("X2"));
+            string strLog = String.Format("{0} {1} {2} {3} {4}", command[0].ToString("X2"), command[1].ToString("X2"), command[2].ToString("X2"),
+                 command[3].ToString("X2"), command[4].ToString("X2"));
             CyretixLog.Instance.WriteLog(strLog);
-            m_Serial.Write(m_ReadCode, 0, 5);
+            m_Serial.Write(command, 0, 5);
         }
 
         public bool WriteAndReadCode(int chinnel, int puslewidth_us)
@@ -131,16 +131,16 @@ namespace NORNERIO.Hardware
             m_Serial.DiscardInBuffer();
             m_Serial.DiscardOutBuffer();
             Thread.Sleep(100);
-            int puslewidth = (int)(puslewidth_us * 2.5);
+            int pulseWidth = (int)(puslewidth_us * 2.5);
             m_CodeEvent.Reset();
-            WriteCode(chinnel, puslewidth);
+            WriteCode(chinnel, pulseWidth);
             if (!m_CodeEvent.WaitOne(2000))
                 return false;
             if (m_RecvCode != null && m_RecvCode.Length == 5)
             {
                 int high = m_RecvCode[2] << 8;
                 int actWidth = high + m_RecvCode[3];
-                if (actWidth == puslewidth)
+                if (actWidth == pulseWidth)
                     return true;
                 else
                     return false;

@@ -56,7 +56,7 @@ namespace NORNERIO.Hardware
 
                 if (clientSocket.Connected)
                 {
-                    threadClient = new Thread(Recive);
+                    threadClient = new Thread(Receive);
                     threadClient.IsBackground = true;
                     threadClient.Start(clientSocket);//连接成功就开启线程循环接受服务器端消息
                     return true;
@@ -98,26 +98,26 @@ namespace NORNERIO.Hardware
             }
         }
 
-        private void Recive(object obj)//循环服务器端是否有数据发送过来
+        private void Receive(object obj)//循环服务器端是否有数据发送过来
         {
             Socket Sock = obj as Socket;//类型转换等于强制类型转换
             while (true)
             {
-                byte[] arr = new byte[1024 * 1024];//数据放在该缓冲区中
-                int num;
+                byte[] buffer = new byte[1024 * 1024];//数据放在该缓冲区中
+                int received;
                 try
                 {
-                    num = Sock.Receive(arr);//接收到数据报错误就退出了//同时获得接受数据大小
+                    received = Sock.Receive(buffer);//接收到数据报错误就退出了//同时获得接受数据大小
                 }
                 catch (Exception)
                 {
                     return;
                 }
-                if (num <= 0)
+                if (received <= 0)
                 {
                     return;//连接已关闭
                 }
-                m_RecvCode = Encoding.UTF8.GetString(arr, 0, num - 2);
+                m_RecvCode = Encoding.UTF8.GetString(buffer, 0, received - 2);
                 m_CodeEvent.Set();
             }
         }

@@ -36,7 +36,7 @@ namespace NORNERIO.Hardware
                 connectDone.WaitOne(5000, false);
                 if (clientSocket.Connected)
                 {
-                    threadClient = new Thread(new ParameterizedThreadStart(Recive));
+                    threadClient = new Thread(new ParameterizedThreadStart(Receive));
                     threadClient.IsBackground = true;
                     threadClient.Start(clientSocket);
                     return true;
@@ -75,16 +75,16 @@ namespace NORNERIO.Hardware
                 connectDone.Set();
             }
         }
-        private void Recive(object obj)
+        private void Receive(object obj)
         {
             Socket worksocket = obj as Socket;            
             while (true)
             {
-                byte[] result = new byte[1024 * 1024];
+                byte[] buffer = new byte[1024 * 1024];
                 int receiveLength;
                 try
                 {
-                    receiveLength = worksocket.Receive(result);
+                    receiveLength = worksocket.Receive(buffer);
                 }
                 catch (Exception)
                 {
@@ -92,7 +92,7 @@ namespace NORNERIO.Hardware
                 }
                 if (receiveLength > 0)
                 {
-                    m_RecvCode = Encoding.UTF8.GetString(result, 0, receiveLength - 2);
+                    m_RecvCode = Encoding.UTF8.GetString(buffer, 0, receiveLength - 2);
                     m_CodeEvent.Set();
                 }
                 else
@@ -104,10 +104,10 @@ namespace NORNERIO.Hardware
             m_RecvCode = "";
             m_CodeEvent.Reset();
 
-            byte[] t = new byte[] { 0x54 };
+            byte[] trigger = new byte[] { 0x54 };
             if (clientSocket.Connected)
             {
-                clientSocket.Send(t);
+                clientSocket.Send(trigger);
 
                 m_CodeEvent.WaitOne(3000);
             }
@@ -197,9 +197,9 @@ namespace NORNERIO.Hardware
         {
             m_RecvCode = "";
             m_CodeEvent.Reset();
-            byte[] t = new byte[] { 0x54 };
+            byte[] trigger = new byte[] { 0x54 };
 
-            m_Serial.Write(t, 0, 1);
+            m_Serial.Write(trigger, 0, 1);
 
             m_CodeEvent.WaitOne(3000);
             return m_RecvCode;
