@@ -33,7 +33,7 @@ namespace NORNERIO.Hardware
         //use net service IO
         public ChannelFactory<INetIOContec> factory = null;
         public INetIOContec m_netIOContec = null;
-        private Thread t = null;
+        private Thread mReconnectThread = null;
 
         //断线重连机制
         static void ReConnectThread()
@@ -78,10 +78,10 @@ namespace NORNERIO.Hardware
                     factory = new ChannelFactory<INetIOContec>("NetIOContec");
                     m_netIOContec = factory.CreateChannel();
                     bInit = m_netIOContec.Open();
-                    if (t == null)
+                    if (mReconnectThread == null)
                     {
-                        t = new Thread(ReConnectThread);
-                        t.Start();
+                        mReconnectThread = new Thread(ReConnectThread);
+                        mReconnectThread.Start();
                     }
                 }
                 else
@@ -103,8 +103,8 @@ namespace NORNERIO.Hardware
                 {
                     m_netIOContec.Close();
                     bInit = false;
-                    if (t != null)
-                        t.Abort();
+                    if (mReconnectThread != null)
+                        mReconnectThread.Abort();
                 }
                 else
                 {

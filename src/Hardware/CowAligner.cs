@@ -166,24 +166,20 @@ namespace NORNERIO.Hardware
             switch (sCmdType)
             {
                 case "ALIGNER_PREALIGN":
-                    string strSplitDataString = cmdData.ToString();
-                    m_NetClient.SendString(sCmdType, strSplitDataString);
+                    m_NetClient.SendString(sCmdType, cmdData.ToString());
                     CyretixLog.Instance.WriteLog("ALIGNER_PREALIGN 命令发送成功，开始 计时……");
                     break;
                 case "ALIGNER_GET_STATUS":
-                    string sendtemp1 = cmdData.ToString();
-                    m_NetClient.SendString(sCmdType, sendtemp1);
+                    m_NetClient.SendString(sCmdType, cmdData.ToString());
                     CyretixLog.Instance.WriteLog("ALIGNER_GET_STATUS 命令发送成功，开始 计时……");
                     break;
                 case "ALIGNER_Z_ETZERO":
-                    string sendtemp2 = cmdData.ToString();
-                    m_NetClient.SendString(sCmdType, sendtemp2);
+                    m_NetClient.SendString(sCmdType, cmdData.ToString());
                     CyretixLog.Instance.WriteLog("ALIGNER_Z_ETZERO 命令发送成功，开始 计时……");
                     break;
                 case "ANGLE_RECOVER":
                     cmdData["nAnglePulseToRecover"] = (int)aEventParam[0];
-                    string sendtemp3 = cmdData.ToString();
-                    m_NetClient.SendString(sCmdType, sendtemp3);
+                    m_NetClient.SendString(sCmdType, cmdData.ToString());
                     CyretixLog.Instance.WriteLog("ANGLE_RECOVER 命令发送成功，开始 计时……");
                     break;
             }
@@ -198,24 +194,24 @@ namespace NORNERIO.Hardware
         /// <param name="aEventParam"></param>
         private bool OnClientEvent(string sFromPoint, string sEventType, params object[] aEventParam)
         {
-            string str = "";
+            string sMessage = "";
             if (sEventType == "NET_CONNECTED")
             {
-                str = "Connected to NetAligner: " + sFromPoint + "\r\n";
-                CyretixLog.Instance.WriteLog(str);
+                sMessage = "Connected to NetAligner: " + sFromPoint + "\r\n";
+                CyretixLog.Instance.WriteLog(sMessage);
                 nAlignerStatus = 2;
             }
             else if (sEventType == "NET_DISCONNECTED")
             {
                 nAlignerStatus = 0;
-                str = "Disconnected from NetAligner: " + sFromPoint + "\r\n";
-                CyretixLog.Instance.WriteLog(str);
+                sMessage = "Disconnected from NetAligner: " + sFromPoint + "\r\n";
+                CyretixLog.Instance.WriteLog(sMessage);
             }
             else if (sEventType == "NET_RECEIVED")
             {
-                string nEventType = (string)aEventParam[0];
+                string sCmdType = (string)aEventParam[0];
                 if (OnReceivedEvent != null)
-                    OnReceivedEvent(nEventType, aEventParam);
+                    OnReceivedEvent(sCmdType, aEventParam);
             }
             return true;
         }

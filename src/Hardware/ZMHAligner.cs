@@ -154,12 +154,10 @@ namespace NORNERIO.Hardware
                 case "ALIGNER_PICKED_WAFER":
                     break;
                 case "ALIGNER_GET_IMAGE":
-                    string sValue = (string)aEventParam[0];
-                    jo["LightValue"] = sValue;
+                    jo["LightValue"] = (string)aEventParam[0];
                     break;
                 case "ALIGNER_ROTATE_WAFER":
-                    double fAngle = (double)aEventParam[0];
-                    jo["RotateAngle"] = fAngle;
+                    jo["RotateAngle"] = (double)aEventParam[0];
                     break;
                 case "ALIGNER_Z_ETZERO":
                     break;
@@ -170,17 +168,15 @@ namespace NORNERIO.Hardware
                     break;
             }
 
-            string txt = jo.ToString();
-
-            m_NetClient.SendString(sCmdType, txt);
+            m_NetClient.SendString(sCmdType, jo.ToString());
             return true;
         }
         private bool OnClientEvent(string sFromPoint, string sEventType, params object[] aEventParam)
         {
-            string s = "";
+            string sMessage = "";
             if (sEventType == "NET_CONNECTED")
             {
-                s = "Connected to NetAligner: " + sFromPoint + "\r\n";
+                sMessage = "Connected to NetAligner: " + sFromPoint + "\r\n";
                 nAlignerStatus = 1;
                 //连接成功，则直接加载机型
                 SendNetCommand("ALIGNER_LOAD_MODEL", GP.RecipeName);
@@ -190,7 +186,7 @@ namespace NORNERIO.Hardware
             else if (sEventType == "NET_DISCONNECTED")
             {
                 nAlignerStatus = 0;
-                s = "Disconnected from NetAligner: " + sFromPoint + "\r\n";
+                sMessage = "Disconnected from NetAligner: " + sFromPoint + "\r\n";
                 if (OnReceivedEvent != null)
                     OnReceivedEvent("NET_DISCONNECTED", "");
             }
