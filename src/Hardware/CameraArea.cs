@@ -29,7 +29,7 @@ namespace NORNERIO.Hardware
         private SapAcqToBuf m_Xfer;
 
         private SapLocation m_ServerLocation;
-        private bool IsGrabbing = false;  //ണ伬ײֱ
+        private bool IsGrabbing = false;  //是否已经开启触发状态
         
 
         private SapXferNotifyHandler m_grabCallBack = null;
@@ -39,7 +39,7 @@ namespace NORNERIO.Hardware
 
         int m_iRunID = 0;
         int m_iScanID = 0;
-        int m_iAcqIndex = 0;    //չʱDataون
+        int m_iAcqIndex = 0;    //采集时Data回调序号
         volatile int m_iRow = -1;
         volatile int m_iCol = -1;
         int nTotalImageNum = 0;
@@ -49,7 +49,7 @@ namespace NORNERIO.Hardware
         AutoResetEvent m_SnapImageEvent = new AutoResetEvent(false);
 
 
-        //ԡ
+        //自定义委托
         private OnCameraEventDelegate m_CameraEvent = null;
 
         [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -350,7 +350,7 @@ namespace NORNERIO.Hardware
             }
         }
 
-        //ԤɨԤ
+        // 预扫预扫获取图像
         public void SetPreScanGrabCallBack(bool bToSet)
         {
             if (bToSet)
@@ -420,9 +420,9 @@ namespace NORNERIO.Hardware
 
         #region 
         /// <summary>
-        /// Ӵ͸ɨչط
+        /// 接触式相机扫描开始前相机初始设置
         /// </summary>
-        /// <param name="iRunID">ɨID</param>
+        /// <param name="iRunID">扫描序号</param>
         /// <param name="iScanID"></param>
         public void CAMERA_SCANBEGIN(int iRunID, int iScanID)
         {
@@ -441,21 +441,20 @@ namespace NORNERIO.Hardware
         }
 
         /// <summary>
-        /// Ӵͽɨع
+        /// 接触式相机扫描结束后相机关闭(转移图像)
         /// </summary>
         /// <param name="iRunID"></param>
         /// <param name="iScanID"></param>
         public void CAMERA_SCANEND(int iRunID, int iScanID)
         {
-            //ImageHandlerԭشͼϵ0Ϣ
             CyretixLib.ImageHandler.Instance.ScanEnd(iRunID, iScanID);
             StopGrab();
         }
          
         /// <summary>
-        /// Ӵ͸ԤɨԤȡͼ/
+        /// 接触式相机扫描开始前相机初始设置，预扫描的准备工作/
         /// </summary>
-        /// <param name="iRunID">ɨID</param>
+        /// <param name="iRunID">扫描序号</param>
         public void CAMERA_PRESCANBEGIN(int iRunID)
         {
             m_iRunID = iRunID;
@@ -467,7 +466,7 @@ namespace NORNERIO.Hardware
         }
 
         /// <summary>
-        /// Ӵͽɨع
+        /// 接触式相机扫描结束后相机关闭
         /// </summary>
         public void CAMERA_PRESCANEND()
         {
@@ -475,7 +474,7 @@ namespace NORNERIO.Hardware
         }
         #endregion
 
-        #region ʹֹͣ
+        #region 采图使能和停止
         public void StartGrab()
         {
             IsGrabbing = true;

@@ -4,14 +4,14 @@ namespace NORNERIO.Hardware
 {
     public class CameraDalsa : ICameraObjInterface
     {
-        private static Com.DalleVel.FrameGrabber.Dalsa.DalsaCLImperx CXP = null;
+        private static Com.DalleVel.FrameGrabber.Dalsa.DalsaCLImperx Grabber = null;
 
         public CameraDalsa()
         {
-            if (null == CXP)
+            if (null == Grabber)
             {
-                CXP = Com.DalleVel.FrameGrabber.Dalsa.DalsaCLImperx.Instance;
-                CXP.Schema = Com.DalleVel.FrameGrabber.Dalsa.FrameOperationMode.None;
+                Grabber = Com.DalleVel.FrameGrabber.Dalsa.DalsaCLImperx.Instance;
+                Grabber.Schema = Com.DalleVel.FrameGrabber.Dalsa.FrameOperationMode.None;
             }
         }
 
@@ -19,10 +19,10 @@ namespace NORNERIO.Hardware
         {
             try
             {
-                CXP = Com.DalleVel.FrameGrabber.Dalsa.DalsaCLImperx.Instance;
-                if (true == CXP.Connect(grabCardConfigFile, 0, 0))
+                Grabber = Com.DalleVel.FrameGrabber.Dalsa.DalsaCLImperx.Instance;
+                if (true == Grabber.Connect(grabCardConfigFile, 0, 0))
                 {
-                    if (true == CXP.AllocBuffer(cameraCacheNum, 0))
+                    if (true == Grabber.AllocBuffer(cameraCacheNum, 0))
                     {
                         return true;
                     }
@@ -32,62 +32,62 @@ namespace NORNERIO.Hardware
             {
             }
 
-            if (CXP != null)
+            if (Grabber != null)
             {
-                CXP.Dispose();
-                CXP = null;
+                Grabber.Dispose();
+                Grabber = null;
             }
             return false;
         }
         public void FreeCamera()
         {
-            if (CXP != null)
+            if (Grabber != null)
             {
-                CXP.Close();
-                CXP = null;
+                Grabber.Close();
+                Grabber = null;
             }
         }
 
         public void StartGrab()
         {
-            CXP.EnterWorkMode();
+            Grabber.EnterWorkMode();
         }
         public void StopGrab()
         {
-            CXP.SwitchWorkMode(new Com.DalleVel.FrameGrabber.Dalsa.WorkModeMsg() { Mode = Com.DalleVel.FrameGrabber.Dalsa.EnumWorkMode.Idle, State = null });
+            Grabber.SwitchWorkMode(new Com.DalleVel.FrameGrabber.Dalsa.WorkModeMsg() { Mode = Com.DalleVel.FrameGrabber.Dalsa.EnumWorkMode.Idle, State = null });
         }
         public void Snap()
         {
-            CXP.SnapAsync();
+            Grabber.SnapAsync();
         }
         public void SetExposureTime(UInt32 nExposureTime)
         {
-            CXP.ExposureTime = nExposureTime;
+            Grabber.ExposureTime = nExposureTime;
         }
         public UInt32 GetExposureTime()
         {
-            return CXP.ExposureTime;
+            return Grabber.ExposureTime;
         }
         public void SetExposurePulseWidth(Int32 nPulseWidth)
         {
-            CXP.SerialPort.PulseWidth = (UInt32)nPulseWidth;
+            Grabber.SerialPort.PulseWidth = (UInt32)nPulseWidth;
         }
 
         public bool SetFreeMode(EventHandler<Com.DalleVel.FrameGrabber.GrabImageArgs> pCallBack)
         {
-            return CXP.SwitchWorkMode(new Com.DalleVel.FrameGrabber.Dalsa.WorkModeMsg() { Mode = Com.DalleVel.FrameGrabber.Dalsa.EnumWorkMode.Free, State = pCallBack });
+            return Grabber.SwitchWorkMode(new Com.DalleVel.FrameGrabber.Dalsa.WorkModeMsg() { Mode = Com.DalleVel.FrameGrabber.Dalsa.EnumWorkMode.Free, State = pCallBack });
         }
         public bool SetSnapMode(EventHandler<Com.DalleVel.FrameGrabber.GrabImageArgs> pCallBack)
         {
-            return CXP.SwitchWorkMode(new Com.DalleVel.FrameGrabber.Dalsa.WorkModeMsg() { Mode = Com.DalleVel.FrameGrabber.Dalsa.EnumWorkMode.Snap, State = pCallBack });
+            return Grabber.SwitchWorkMode(new Com.DalleVel.FrameGrabber.Dalsa.WorkModeMsg() { Mode = Com.DalleVel.FrameGrabber.Dalsa.EnumWorkMode.Snap, State = pCallBack });
         }
         public bool SetTriggerMode(EventHandler<Com.DalleVel.FrameGrabber.GrabImageArgs> pCallBack)
         {
-            return CXP.SwitchWorkMode(new Com.DalleVel.FrameGrabber.Dalsa.WorkModeMsg() { Mode = Com.DalleVel.FrameGrabber.Dalsa.EnumWorkMode.Trigger, State = pCallBack });
+            return Grabber.SwitchWorkMode(new Com.DalleVel.FrameGrabber.Dalsa.WorkModeMsg() { Mode = Com.DalleVel.FrameGrabber.Dalsa.EnumWorkMode.Trigger, State = pCallBack });
         }
         public bool SetPreScanGrabMode(EventHandler<Com.DalleVel.FrameGrabber.GrabImageArgs> pCallBack)
         {
-            return CXP.SwitchWorkMode(new Com.DalleVel.FrameGrabber.Dalsa.WorkModeMsg() { Mode = Com.DalleVel.FrameGrabber.Dalsa.EnumWorkMode.Trigger, State = pCallBack });
+            return Grabber.SwitchWorkMode(new Com.DalleVel.FrameGrabber.Dalsa.WorkModeMsg() { Mode = Com.DalleVel.FrameGrabber.Dalsa.EnumWorkMode.Trigger, State = pCallBack });
         }
     }
     public class CameraFireBird : ICameraObjInterface

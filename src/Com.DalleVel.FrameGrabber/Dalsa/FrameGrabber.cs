@@ -194,10 +194,10 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
                 {
                     if (string.Equals(item.Name, eventName))
                     {
-                        FieldInfo _event = item.DeclaringType.GetField(eventName, flags);
-                        if (_event != null)
+                        FieldInfo eventField = item.DeclaringType.GetField(eventName, flags);
+                        if (eventField != null)
                         {
-                            _event.SetValue(this, null);
+                            eventField.SetValue(this, null);
                         }
                         break;
                     }
