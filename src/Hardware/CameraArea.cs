@@ -171,7 +171,7 @@ namespace NORNERIO.Hardware
         }
         #endregion
 
-        #region 
+        #region 预扫回调
 
 
         private void Data_PreScanXferNotify(object sender, SapXferNotifyEventArgs argsNotify)
@@ -219,7 +219,7 @@ namespace NORNERIO.Hardware
         }
         #endregion
 
-        #region 
+        #region 触发采图回调（一定要写在这里，否则bin回调不到）
 
         private void Data_XferNotify(object sender, SapXferNotifyEventArgs argsNotify)
         {
@@ -297,7 +297,7 @@ namespace NORNERIO.Hardware
         }
         #endregion
 
-        #region 
+        #region 自由采图回调
         private void Data_FreeGrabXferNotify(object sender, SapXferNotifyEventArgs argsNotify)
         {
             if (argsNotify.Trash)
@@ -315,7 +315,7 @@ namespace NORNERIO.Hardware
         
         #endregion
 
-        #region 
+        #region 自由采图
         public void SetFreeGrabCallBack(OnCameraEventDelegate m_camEvent, bool bToSet)
         {
             if (bToSet)
@@ -418,7 +418,7 @@ namespace NORNERIO.Hardware
         }
         #endregion
 
-        #region 
+        #region 采图控制
         /// <summary>
         /// 接触式相机扫描开始前相机初始设置
         /// </summary>
