@@ -166,7 +166,7 @@ namespace NORNERIO.Hardware
             SapBuffer buf = argsNotify.Context as SapBuffer;
             IntPtr buffer = System.IntPtr.Zero;
             buf.GetAddress(buf.Index, out buffer);
-            m_CameraEvent(buffer, buf.Width, buf.Height, nSnapImageNum);
+            m_CameraEvent?.Invoke(buffer, buf.Width, buf.Height, nSnapImageNum);   // 回调可能刚被取消
             nSnapImageNum++;
         }
         #endregion
@@ -201,8 +201,8 @@ namespace NORNERIO.Hardware
                 // 把image转成Mat
                 HOperatorSet.GetImagePointer1(image, out pointer, out type, out width, out height);
                 // 构建大图像imageMat，指针赋值
-                Mat imageMat = Mat.FromPixelData(GP.ImgHeight_FrameLines, GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0);
-                Mat bufferMat = Mat.FromPixelData(GP.ImgHeight_FrameLines, GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0);
+                using (Mat imageMat = Mat.FromPixelData(GP.ImgHeight_FrameLines, GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0))
+                using (Mat bufferMat = Mat.FromPixelData(GP.ImgHeight_FrameLines, GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0))
                 /// 将bufferMat中的内容复制到imageMat，复制过去以后会自动释放内存
                 bufferMat.CopyTo(imageMat);
                 CyretixLib.CyretixLog.Instance.WriteLog(string.Format("CameraArea: 预扫--RunID{0}-{1}-{2}-{3}",
@@ -250,8 +250,8 @@ namespace NORNERIO.Hardware
                 // 把image转成Mat
                 HOperatorSet.GetImagePointer1(image, out pointer, out type, out width, out height);
                 // 构建大图像imageMat，指针赋值
-                Mat imageMat = Mat.FromPixelData(GP.ImgHeight_FrameLines, GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0);
-                Mat bufferMat = Mat.FromPixelData(GP.ImgHeight_FrameLines, GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0);
+                using (Mat imageMat = Mat.FromPixelData(GP.ImgHeight_FrameLines, GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0))
+                using (Mat bufferMat = Mat.FromPixelData(GP.ImgHeight_FrameLines, GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0))
                 /// 将bufferMat中的内容复制到imageMat，复制过去以后会自动释放内存
                 bufferMat.CopyTo(imageMat);
             }
@@ -310,7 +310,7 @@ namespace NORNERIO.Hardware
             SapBuffer buf = argsNotify.Context as SapBuffer;
             IntPtr buffer = System.IntPtr.Zero;
             buf.GetAddress(buf.Index, out buffer);
-            m_CameraEvent(buffer, buf.Width, buf.Height);
+            m_CameraEvent?.Invoke(buffer, buf.Width, buf.Height);
         }
         
         #endregion

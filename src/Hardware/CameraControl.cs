@@ -271,8 +271,8 @@ namespace NORNERIO.Hardware
                 // 把image转成Mat
                 HOperatorSet.GetImagePointer1(image, out pointer, out type, out width, out height);
                 // 构建大图像imageMat，指针赋值
-                Mat imageMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0);
-                Mat bufferMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0);
+                using (Mat imageMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0))
+                using (Mat bufferMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0))
                 /// 将bufferMat中的内容复制到imageMat，复制过去以后会自动释放内存
                 bufferMat.CopyTo(imageMat);
             }
@@ -327,7 +327,7 @@ namespace NORNERIO.Hardware
             if (m_CameraEvent == null)
                 return;
 
-            m_CameraEvent(argsNotify.Scan0, argsNotify.PixelWidth, argsNotify.PixelHeight, nSnapImageNum);
+            m_CameraEvent?.Invoke(argsNotify.Scan0, argsNotify.PixelWidth, argsNotify.PixelHeight, nSnapImageNum);
             nSnapImageNum++;
         }
         #endregion
@@ -354,8 +354,8 @@ namespace NORNERIO.Hardware
                 // 把image转成Mat
                 HOperatorSet.GetImagePointer1(image, out pointer, out type, out width, out height);
                 // 构建大图像imageMat，指针赋值
-                Mat imageMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0);
-                Mat bufferMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0);
+                using (Mat imageMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, pointer.IP, 0))
+                using (Mat bufferMat = Mat.FromPixelData(CyretixLib.GP.ImgHeight_FrameLines, CyretixLib.GP.ImgWidth_CCDWidth, MatType.CV_8UC1, buffer, 0))
                 /// 将bufferMat中的内容复制到imageMat，复制过去以后会自动释放内存
                 bufferMat.CopyTo(imageMat);
                 CyretixLib.CyretixLog.Instance.WriteLog(string.Format("CameraArea: 预扫--RunID{0}-{1}-{2}-{3}",m_iRunID, m_iRow, m_iCol, iCCD));
@@ -378,7 +378,7 @@ namespace NORNERIO.Hardware
             if (m_CameraEvent == null)
                 return;
 
-            m_CameraEvent(argsNotify.Scan0, argsNotify.PixelWidth, argsNotify.PixelHeight);
+            m_CameraEvent?.Invoke(argsNotify.Scan0, argsNotify.PixelWidth, argsNotify.PixelHeight);
         }
 
         #endregion

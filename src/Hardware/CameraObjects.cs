@@ -130,6 +130,8 @@ namespace NORNERIO.Hardware
             }
             catch
             {
+                if (CXP != null) CXP.Dispose();                 // 与返回false时一样释放
+                CXP = null;
                 return false;
             }
         }

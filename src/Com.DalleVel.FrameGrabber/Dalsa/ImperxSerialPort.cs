@@ -23,14 +23,22 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
         {
             ReadTimeout = 3000;
             Open();
-            FeatureSetUint((ushort)CheetahRegisters.FRAME_MODE, 0);
+            try
+            {
+                FeatureSetUint((ushort)CheetahRegisters.FRAME_MODE, 0);
 
-            BitDepthSelector = 0;
+                BitDepthSelector = 0;
 
-            TriggerActivation = Dalsa.TriggerActivation.RisingEdge;
-            TriggerSource = Dalsa.TriggerSource.PlsGen;
-            ExposureMode = Dalsa.ExposureMode.Timed;
-            TriggerEnable = false;
+                TriggerActivation = Dalsa.TriggerActivation.RisingEdge;
+                TriggerSource = Dalsa.TriggerSource.PlsGen;
+                ExposureMode = Dalsa.ExposureMode.Timed;
+                TriggerEnable = false;
+            }
+            catch
+            {
+                Close();                                        // 构造失败时释放串口
+                throw;
+            }
         }
         public void Clear()
         {
@@ -89,7 +97,8 @@ namespace Com.DalleVel.FrameGrabber.Dalsa
                 byte[] resp = new byte[2];
                 try
                 {
-                    Read(resp, 0, resp.Length);
+                    if (Read(resp, 0, resp.Length) == 1 && resp[0] == CHEETAH_RESP_NAC)
+                        Read(resp, 1, 1);                       // NAC 的错误码可能后到
                 }
                 catch (TimeoutException)
                 {
