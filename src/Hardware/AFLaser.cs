@@ -117,10 +117,7 @@ namespace NORNERIO.Hardware
                 sTestResult += string.Format("{0};{1:F5};{2:F5}\r\n", Zx.Count, dTestZ, dReadLaser);
             }
             double a, b, c;
-            LineFit(DLCodeVolt.ToArray(), Zx.ToArray(), out a, out b, out c);
-            fParamK = 1;
-            fParamB = 0;
-            if (Math.Abs(b) > double.Epsilon)
+            if (LineFit(DLCodeVolt.ToArray(), Zx.ToArray(), out a, out b, out c) && Math.Abs(b) > double.Epsilon)   // 拟合失败保留原K、B
             {
                 fParamK = -a / b;
                 fParamB = -c / b;

@@ -90,13 +90,13 @@ namespace NORNERIO.Hardware
         }
         private void SerialDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            if (!m_Serial.IsOpen) return;
+            if (!((SerialPort)sender).IsOpen) return;
             Thread.Sleep(500);
             SerialPort comPort = (SerialPort)sender;
             if (comPort.BytesToRead == 0) return;
             string logText = "SerialDataReceived";
             m_RecvCode = new byte[comPort.BytesToRead];
-            comPort.Read(m_RecvCode, 0, comPort.BytesToRead);
+            comPort.Read(m_RecvCode, 0, m_RecvCode.Length);
             for (int i = 0; i < m_RecvCode.Length; i++)
             {
                 logText += string.Format(" {0}", m_RecvCode[i].ToString("X2"));

@@ -33,7 +33,11 @@ namespace NORNERIO.Hardware
             try
             {
                 if (m_spCom != null)
+                {
+                    if (!m_spCom.IsOpen)
+                        m_spCom.Open();                                 // 端口已关闭(如拔线后)则重新打开
                     return true;
+                }
 
                 m_spCom = new SerialPort();
                 m_sComPort = sComPort;
@@ -96,7 +100,7 @@ namespace NORNERIO.Hardware
 
         private void SerialDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            if (!m_spCom.IsOpen)
+            if (!((SerialPort)sender).IsOpen)
                 return;
             Thread.Sleep(300);
 
@@ -105,7 +109,7 @@ namespace NORNERIO.Hardware
                 return;
 
             byte[] acData = new byte[sp.BytesToRead];
-            sp.Read(acData, 0, sp.BytesToRead);
+            sp.Read(acData, 0, acData.Length);
             m_RecvCode = System.Text.Encoding.Default.GetString(acData);
             m_CodeEvent.Set();
 
@@ -124,7 +128,8 @@ namespace NORNERIO.Hardware
             string strCommand = "$3" + chinnel.ToString() + "0" + strIntensity;
             string strToSend = this.GenCommandWithXorVerifyCode(strCommand);
             SendstringCommand(m_spCom, strToSend);
-            m_CodeEvent.WaitOne(10000);
+            if (!m_CodeEvent.WaitOne(10000))
+                return false;
             if (m_RecvCode == strSuccesFlag)
                 return true;
             else
@@ -146,7 +151,8 @@ namespace NORNERIO.Hardware
                 string strCommand = "$1" + chinnel.ToString() + "0" + strIntensity;
                 string strToSend = this.GenCommandWithXorVerifyCode(strCommand);
                 SendstringCommand(m_spCom, strToSend);
-                m_CodeEvent.WaitOne(10000);
+                if (!m_CodeEvent.WaitOne(10000))
+                    return false;
                 if (m_RecvCode == strSuccesFlag)
                     return true;
                 else
@@ -172,7 +178,8 @@ namespace NORNERIO.Hardware
                 string strCommand = "$2" + chinnel.ToString() + "0" + strIntensity;
                 string strToSend = this.GenCommandWithXorVerifyCode(strCommand);
                 SendstringCommand(m_spCom, strToSend);
-                m_CodeEvent.WaitOne(10000);
+                if (!m_CodeEvent.WaitOne(10000))
+                    return false;
                 if (m_RecvCode == strSuccesFlag)
                     return true;
                 else
@@ -199,7 +206,8 @@ namespace NORNERIO.Hardware
                 string strCommand = "$3" + chinnel.ToString() + "0" + strIntensity;
                 string strToSend = this.GenCommandWithXorVerifyCode(strCommand);
                 SendstringCommand(m_spCom, strToSend);
-                m_CodeEvent.WaitOne(10000);
+                if (!m_CodeEvent.WaitOne(10000))
+                    return false;
                 if (m_RecvCode == strSuccesFlag)
                     return true;
                 else
@@ -229,7 +237,8 @@ namespace NORNERIO.Hardware
                 string strCommand = "$4" + chinnel.ToString() + "0" + strIntensity;
                 string strToSend = this.GenCommandWithXorVerifyCode(strCommand);
                 SendstringCommand(m_spCom, strToSend);
-                m_CodeEvent.WaitOne(10000);
+                if (!m_CodeEvent.WaitOne(10000))
+                    return "0";
                 if (m_RecvCode != strFailFlag)
                     return m_RecvCode;
                 else

@@ -88,12 +88,12 @@ namespace NORNERIO.Hardware
         }
         private void SerialDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            if (!m_Serial.IsOpen) return;
+            if (!((SerialPort)sender).IsOpen) return;
             Thread.Sleep(100);
             SerialPort comPort = (SerialPort)sender;
             if (comPort.BytesToRead == 0) return;
             m_RecvCode = new byte[comPort.BytesToRead];
-            comPort.Read(m_RecvCode, 0, comPort.BytesToRead);
+            comPort.Read(m_RecvCode, 0, m_RecvCode.Length);
             m_CodeEvent.Set();
         }
 

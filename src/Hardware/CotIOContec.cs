@@ -50,6 +50,8 @@ namespace NORNERIO.Hardware
                     {
                         System.Diagnostics.Debug.WriteLine("ICW-Err: m_netIOContec.Test 失败！");
                         Instance.bInit = false;
+                        Instance.factory.Abort();                                 // 放弃出错的通道(随其工厂一起)
+                        Instance.factory = new ChannelFactory<INetIOContec>("NetIOContec");
                         Instance.m_netIOContec = Instance.factory.CreateChannel();
                         Instance.bInit = Instance.m_netIOContec.Open();
                     }
@@ -101,10 +103,11 @@ namespace NORNERIO.Hardware
             {
                 if (bNetIO)
                 {
-                    m_netIOContec.Close();
-                    bInit = false;
                     if (mReconnectThread != null)
                         mReconnectThread.Abort();
+                    mReconnectThread = null;                             // 再次InitIOContec时重启重连线程
+                    bInit = false;
+                    m_netIOContec.Close();
                 }
                 else
                 {
@@ -129,7 +132,7 @@ namespace NORNERIO.Hardware
                 }
                 catch
                 {
-                    return 0;
+                    return -1;
                 }
             }
         }
@@ -146,7 +149,7 @@ namespace NORNERIO.Hardware
                 }
                 catch
                 {
-                    return 0;
+                    return -1;
                 }
             }
         }
@@ -164,7 +167,7 @@ namespace NORNERIO.Hardware
                 catch (Exception e)
                 {
                     string msg = e.Message;
-                    return 0;
+                    return -1;
                 }
             }
         }
@@ -181,7 +184,7 @@ namespace NORNERIO.Hardware
                 }
                 catch
                 {
-                    return 0;
+                    return -1;
                 }
             }
         }
@@ -199,7 +202,7 @@ namespace NORNERIO.Hardware
                 catch(Exception e)
                 {
                     string msg = e.Message;
-                    return 0;
+                    return -1;
                 }
             }
         }

@@ -51,7 +51,10 @@ namespace NORNERIO.Hardware
             {
                 Thread.Sleep(1);
                 if (mSensor.GetStorage(result.lsData) != Sensor.OK)
+                {
+                    mSensor.StopStorage();
                     return null;
+                }
             }
             mSensor.StopStorage();
             return result;

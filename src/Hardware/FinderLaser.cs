@@ -34,8 +34,8 @@ namespace NORNERIO.Hardware
             string sIp = inifile.GetString(mSection, "IP", "127.0.0.1");
             int iPort = inifile.GetInt(mSection, "Port", mDefaultPort);
             int iRet = mSensor.Open(sIp, iPort);
-            if (iRet == Sensor.OK)
-                iRet = mSensor.SetLaser(true);
+            if (iRet == Sensor.OK && (iRet = mSensor.SetLaser(true)) != Sensor.OK)
+                mSensor.Close();                                        // 已连上但投光失败：释放连接
             if (iRet != Sensor.OK)
             {
                 CyretixLog.Instance.WriteLog(string.Format("{0} 打开失败({1}:{2})，错误码{3}", mSection, sIp, iPort, iRet));

@@ -74,7 +74,7 @@ namespace NORNERIO.Hardware
 
         private void SerialDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            if (!m_Serial.IsOpen)
+            if (!((SerialPort)sender).IsOpen)
                 return;
             Thread.Sleep(100);
 
@@ -83,7 +83,7 @@ namespace NORNERIO.Hardware
                 return;
 
             m_RecvCode = new byte[sp.BytesToRead];
-            sp.Read(m_RecvCode, 0, sp.BytesToRead);
+            sp.Read(m_RecvCode, 0, m_RecvCode.Length);
             m_CodeEvent.Set();
             if (m_RecvCode.Length < 5)
                 return;

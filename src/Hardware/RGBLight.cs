@@ -46,6 +46,7 @@ namespace NORNERIO.Hardware
         {
             try
             {
+                Close();                                                // 先关掉旧连接与接收线程
                 clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 IPAddress ip = IPAddress.Parse(sIP);
                 IPEndPoint point = new IPEndPoint(ip, iPort);

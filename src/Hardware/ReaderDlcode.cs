@@ -26,6 +26,7 @@ namespace NORNERIO.Hardware
                 return true;
             try
             {
+                clientSocket.Close();                                   // 未连上的旧套接字
                 clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 System.Net.IPAddress ipaddr = System.Net.IPAddress.Parse(sIP);
                 System.Net.IPEndPoint clipep = new System.Net.IPEndPoint(ipaddr, iPort);

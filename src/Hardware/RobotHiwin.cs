@@ -60,8 +60,7 @@ namespace NORNERIO.Hardware
             {
                 _ClientSocketController.Send(string.Format("SVON A\r\n"));
                 System.Threading.Thread.Sleep(25);
-                _ClientSocketController.Read();
-                return true;
+                return ReadResult(_ClientSocketController.Read());
             }
             else return false;
 

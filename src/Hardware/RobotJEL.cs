@@ -231,6 +231,11 @@ namespace NORNERIO.Hardware
             System.Threading.Thread.Sleep(DelayTime);                   // 等发送端完全发送,不然接受端收集不全
 
             string sRevMsg = mSerial.ReadExisting();                    // 读取返回值
+            for (int iWait = DelayTime; !sRevMsg.EndsWith("\r") && iWait < iTimeout; iWait += DelayTime)
+            {
+                Thread.Sleep(DelayTime);                                // 应答未以回车结束则续读,至多iTimeout
+                sRevMsg += mSerial.ReadExisting();
+            }
             if (sRevMsg == null)
             {
                 return null;
@@ -247,7 +252,7 @@ namespace NORNERIO.Hardware
                     return null;
                 }
             }
-            if (!sRevMsg.EndsWith("\r")) return "";
+            if (!sRevMsg.EndsWith("\r")) return null;
             return sRevMsg.Substring(1, sRevMsg.Length - 2);            // 返回成功的信息
         }
 
@@ -293,7 +298,7 @@ namespace NORNERIO.Hardware
                 }
                 Thread.Sleep(iDelay);
 
-                sRet = mSerial.ReadExisting(); 
+                sRet += mSerial.ReadExisting(); 
  
             }
             return false;
@@ -532,7 +537,7 @@ namespace NORNERIO.Hardware
         private bool RobotInitialize(bool bInit = false, bool bFast = true, bool bRightArmWaferExist = true, bool bLeftArmWaferExist = true)
         {
             string encodedCommand = "//DS1{0}//DS2{1}//01/03//02/04//T10//!M DONE//";
-            if (bInit) encodedCommand = "//DS1{0}//DS2{1}//11/13//12/14//T10//!M DONE//";
+            if (bFast) encodedCommand = "//DS1{0}//DS2{1}//11/13//12/14//T10//!M DONE//";
             encodedCommand = string.Format(encodedCommand, bRightArmWaferExist ? 1 : 0, bLeftArmWaferExist ? 1 : 0);
             return BatchExecuteCommand(encodedCommand, 5);
         }

@@ -20,15 +20,16 @@ namespace NORNERIO.Hardware
 
         public ClientSocketController GetSocketController(SocketParameter parameter)
         {
-            if (_dicSocket.ContainsKey(parameter.ServerIP))
+            string sKey = parameter.ServerIP + ":" + parameter.ServerPort;   // 同一IP不同端口是不同的连接
+            if (_dicSocket.ContainsKey(sKey))
             {
                 // 已存在
-                return _dicSocket[parameter.ServerIP];
+                return _dicSocket[sKey];
             }
             else
             {
-                _dicSocket.Add(parameter.ServerIP, new ClientSocketController(parameter));
-                return _dicSocket[parameter.ServerIP];
+                _dicSocket.Add(sKey, new ClientSocketController(parameter));
+                return _dicSocket[sKey];
             }
         }
     }

@@ -379,7 +379,7 @@ namespace NORNERIO.Hardware
             if (Math.Abs(fz) < INVALID)
             {
                 Ch.Enable(Axis.ACSC_AXIS_2);
-                Ch.SetVelocity(Axis.ACSC_AXIS_2, 15);
+                Ch.SetVelocity(Axis.ACSC_AXIS_2, Speed > 0 ? Speed : 15);   // Speed=0: 默认速度15
                 Ch.SetAcceleration(Axis.ACSC_AXIS_2, 100);
                 Ch.SetDeceleration(Axis.ACSC_AXIS_2, 100);
                 Ch.SetKillDeceleration(Axis.ACSC_AXIS_2, 500);

@@ -19,6 +19,7 @@ namespace NetUtil
 
         public bool Connect(string sIP, int nPort, OnNetClientEventDelegate netEvent)
         {
+            Disconnect();                                   // 再次连接前关闭旧连接
             TcpClient tcp = new TcpClient();
             try
             {
